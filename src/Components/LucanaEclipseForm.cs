@@ -13,6 +13,10 @@ namespace LucanaMod.Survivors.Lucana.Components
     {
         public static SkillDef plumeKnivesSkillDef;
         public static SkillDef despairParadoxSkillDef;
+        // Despair Paradox's pull. A target within the well's 1.25 m contact sphere is left alone.
+        public const float ParadoxPullRadius = LucanaStaticValues.despairParadoxPullRadius, ParadoxPullMinimumDistance = 1.25f,
+            ParadoxPullAcceleration = LucanaStaticValues.despairParadoxPullSpeed, ParadoxCollapsePullMultiplier = LucanaStaticValues.despairParadoxCollapsePullScale,
+            ParadoxHeavyPullMass = LucanaStaticValues.despairParadoxHeavyMass, ParadoxHeavyPullMultiplier = LucanaStaticValues.despairParadoxBossPullScale;
 
         private CharacterBody body;
         private bool listening;

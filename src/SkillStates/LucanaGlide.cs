@@ -1,4 +1,5 @@
 using LucanaMod.Survivors.Lucana.Components;
+using EntityStates;
 using UnityEngine;
 
 namespace LucanaMod.Survivors.Lucana.SkillStates

@@ -1,4 +1,5 @@
 using LucanaMod.Survivors.Lucana.Components;
+using EntityStates;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;

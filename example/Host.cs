@@ -1,0 +1,88 @@
+// The host's part, no more: what BepInEx and the game do around the plug-in. It starts the
+// plug-in, loads the registered content, spawns bodies and presses their buttons each step.
+using System;
+using System.Collections.Generic;
+using BepInEx.Bootstrap;
+using LucanaMod;
+using RoR2;
+using RoR2.ContentManagement;
+using UnityEngine;
+
+namespace LucanaExample
+{
+    public static class Host
+    {
+        // The buttons a player holds, pushed into the body's input bank every step.
+        public static readonly HashSet<string> held = new HashSet<string>();
+        public static readonly HashSet<string> pressed = new HashSet<string>();
+
+        // A fresh world, the plug-in started as BepInEx starts it (the scepter add-on first when
+        // it is loaded), and the game's content load.
+        public static void Start(bool withScepter = false)
+        {
+            EngineLoop.Reset();
+            held.Clear();
+            pressed.Clear();
+            if (withScepter)
+                Chainloader.Start(typeof(AncientScepter.AncientScepterMain), typeof(LucanaPlugin));
+            else
+                Chainloader.Start(typeof(LucanaPlugin));
+            ContentManager.Load();
+        }
+
+        public static CharacterBody SpawnLucana(Vector3 position, bool player = true)
+        {
+            GameObject master = new GameObject(player ? "PlayerMaster" : "LucanaAIMaster");
+            CharacterMaster characterMaster = master.AddComponent<CharacterMaster>();
+            characterMaster.bodyPrefab = BodyCatalog.FindBodyPrefab("LucanaBody");
+            characterMaster.teamIndex = TeamIndex.Player;
+            if (player)
+                master.AddComponent<PlayerCharacterMasterController>();
+            return characterMaster.SpawnBody(position, Quaternion.identity);
+        }
+
+        // The AI master the plug-in registered, spawned as the game spawns a monster.
+        public static CharacterBody SpawnLucanaAI(Vector3 position)
+        {
+            GameObject master = UnityEngine.Object.Instantiate(MasterCatalog.FindMasterPrefab("PelviBexsterMaster"));
+            return master.GetComponent<CharacterMaster>().SpawnBody(position, Quaternion.identity);
+        }
+
+        public static CharacterBody SpawnEnemy(Vector3 position, TeamIndex team = TeamIndex.Monster)
+        {
+            GameObject master = new GameObject("EnemyMaster");
+            CharacterMaster characterMaster = master.AddComponent<CharacterMaster>();
+            characterMaster.bodyPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/LemurianBody");
+            characterMaster.teamIndex = team;
+            return characterMaster.SpawnBody(position, Quaternion.identity);
+        }
+
+        // One 0.02 s step with the player's buttons pushed first; a press lasts one step.
+        public static void Step(CharacterBody player)
+        {
+            InputBankTest input = player ? player.inputBank : null;
+            if (input)
+            {
+                input.skill1.PushState(Down("primary"));
+                input.skill2.PushState(Down("secondary"));
+                input.skill3.PushState(Down("utility"));
+                input.skill4.PushState(Down("special"));
+                input.jump.PushState(Down("jump"));
+            }
+            pressed.Clear();
+            EngineLoop.Step();
+        }
+
+        public static void Run(CharacterBody player, float seconds, Action afterStep = null)
+        {
+            int steps = Mathf.RoundToInt(seconds / EngineLoop.FixedStep);
+            for (int i = 0; i < steps; i++)
+            {
+                Step(player);
+                afterStep?.Invoke();
+            }
+        }
+
+        static bool Down(string button) => held.Contains(button) || pressed.Contains(button);
+    }
+}

@@ -1,0 +1,177 @@
+// The example: starts the plug-in as the host would, shows what it registered, spawns a
+// player-controlled Lucana and the enemies the command line places, then runs its inputs.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using BepInEx.Bootstrap;
+using EntityStates;
+using RoR2;
+using RoR2.Skills;
+using UnityEngine;
+using Console = System.Console;
+
+namespace LucanaExample
+{
+    public static class Program
+    {
+        const string Usage = "usage: [--at x,y,z] [--enemy x,y,z]... [--variant utility=1] [--scepter] steps...\n"
+            + "steps: press:B  hold:B  release:B (B = primary|secondary|utility|special|jump), move:x,z, aim:x,y,z, wait:S";
+
+        public static int Main(string[] args)
+        {
+            Vector3 start = Vector3.zero;
+            var enemies = new List<Vector3>();
+            var variants = new Dictionary<string, int>();
+            bool scepter = false;
+            var steps = new List<string>();
+            for (int i = 0; i < args.Length; i++)
+            {
+                switch (args[i])
+                {
+                    case "--at": start = Vec(args[++i]); break;
+                    case "--enemy": enemies.Add(Vec(args[++i])); break;
+                    case "--scepter": scepter = true; break;
+                    case "--variant":
+                        string[] kv = args[++i].Split('=');
+                        variants[kv[0]] = int.Parse(kv[1]);
+                        break;
+                    case "--help": Console.WriteLine(Usage); return 0;
+                    default: steps.Add(args[i]); break;
+                }
+            }
+
+            Host.Start(scepter);
+            GameObject bodyPrefab = BodyCatalog.FindBodyPrefab("LucanaBody");
+            if (!bodyPrefab)
+            {
+                Console.WriteLine("LucanaBody was not registered.");
+                return 1;
+            }
+            PrintRegistration(bodyPrefab);
+            foreach (var variant in variants)
+                Loadout.SetSkillVariant(Slot(bodyPrefab, variant.Key).skillFamily, variant.Value);
+
+            CharacterBody lucana = Host.SpawnLucana(start);
+            if (scepter)
+                AncientScepter.AncientScepterItem.instance.SetHeld(lucana, true);
+            var enemyBodies = enemies.Select(p => Host.SpawnEnemy(p)).ToList();
+            Console.WriteLine("spawned " + lucana.name + " at " + start + " with " + enemyBodies.Count + " enemies");
+
+            var watch = new Watch(lucana, enemyBodies);
+            foreach (string step in steps)
+            {
+                string[] parts = step.Split(':');
+                Console.WriteLine($"t={Time.time:0.00} > {step}");
+                switch (parts[0])
+                {
+                    case "press": Host.pressed.Add(parts[1]); Host.Run(lucana, EngineLoop.FixedStep, watch.Print); break;
+                    case "hold": Host.held.Add(parts[1]); break;
+                    case "release": Host.held.Remove(parts[1]); break;
+                    case "move":
+                        float[] m = Floats(parts[1]);
+                        lucana.inputBank.moveVector = new Vector3(m[0], 0f, m[1]);
+                        break;
+                    case "aim": lucana.inputBank.aimDirection = Vec(parts[1]); break;
+                    case "wait": Host.Run(lucana, float.Parse(parts[1], CultureInfo.InvariantCulture), watch.Print); break;
+                    default: Console.WriteLine(Usage); return 2;
+                }
+            }
+            Host.Run(lucana, 0.1f, watch.Print);
+            Console.WriteLine(EngineLoop.exceptions.Count == 0 ? "done, no exception" : "done, exceptions: " + EngineLoop.exceptions.Count);
+            return EngineLoop.exceptions.Count == 0 ? 0 : 1;
+        }
+
+        static void PrintRegistration(GameObject bodyPrefab)
+        {
+            SurvivorDef survivor = SurvivorCatalog.allSurvivorDefs.First(s => s.bodyPrefab == bodyPrefab);
+            Console.WriteLine("survivor " + survivor.cachedName + ": " + RoR2.Language.GetString(survivor.displayNameToken)
+                + ", " + RoR2.Language.GetString(bodyPrefab.GetComponent<CharacterBody>().subtitleNameToken));
+            CharacterBody body = bodyPrefab.GetComponent<CharacterBody>();
+            Console.WriteLine("body " + bodyPrefab.name + ": health " + body.baseMaxHealth + ", regen " + body.baseRegen);
+            foreach (GenericSkill skill in bodyPrefab.GetComponents<GenericSkill>())
+                Console.WriteLine("skill family " + skill.skillName + ": "
+                    + string.Join(", ", skill.skillFamily.variants.Select(v => v.skillDef.skillName)));
+            foreach (EntityStateMachine machine in bodyPrefab.GetComponents<EntityStateMachine>())
+                Console.WriteLine("state machine " + machine.customName + " (main " + machine.mainStateType.stateType.Name + ")");
+            Console.WriteLine("death state " + bodyPrefab.GetComponent<CharacterDeathBehavior>().deathState.stateType.Name);
+            GameObject model = bodyPrefab.GetComponent<ModelLocator>().modelTransform.gameObject;
+            Console.WriteLine("skins " + string.Join(", ", model.GetComponent<ModelSkinController>().skins.Select(s => RoR2.Language.GetString(s.nameToken))));
+            foreach (var field in typeof(LucanaMod.Survivors.Lucana.LucanaConfig).GetFields())
+                if (field.GetValue(null) is BepInEx.Configuration.ConfigEntryBase entry)
+                    Console.WriteLine("config [" + entry.Definition.Section + "] " + entry.Definition.Key + " = " + entry.BoxedValue + " in " + entry.ConfigFile.ConfigFilePath);
+        }
+
+        static GenericSkill Slot(GameObject bodyPrefab, string name)
+        {
+            SkillLocator skills = bodyPrefab.GetComponent<SkillLocator>();
+            return name == "primary" ? skills.primary : name == "secondary" ? skills.secondary : name == "utility" ? skills.utility : skills.special;
+        }
+
+        static float[] Floats(string text) => text.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+
+        static Vector3 Vec(string text)
+        {
+            float[] v = Floats(text);
+            return new Vector3(v[0], v[1], v[2]);
+        }
+
+        // Prints what changed since the last step: her states, position and velocity, and each
+        // enemy's health and buffs.
+        class Watch
+        {
+            readonly CharacterBody lucana;
+            readonly List<CharacterBody> enemies;
+            readonly Dictionary<object, string> last = new Dictionary<object, string>();
+
+            public Watch(CharacterBody lucana, List<CharacterBody> enemies)
+            {
+                this.lucana = lucana;
+                this.enemies = enemies;
+            }
+
+            public void Print()
+            {
+                if (lucana)
+                {
+                    foreach (EntityStateMachine machine in lucana.GetComponents<EntityStateMachine>())
+                        Changed(machine, machine.customName + " state", machine.state?.GetType().Name ?? "none");
+                    Changed(lucana.transform, "position", lucana.transform.position.ToString("0.0") + " velocity "
+                        + (lucana.characterMotor ? lucana.characterMotor.velocity.ToString("0.0") : "-"));
+                    Changed(lucana.healthComponent, "Lucana health", lucana.healthComponent.health.ToString("0.##"));
+                    Changed(lucana.skillLocator, "Lucana skills", string.Join(", ", new[] { lucana.skillLocator.primary, lucana.skillLocator.secondary, lucana.skillLocator.utility, lucana.skillLocator.special }.Select(s => s.skillDef.skillName)));
+                    Changed(lucana, "Lucana buffs", Buffs(lucana));
+                }
+                else
+                    Changed(this, "Lucana", "gone");
+                for (int i = 0; i < enemies.Count; i++)
+                {
+                    CharacterBody enemy = enemies[i];
+                    string text = enemy ? enemy.healthComponent.health.ToString("0.##") + " at " + enemy.transform.position.ToString("0.0") + " buffs [" + Buffs(enemy) + "]" : "gone";
+                    Changed(i, "enemy " + i + " health", text);
+                }
+            }
+
+            static string Buffs(CharacterBody body)
+            {
+                var buffs = new List<string>();
+                BuffDef def;
+                for (int i = 0; (def = BuffCatalog.GetBuffDef((BuffIndex)i)) != null; i++)
+                {
+                    int count = body.GetBuffCount(def);
+                    if (count > 0)
+                        buffs.Add(def.name + (count > 1 ? " x" + count : ""));
+                }
+                return string.Join(", ", buffs);
+            }
+
+            void Changed(object key, string label, string value)
+            {
+                if (last.TryGetValue(key, out string before) && before == value)
+                    return;
+                last[key] = value;
+                Console.WriteLine($"t={Time.time:0.00} {label}: {value}");
+            }
+        }
+    }
+}

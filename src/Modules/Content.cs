@@ -10,17 +10,17 @@ namespace LucanaMod.Modules
     {
         public static void AddCharacterBodyPrefab(GameObject bodyPrefab)
         {
-            ContentPacks.bodyPrefabs.Add(bodyPrefab);
+            ContentPacks.pending.bodyPrefabs.Add(bodyPrefab);
         }
 
         public static void AddMasterPrefab(GameObject masterPrefab)
         {
-            ContentPacks.masterPrefabs.Add(masterPrefab);
+            ContentPacks.pending.masterPrefabs.Add(masterPrefab);
         }
 
         public static void AddProjectilePrefab(GameObject projectilePrefab)
         {
-            ContentPacks.projectilePrefabs.Add(projectilePrefab);
+            ContentPacks.pending.projectilePrefabs.Add(projectilePrefab);
         }
 
         public static void CreateSurvivor(GameObject bodyPrefab, GameObject displayPrefab, Color charColor, string tokenPrefix, UnlockableDef unlockableDef, float sortPosition)
@@ -36,7 +36,7 @@ namespace LucanaMod.Modules
             survivorDef.mainEndingEscapeFailureFlavorToken = tokenPrefix + "OUTRO_FAILURE";
             survivorDef.desiredSortPosition = sortPosition;
             survivorDef.unlockableDef = unlockableDef;
-            ContentPacks.survivorDefs.Add(survivorDef);
+            ContentPacks.pending.survivorDefs.Add(survivorDef);
         }
 
         public static UnlockableDef CreateAndAddUnlockbleDef(string identifier, string nameToken, Sprite achievementIcon)
@@ -45,23 +45,23 @@ namespace LucanaMod.Modules
             unlockableDef.cachedName = identifier;
             unlockableDef.nameToken = nameToken;
             unlockableDef.achievementIcon = achievementIcon;
-            ContentPacks.unlockableDefs.Add(unlockableDef);
+            ContentPacks.pending.unlockableDefs.Add(unlockableDef);
             return unlockableDef;
         }
 
         public static void AddSkillDef(SkillDef skillDef)
         {
-            ContentPacks.skillDefs.Add(skillDef);
+            ContentPacks.pending.skillDefs.Add(skillDef);
         }
 
         public static void AddSkillFamily(SkillFamily skillFamily)
         {
-            ContentPacks.skillFamilies.Add(skillFamily);
+            ContentPacks.pending.skillFamilies.Add(skillFamily);
         }
 
         public static void AddEntityState(Type entityState)
         {
-            ContentPacks.entityStates.Add(entityState);
+            ContentPacks.pending.entityStateTypes.Add(entityState);
         }
 
         public static BuffDef CreateAndAddBuff(string buffName, Sprite buffIcon, Color buffColor, bool canStack, bool isDebuff)
@@ -72,14 +72,14 @@ namespace LucanaMod.Modules
             buffDef.canStack = canStack;
             buffDef.isDebuff = isDebuff;
             buffDef.iconSprite = buffIcon;
-            ContentPacks.buffDefs.Add(buffDef);
+            ContentPacks.pending.buffDefs.Add(buffDef);
             return buffDef;
         }
 
         public static EffectDef CreateAndAddEffectDef(GameObject effectPrefab)
         {
             EffectDef effectDef = new EffectDef(effectPrefab);
-            ContentPacks.effectDefs.Add(effectDef);
+            ContentPacks.pending.effectDefs.Add(effectDef);
             return effectDef;
         }
     }

@@ -1,28 +1,14 @@
-using System;
 using System.Collections;
-using System.Collections.Generic;
-using RoR2;
 using RoR2.ContentManagement;
-using RoR2.Skills;
-using UnityEngine;
 
 namespace LucanaMod.Modules
 {
     // Hands the mod's content to the game when the game collects its content packs.
     internal class ContentPacks : IContentPackProvider
     {
+        // What Content has registered since the last load; the load takes it whole.
+        internal static ContentPack pending = new ContentPack();
         internal static ContentPack contentPack = new ContentPack();
-
-        public static List<GameObject> bodyPrefabs = new List<GameObject>();
-        public static List<GameObject> masterPrefabs = new List<GameObject>();
-        public static List<GameObject> projectilePrefabs = new List<GameObject>();
-        public static List<SurvivorDef> survivorDefs = new List<SurvivorDef>();
-        public static List<UnlockableDef> unlockableDefs = new List<UnlockableDef>();
-        public static List<SkillFamily> skillFamilies = new List<SkillFamily>();
-        public static List<SkillDef> skillDefs = new List<SkillDef>();
-        public static List<Type> entityStates = new List<Type>();
-        public static List<BuffDef> buffDefs = new List<BuffDef>();
-        public static List<EffectDef> effectDefs = new List<EffectDef>();
 
         public string identifier => LucanaPlugin.MODUID;
 
@@ -38,17 +24,9 @@ namespace LucanaMod.Modules
 
         public IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args)
         {
-            contentPack = new ContentPack { identifier = identifier };
-            contentPack.bodyPrefabs.Add(bodyPrefabs.ToArray());
-            contentPack.masterPrefabs.Add(masterPrefabs.ToArray());
-            contentPack.projectilePrefabs.Add(projectilePrefabs.ToArray());
-            contentPack.survivorDefs.Add(survivorDefs.ToArray());
-            contentPack.unlockableDefs.Add(unlockableDefs.ToArray());
-            contentPack.skillDefs.Add(skillDefs.ToArray());
-            contentPack.skillFamilies.Add(skillFamilies.ToArray());
-            contentPack.entityStateTypes.Add(entityStates.ToArray());
-            contentPack.buffDefs.Add(buffDefs.ToArray());
-            contentPack.effectDefs.Add(effectDefs.ToArray());
+            contentPack = pending;
+            contentPack.identifier = identifier;
+            pending = new ContentPack();
             args.ReportProgress(1f);
             yield break;
         }

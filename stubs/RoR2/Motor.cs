@@ -38,7 +38,6 @@ namespace RoR2
         public float mass = 100f;
         public float airControl = 0.25f;
         public bool isFlying;
-        public bool useGravity = true;
         public bool disableAirControlUntilCollision;
         public int jumpCount;
         private float ungroundTimer;
@@ -100,7 +99,7 @@ namespace RoR2
             Vector3 change = target - velocity;
             float maxChange = acceleration * control * dt;
             velocity += change.magnitude > maxChange ? change.normalized * maxChange : change;
-            if (!isGrounded && !isFlying && useGravity)
+            if (!isGrounded && !isFlying)
                 velocity += Physics.gravity * dt;
             Vector3 position = transform.position + velocity * dt + rootMotion;
             rootMotion = Vector3.zero;

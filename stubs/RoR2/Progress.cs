@@ -145,7 +145,7 @@ namespace RoR2
         public static Run instance { get; private set; }
         public static event Action<Run, RunReport> onClientGameOverGlobal;
         public DifficultyDef selectedDifficulty;
-        public bool isGameOverServer { get; private set; }
+        private bool isGameOver;
 
         static Run()
         {
@@ -165,9 +165,9 @@ namespace RoR2
 
         public void BeginGameOver(GameEndingDef gameEndingDef)
         {
-            if (isGameOverServer)
+            if (isGameOver)
                 return;
-            isGameOverServer = true;
+            isGameOver = true;
             onClientGameOverGlobal?.Invoke(this, new RunReport { gameEnding = gameEndingDef });
         }
     }

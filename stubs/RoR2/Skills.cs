@@ -38,8 +38,6 @@ namespace RoR2.Skills
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
 
-        public SkillDef defaultSkillDef => variants.Length > defaultVariantIndex ? variants[defaultVariantIndex].skillDef : null;
-
         [Serializable]
         public struct Variant
         {

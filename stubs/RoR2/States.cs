@@ -106,10 +106,6 @@ namespace EntityStates
     {
         public float attackSpeedStat = 1f;
         public float damageStat;
-        public float critStat;
-        public float moveSpeedStat;
-
-        public bool isGrounded => characterMotor && characterMotor.isGrounded;
 
         public override void OnEnter()
         {
@@ -118,8 +114,6 @@ namespace EntityStates
             {
                 attackSpeedStat = characterBody.attackSpeed;
                 damageStat = characterBody.damage;
-                critStat = characterBody.crit;
-                moveSpeedStat = characterBody.moveSpeed;
             }
         }
 
@@ -292,9 +286,9 @@ namespace EntityStates
         public float recoilAmplitude;
         public float bloom;
         public float duration;
-        public float delayBeforeFiringProjectile;
-        public bool firedProjectile;
-        public float stopwatch;
+        private float delayBeforeFiringProjectile;
+        private bool firedProjectile;
+        private float stopwatch;
 
         public override void OnEnter()
         {

@@ -84,5 +84,47 @@ namespace LucanaExample
         }
 
         static bool Down(string button) => held.Contains(button) || pressed.Contains(button);
+    
+        // Damage on her, as an enemy's hit (or the world's, with no attacker).
+        public static void Hurt(CharacterBody body, float damage, CharacterBody attacker)
+        {
+            body.healthComponent.TakeDamage(new DamageInfo
+            {
+                damage = damage,
+                attacker = attacker ? attacker.gameObject : null,
+                position = body.corePosition,
+            });
+        }
+
+        public static void ApplySkin(CharacterBody body, int skinIndex)
+        {
+            body.modelLocator.modelTransform.GetComponent<ModelSkinController>().ApplySkin(skinIndex);
+        }
+
+        public static RoR2.Run BeginRun(float difficultyCoefficient)
+        {
+            RoR2.Run run = new GameObject("Run").AddComponent<RoR2.Run>();
+            run.selectedDifficulty = new DifficultyDef { scalingValue = difficultyCoefficient };
+            return run;
+        }
+
+        // Ends the run: victory and obliteration are the game's two endings that count as finished.
+        public static void EndRun(string ending)
+        {
+            GameEndingDef def = ScriptableObject.CreateInstance<GameEndingDef>();
+            def.cachedName = ending == "victory" ? "MainEnding" : ending == "obliteration" ? "ObliterationEnding" : "StandardLoss";
+            def.isWin = ending == "victory";
+            RoR2.Run.instance.BeginGameOver(def);
+        }
+
+        // Sets an entry of the plug-in's config as a player would in game: "Section.Key=Value" or
+        // "Key=Value" in the plug-in's own section.
+        public static void SetConfig(string assignment)
+        {
+            string[] kv = assignment.Split('=');
+            foreach (var field in typeof(LucanaMod.Survivors.Lucana.LucanaConfig).GetFields())
+                if (field.GetValue(null) is BepInEx.Configuration.ConfigEntryBase entry && entry.Definition.Key == kv[0])
+                    entry.BoxedValue = Convert.ChangeType(kv[1], entry.DefaultBoxedValue.GetType(), System.Globalization.CultureInfo.InvariantCulture);
+        }
     }
 }

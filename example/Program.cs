@@ -15,15 +15,16 @@ namespace LucanaExample
 {
     public static class Program
     {
-        const string Usage = "usage: [--at x,y,z] [--enemy x,y,z]... [--variant utility=1] [--scepter] steps...\n"
-            + "steps: press:B  hold:B  release:B (B = primary|secondary|utility|special|jump), move:x,z, aim:x,y,z, wait:S";
+        const string Usage = "usage: [--at x,y,z] [--enemy x,y,z]... [--variant utility=1] [--scepter] [--ai] steps...\n"
+            + "steps: press:B  hold:B  release:B (B = primary|secondary|utility|special|jump), move:x,z, aim:x,y,z, wait:S,\n"
+            + "       hurt:N, skin:I, run:C, end:victory|obliteration|loss, config:Key=Value, model";
 
         public static int Main(string[] args)
         {
             Vector3 start = Vector3.zero;
             var enemies = new List<Vector3>();
             var variants = new Dictionary<string, int>();
-            bool scepter = false;
+            bool scepter = false, ai = false;
             var steps = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -32,6 +33,7 @@ namespace LucanaExample
                     case "--at": start = Vec(args[++i]); break;
                     case "--enemy": enemies.Add(Vec(args[++i])); break;
                     case "--scepter": scepter = true; break;
+                    case "--ai": ai = true; break;
                     case "--variant":
                         string[] kv = args[++i].Split('=');
                         variants[kv[0]] = int.Parse(kv[1]);
@@ -52,7 +54,7 @@ namespace LucanaExample
             foreach (var variant in variants)
                 Loadout.SetSkillVariant(Slot(bodyPrefab, variant.Key).skillFamily, variant.Value);
 
-            CharacterBody lucana = Host.SpawnLucana(start);
+            CharacterBody lucana = ai ? Host.SpawnLucanaAI(start) : Host.SpawnLucana(start);
             if (scepter)
                 AncientScepter.AncientScepterItem.instance.SetHeld(lucana, true);
             var enemyBodies = enemies.Select(p => Host.SpawnEnemy(p)).ToList();
@@ -74,6 +76,12 @@ namespace LucanaExample
                         break;
                     case "aim": lucana.inputBank.aimDirection = Vec(parts[1]); break;
                     case "wait": Host.Run(lucana, float.Parse(parts[1], CultureInfo.InvariantCulture), watch.Print); break;
+                    case "hurt": Host.Hurt(lucana, float.Parse(parts[1], CultureInfo.InvariantCulture), enemyBodies.FirstOrDefault()); break;
+                    case "skin": Host.ApplySkin(lucana, int.Parse(parts[1])); break;
+                    case "run": Host.BeginRun(float.Parse(parts[1], CultureInfo.InvariantCulture)); break;
+                    case "end": Host.EndRun(parts[1]); break;
+                    case "config": Host.SetConfig(step.Substring("config:".Length)); break;
+                    case "model": ModelReadout.Print(lucana); break;
                     default: Console.WriteLine(Usage); return 2;
                 }
             }

@@ -48,13 +48,21 @@ namespace LucanaExample
             return master.GetComponent<CharacterMaster>().SpawnBody(position, Quaternion.identity);
         }
 
-        public static CharacterBody SpawnEnemy(Vector3 position, TeamIndex team = TeamIndex.Monster)
+        // A stock Lemurian; maxHealth, when given, replaces its own 80.
+        public static CharacterBody SpawnEnemy(Vector3 position, TeamIndex team = TeamIndex.Monster, float maxHealth = 0f)
         {
             GameObject master = new GameObject("EnemyMaster");
             CharacterMaster characterMaster = master.AddComponent<CharacterMaster>();
             characterMaster.bodyPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/LemurianBody");
             characterMaster.teamIndex = team;
-            return characterMaster.SpawnBody(position, Quaternion.identity);
+            CharacterBody body = characterMaster.SpawnBody(position, Quaternion.identity);
+            if (maxHealth > 0f)
+            {
+                body.baseMaxHealth = maxHealth;
+                body.RecalculateStats();
+                body.healthComponent.health = maxHealth;
+            }
+            return body;
         }
 
         // One 0.02 s step with the player's buttons pushed first; a press lasts one step.
@@ -68,6 +76,7 @@ namespace LucanaExample
                 input.skill3.PushState(Down("utility"));
                 input.skill4.PushState(Down("special"));
                 input.jump.PushState(Down("jump"));
+                input.sprint.PushState(Down("sprint"));
             }
             pressed.Clear();
             EngineLoop.Step();

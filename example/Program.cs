@@ -15,14 +15,14 @@ namespace LucanaExample
 {
     public static class Program
     {
-        const string Usage = "usage: [--at x,y,z] [--enemy x,y,z]... [--variant utility=1] [--scepter] [--ai] steps...\n"
-            + "steps: press:B  hold:B  release:B (B = primary|secondary|utility|special|jump), move:x,z, aim:x,y,z, wait:S,\n"
-            + "       hurt:N, skin:I, run:C, end:victory|obliteration|loss, config:Key=Value, model";
+        const string Usage = "usage: [--at x,y,z] [--enemy x,y,z[,health]]... [--variant utility=1] [--scepter] [--ai] steps...\n"
+            + "steps: press:B  hold:B  release:B (B = primary|secondary|utility|special|jump|sprint), move:x,z, aim:x,y,z, wait:S,\n"
+            + "       hurt:N, skin:I, run:C, end:victory|obliteration|loss, config:Key=Value, model, scepter";
 
         public static int Main(string[] args)
         {
             Vector3 start = Vector3.zero;
-            var enemies = new List<Vector3>();
+            var enemies = new List<float[]>();
             var variants = new Dictionary<string, int>();
             bool scepter = false, ai = false;
             var steps = new List<string>();
@@ -31,7 +31,7 @@ namespace LucanaExample
                 switch (args[i])
                 {
                     case "--at": start = Vec(args[++i]); break;
-                    case "--enemy": enemies.Add(Vec(args[++i])); break;
+                    case "--enemy": enemies.Add(Floats(args[++i])); break;
                     case "--scepter": scepter = true; break;
                     case "--ai": ai = true; break;
                     case "--variant":
@@ -57,7 +57,7 @@ namespace LucanaExample
             CharacterBody lucana = ai ? Host.SpawnLucanaAI(start) : Host.SpawnLucana(start);
             if (scepter)
                 AncientScepter.AncientScepterItem.instance.SetHeld(lucana, true);
-            var enemyBodies = enemies.Select(p => Host.SpawnEnemy(p)).ToList();
+            var enemyBodies = enemies.Select(e => Host.SpawnEnemy(new Vector3(e[0], e[1], e[2]), ai ? TeamIndex.Player : TeamIndex.Monster, e.Length > 3 ? e[3] : 0f)).ToList();
             Console.WriteLine("spawned " + lucana.name + " at " + start + " with " + enemyBodies.Count + " enemies");
 
             var watch = new Watch(lucana, enemyBodies);
@@ -82,6 +82,8 @@ namespace LucanaExample
                     case "end": Host.EndRun(parts[1]); break;
                     case "config": Host.SetConfig(step.Substring("config:".Length)); break;
                     case "model": ModelReadout.Print(lucana); break;
+                    case "skins": SkinReadout.Print(lucana); break;
+                    case "scepter": ScepterReadout.Print(lucana, enemyBodies); break;
                     default: Console.WriteLine(Usage); return 2;
                 }
             }

@@ -16,10 +16,24 @@ namespace LucanaMod.Tests
     public class StartTests
     {
         // Each test starts from a fresh world and a config folder of its own.
-        public static void StartFresh(bool withScepter = false)
+        internal static void StartFresh(bool withScepter = false)
         {
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "lucana-tests-" + System.Guid.NewGuid().ToString("N"));
             Host.Start(withScepter);
+        }
+
+        internal static CharacterBody StartWithLucana()
+        {
+            StartTests.StartFresh();
+            CharacterBody lucana = Host.SpawnLucana(Vector3.zero);
+            Host.Run(lucana, 0.1f);
+            return lucana;
+        }
+
+        internal static void Press(CharacterBody body, string button)
+        {
+            Host.pressed.Add(button);
+            Host.Step(body);
         }
 
         [Fact]

@@ -174,6 +174,18 @@ namespace EntityStates
             base.OnExit();
         }
 
+        // The model animator's walk parameters, each frame.
+        public override void Update()
+        {
+            base.Update();
+            Animator animator = GetModelAnimator();
+            if (!animator)
+                return;
+            animator.SetBool("isMoving", moveVector != Vector3.zero && characterBody && characterBody.moveSpeed > 0f);
+            animator.SetBool("isSprinting", characterBody && characterBody.isSprinting);
+            animator.SetBool("isGrounded", characterMotor && characterMotor.isGrounded);
+        }
+
         private void GatherInputs()
         {
             InputBankTest input = inputBank;

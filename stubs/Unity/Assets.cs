@@ -12,6 +12,7 @@ namespace UnityEngine
         private readonly Dictionary<string, float> clips = new Dictionary<string, float>();
         private readonly Dictionary<string, List<string>> parts = new Dictionary<string, List<string>>();
         private readonly HashSet<string> models = new HashSet<string>();
+        private readonly Dictionary<string, string[]> modelComponents = new Dictionary<string, string[]>();
         private readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
         private string[] layers = { "Base Layer" };
         private string[] states = new string[0];
@@ -62,10 +63,11 @@ namespace UnityEngine
                         break;
                     case "part":
                     case "model":
-                        body = bundle.parts[rest] = new List<string>();
+                        body = bundle.parts[words[0]] = new List<string>();
                         if (t[0] == "model")
                         {
-                            bundle.models.Add(rest);
+                            bundle.models.Add(words[0]);
+                            bundle.modelComponents[words[0]] = words[1..];
                         }
                         break;
                 }
@@ -162,6 +164,10 @@ namespace UnityEngine
             animator.layerNames = layers;
             animator.stateNames = new HashSet<string>(states);
             animator.avatar = avatar;
+            foreach (string component in modelComponents[model])
+            {
+                root.AddComponent(Type.GetType("RoR2." + component, true));
+            }
             if (located.Count > 0)
             {
                 root.AddComponent<RoR2.ChildLocator>().transformPairs = located.ToArray();
@@ -216,6 +222,11 @@ namespace UnityEngine.AddressableAssets
                 {
                     asset = ScriptableObject.CreateInstance(typeof(T));
                     asset.name = name;
+                    if (asset is RoR2.SkinDef skin)
+                    {
+                        // A skin's blank icon.
+                        skin.icon = Sprite.Create(new Texture2D(128, 128) { name = "texBandit2SkinAltIcon" }, new Rect(0f, 0f, 128f, 128f), new Vector2(0.5f, 0.5f));
+                    }
                 }
                 loaded[path] = asset;
             }

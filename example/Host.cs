@@ -38,7 +38,16 @@ namespace LucanaExample
             characterMaster.teamIndex = TeamIndex.Player;
             if (player)
                 master.AddComponent<PlayerCharacterMasterController>();
-            return characterMaster.SpawnBody(position, Quaternion.identity);
+            CharacterBody body = characterMaster.SpawnBody(position, Quaternion.identity);
+            // The local player's camera follows her body, as the game's camera rig does.
+            if (player)
+            {
+                GameObject camera = new GameObject("Main Camera") { tag = "MainCamera" };
+                CameraRigController rig = camera.AddComponent<CameraRigController>();
+                rig.sceneCam = camera.AddComponent<Camera>();
+                rig.target = body.gameObject;
+            }
+            return body;
         }
 
         // The AI master the plug-in registered, spawned as the game spawns a monster.

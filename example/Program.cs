@@ -17,7 +17,7 @@ namespace LucanaExample
     {
         const string Usage = "usage: [--at x,y,z] [--enemy x,y,z[,health]]... [--variant utility=1] [--scepter] [--ai] steps...\n"
             + "steps: press:B  hold:B  release:B (B = primary|secondary|utility|special|jump|sprint), move:x,z, aim:x,y,z, wait:S,\n"
-            + "       hurt:N, skin:I, run:C, end:victory|obliteration|loss, config:Key=Value, model, scepter";
+            + "       hurt:N, skin:I, run:C, end:victory|obliteration|loss, config:Key=Value, model, skins, sounds, scepter";
 
         public static int Main(string[] args)
         {
@@ -84,6 +84,7 @@ namespace LucanaExample
                     case "model": ModelReadout.Print(lucana); break;
                     case "skins": SkinReadout.Print(lucana); break;
                     case "scepter": ScepterReadout.Print(lucana, enemyBodies); break;
+                    case "sounds": SoundReadout.Print(); break;
                     default: Console.WriteLine(Usage); return 2;
                 }
             }

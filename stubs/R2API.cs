@@ -7,9 +7,23 @@ namespace R2API
 {
     public static class PrefabAPI
     {
-        public static GameObject InstantiateClone(GameObject g, string nameToSet, bool registerNetwork = true) => GameObject.ClonePrefab(g, nameToSet);
+        // Prefabs are kept under one inactive holder, out of the scene.
+        static GameObject holder;
 
-        public static GameObject CreateEmptyPrefab(string name, bool registerNetwork = true) => new GameObject(name) { isPrefab = true };
+        public static GameObject InstantiateClone(GameObject g, string nameToSet, bool registerNetwork = true) => Hold(GameObject.ClonePrefab(g, nameToSet));
+
+        public static GameObject CreateEmptyPrefab(string name, bool registerNetwork = true) => Hold(new GameObject(name) { isPrefab = true });
+
+        static GameObject Hold(GameObject prefab)
+        {
+            if (!holder)
+            {
+                holder = new GameObject("PrefabAPIHolder") { isPrefab = true };
+                holder.SetActive(false);
+            }
+            prefab.transform.SetParent(holder.transform, false);
+            return prefab;
+        }
 
         // The host is the only peer here, so there is nothing to register.
         public static void RegisterNetworkPrefab(GameObject prefab) { }

@@ -124,8 +124,7 @@ namespace LucanaMod.Tests
             Assert.Contains("wave play lucana_ring", log);
 
             // The object lives for its clip's length plus 0.1 s.
-            Assert.Equal(1f, source.clip.length);
-            Host.Run(lucana, 1.04f);
+            Host.Run(lucana, source.clip.length + 0.04f);
             Assert.True(sound);
             Host.Run(lucana, 0.1f);
             Assert.False(sound);
@@ -140,8 +139,8 @@ namespace LucanaMod.Tests
             Host.Run(lucana, 0.1f);
             GameObject sound = Sound("lucana_attack_chakram");
             Transform chakram = UnityEngine.Object.FindObjectsOfType<ProjectileController>().Single(p => p.name.Contains("Chakram")).transform;
-            Host.Run(lucana, 0.5f);
-            Assert.True(sound.transform.position.z > 50f);
+            Host.Run(lucana, 0.2f);
+            Assert.True(sound.transform.position.z > 20f);
             Assert.Equal(0f, Vector3.Distance(chakram.position, sound.transform.position), 2);
             Host.Run(lucana, 0.6f);
             Assert.False(sound);

@@ -119,10 +119,8 @@ namespace BepInEx.Logging
 
         private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
 
-        public void LogFatal(object data) => Write("Fatal", data);
         public void LogError(object data) => Write("Error", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogMessage(object data) => Write("Message", data);
         public void LogInfo(object data) => Write("Info", data);
         public void LogDebug(object data) => Write("Debug", data);
     }
@@ -270,9 +268,6 @@ namespace BepInEx.Configuration
             Save();
             return entry;
         }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-            => Bind(section, key, defaultValue, new ConfigDescription(description));
 
         // Reads the file again; a bound entry whose saved value differs takes it (raising SettingChanged).
         public void Reload()

@@ -26,7 +26,6 @@ namespace RoR2
         public bool isChampion, canAimWhileRunning, isPlayerControlled;
         public Transform aimOriginTransform, coreTransform;
         public CharacterMaster master;
-        public float radius = 0.5f;
         public float level = 1f;
 
         public float baseMaxHealth, baseRegen, baseArmor, baseDamage, baseAttackSpeed = 1f, baseCrit;
@@ -75,12 +74,6 @@ namespace RoR2
         public SkillLocator skillLocator => Find(ref skills);
         public ModelLocator modelLocator => Find(ref models);
         public Rigidbody rigidbody => Find(ref body);
-
-        public GameObject defaultCrosshairPrefab
-        {
-            get => _defaultCrosshairPrefab;
-            set => _defaultCrosshairPrefab = value;
-        }
 
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
 
@@ -180,19 +173,7 @@ namespace RoR2
                 SetBuffCount(index, GetBuffCount(index) + 1);
         }
 
-        public void AddBuff(BuffDef buffDef)
-        {
-            if (buffDef)
-                AddBuff(buffDef.buffIndex);
-        }
-
         public void RemoveBuff(BuffIndex index) => SetBuffCount(index, GetBuffCount(index) - 1);
-
-        public void RemoveBuff(BuffDef buffDef)
-        {
-            if (buffDef)
-                RemoveBuff(buffDef.buffIndex);
-        }
 
         // A buff that cannot stack keeps one timer, raised to the new duration if longer.
         public void AddTimedBuff(BuffDef buffDef, float duration)

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum BuffIndex { None = -1 }
+    public enum BuffIndex { }
 
     public class BuffDef : ScriptableObject
     {
@@ -76,7 +76,7 @@ namespace RoR2
 
     public class DotController : MonoBehaviour
     {
-        public enum DotIndex { None = -1 }
+        public enum DotIndex { }
 
         public class DotDef
         {

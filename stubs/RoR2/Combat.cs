@@ -66,7 +66,6 @@ namespace RoR2
 
         public CharacterBody body => cachedBody ? cachedBody : (cachedBody = GetComponent<CharacterBody>());
         public float fullHealth => body ? body.maxHealth : knownMaxHealth;
-        public float combinedHealth => health;
         public bool alive => health > 0f;
 
         public void TakeDamage(DamageInfo damageInfo) => On.RoR2.HealthComponent.Call(this, damageInfo, original);
@@ -128,7 +127,7 @@ namespace RoR2
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
     }
 
-    public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Lunar, Void, Count }
+    public enum TeamIndex : sbyte { None = -1, Neutral, Player, Monster, Count }
 
     public struct TeamMask
     {

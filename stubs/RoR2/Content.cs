@@ -11,7 +11,6 @@ namespace RoR2.ContentManagement
 {
     public class NamedAssetCollection<T> : List<T>
     {
-        public void Add(T[] items) => AddRange(items);
     }
 
     public class ContentPack
@@ -126,7 +125,7 @@ namespace RoR2.ContentManagement
 
 namespace RoR2
 {
-    public enum EffectIndex { Invalid = -1 }
+    public enum EffectIndex { }
 
     public class ResourceAvailability
     {
@@ -207,15 +206,11 @@ namespace RoR2
         internal static List<SkillFamily> skillFamilies = new List<SkillFamily>();
 
         public static IEnumerable<SkillDef> allSkillDefs => skillDefs;
-
-        public static IEnumerable<SkillFamily> allSkillFamilies => skillFamilies;
     }
 
     public static class EntityStateCatalog
     {
         internal static List<Type> stateTypes = new List<Type>();
-
-        public static IEnumerable<Type> allStateTypes => stateTypes;
     }
 
     public static class EffectCatalog

@@ -71,7 +71,7 @@ namespace RoR2
 
     public class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
+        public enum VFXPriority { Low, Always }
 
         public VFXPriority vfxPriority;
         public bool DoNotPool;

@@ -19,7 +19,6 @@ namespace RoR2
         public string mainEndingEscapeFailureFlavorToken;
         public float desiredSortPosition;
         public UnlockableDef unlockableDef;
-        public bool hidden;
     }
 
     public class UnlockableDef : ScriptableObject
@@ -124,7 +123,6 @@ namespace RoR2
 
     public class DifficultyDef
     {
-        public string nameToken;
         public float scalingValue;
     }
 

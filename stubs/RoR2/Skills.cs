@@ -42,7 +42,6 @@ namespace RoR2.Skills
         public struct Variant
         {
             public SkillDef skillDef;
-            public UnlockableDef unlockableDef;
         }
     }
 }
@@ -101,7 +100,7 @@ namespace RoR2
     // A skill slot: its def comes from the loadout's variant of its family, or the strongest override.
     public class GenericSkill : MonoBehaviour
     {
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Contextual, Replacement, Network }
+        public enum SkillOverridePriority { Default, Upgrade, Contextual }
 
         private struct Override
         {
@@ -126,7 +125,6 @@ namespace RoR2
         public EntityStateMachine stateMachine { get; private set; }
         public int maxStock => skillDef ? skillDef.baseMaxStock : 0;
         public float finalRechargeInterval => skillDef ? skillDef.baseRechargeInterval : 0f;
-        public float cooldownRemaining => stock < maxStock ? Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch) : 0f;
 
         private void Awake()
         {

@@ -79,7 +79,6 @@ namespace RoR2
         [Serializable]
         public struct KeyAssetRuleGroup
         {
-            public UnityEngine.Object keyAsset;
         }
 
         public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];

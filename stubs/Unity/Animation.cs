@@ -10,8 +10,8 @@ namespace UnityEngine
         LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftEye, RightEye, UpperChest, LastBone
     }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+    public enum AnimatorCullingMode { AlwaysAnimate }
+    public enum AnimatorUpdateMode { Normal }
 
     public class AnimationClip : Object
     {
@@ -20,7 +20,6 @@ namespace UnityEngine
     public struct AnimatorClipInfo
     {
         public AnimationClip clip;
-        public float weight;
     }
 
     public struct AnimatorStateInfo
@@ -28,7 +27,6 @@ namespace UnityEngine
         internal string layerName, stateName;
         public float normalizedTime;
 
-        public int shortNameHash => Animator.StringToHash(stateName ?? "");
         public bool IsName(string name) => stateName != null && (name == stateName || name == layerName + "." + stateName);
     }
 
@@ -46,7 +44,6 @@ namespace UnityEngine
         internal HashSet<string> stateNames = new HashSet<string>();
         private Layer[] layers;
         private Dictionary<int, float> parameters = new Dictionary<int, float>();
-        private float advanced;
         private Avatar boneAvatar;
         private Transform[] bones;
         public Avatar avatar;
@@ -70,14 +67,8 @@ namespace UnityEngine
             return (int)hash;
         }
 
-        // The animator's clock: engine time plus what Update(dt) added.
-        private float Now => Time.time + advanced;
-
-        public void Update(float deltaTime)
-        {
-            advanced += deltaTime;
-            WritePose();
-        }
+        // The animator's clock: engine time.
+        private float Now => Time.time;
 
         // The engine's animation pass, between Update and LateUpdate. With no clips to sample, the
         // animated pose is the avatar's reference pose: human bone rotations and the hips position.
@@ -139,7 +130,6 @@ namespace UnityEngine
         public float GetFloat(int id) => parameters.TryGetValue(id, out float value) ? value : 0f;
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => parameters[id] = value;
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(StringToHash(name), value, dampTime, deltaTime);
 
         // Eases toward the value, about 63% of the way per dampTime.
         public void SetFloat(int id, float value, float dampTime, float deltaTime)
@@ -147,11 +137,6 @@ namespace UnityEngine
             float current = GetFloat(id);
             parameters[id] = dampTime <= 0f ? value : current + (value - current) * (1f - Mathf.Exp(-deltaTime / dampTime));
         }
-
-        public int GetInteger(string name) => (int)GetFloat(name);
-        public void SetInteger(string name, int value) => SetFloat(name, value);
-        public void SetTrigger(string name) => SetBool(name, true);
-        public void ResetTrigger(string name) => SetBool(name, false);
 
         public int GetLayerIndex(string layerName) => Array.IndexOf(layerNames, layerName);
         public string GetLayerName(int layerIndex) => layerNames[layerIndex];
@@ -168,15 +153,6 @@ namespace UnityEngine
                 }
             }
             return false;
-        }
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f)
-        {
-            Layer l = L(layer);
-            l.previous = null;
-            l.state = stateName;
-            l.start = Now - normalizedTime;
-            l.fadeEnd = Now;
         }
 
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)

@@ -184,7 +184,6 @@ namespace UnityEngine.AddressableAssets
     public struct AsyncOperationHandle<T>
     {
         public T Result { get; internal set; }
-        public bool IsDone => true;
         public T WaitForCompletion() => Result;
     }
 

@@ -10,8 +10,8 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
+    public enum AudioRolloffMode { Logarithmic }
+    public enum AudioDataLoadState { Unloaded, Loaded }
 
     public sealed class AudioClip : Object
     {

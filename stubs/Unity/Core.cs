@@ -8,7 +8,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, DontSave = 52 }
 
     public enum Space { World, Self }
 
@@ -26,8 +26,6 @@ namespace UnityEngine
         }
 
         public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() => id;
 
         public override string ToString() => name + " (" + GetType().Name + ")";
 
@@ -103,8 +101,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
-
         public static void Destroy(Object obj) => Destroy(obj, 0f);
 
         public static void Destroy(Object obj, float t)
@@ -127,8 +123,6 @@ namespace UnityEngine
                 obj.destroyed = true;
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
-
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             var found = new List<T>();
@@ -142,12 +136,6 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
     }
 
     public sealed partial class GameObject : Object
@@ -159,8 +147,6 @@ namespace UnityEngine
         // builds one by setting isPrefab on the root right after `new GameObject`, parenting each
         // child before adding its components; or by ClonePrefab. Instantiate makes a live clone.
         internal bool isPrefab;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) : this(name, new Type[0]) { }
 
@@ -174,8 +160,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 
@@ -262,12 +246,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -284,8 +262,6 @@ namespace UnityEngine
             T[] found = GetComponentsInChildren<T>(includeInactive);
             return found.Length > 0 ? found[0] : default;
         }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -330,25 +306,11 @@ namespace UnityEngine
             set => owner.name = value;
         }
 
-        public string tag
-        {
-            get => owner.tag;
-            set => owner.tag = value;
-        }
-
         public T GetComponent<T>() => owner.GetComponent<T>();
-
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
 
         public T[] GetComponents<T>() => owner.GetComponents<T>();
 
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
-
-        public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
-
-        public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
 
@@ -382,15 +344,8 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public void Invoke(string methodName, float time)
-        {
-            EngineLoop.invokes.Add((this, methodName, Time.time + time));
-        }
-
-        public void CancelInvoke()
-        {
-            EngineLoop.invokes.RemoveAll(i => i.target == this);
-        }
+        // The stand-in schedules no Invoke calls, so there is nothing to cancel.
+        public void CancelInvoke() { }
     }
 
     public class Transform : Component, IEnumerable
@@ -414,8 +369,6 @@ namespace UnityEngine
         public Transform GetChild(int index) => children[index];
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -551,10 +504,6 @@ namespace UnityEngine
 
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
             Quaternion q = Quaternion.Euler(eulers);
@@ -579,14 +528,12 @@ namespace UnityEngine
     {
         public static float time, deltaTime, fixedTime, unscaledTime, unscaledDeltaTime, timeSinceLevelLoad, realtimeSinceStartup;
         public static float fixedDeltaTime = EngineLoop.FixedStep;
-        public static float timeScale = 1f;
         public static int frameCount;
     }
 
     public static class Application
     {
         public static bool isBatchMode => false;
-        public static bool isPlaying => true;
     }
 
     public static class Debug
@@ -609,7 +556,6 @@ namespace UnityEngine
     {
         public const float FixedStep = 0.02f;
         internal static readonly List<(Object obj, float at)> pendingDestroys = new List<(Object, float)>();
-        internal static readonly List<(MonoBehaviour target, string method, float at)> invokes = new List<(MonoBehaviour, string, float)>();
         // Exceptions thrown by lifecycle messages, logged as Unity does and kept for a host to read.
         public static readonly List<Exception> exceptions = new List<Exception>();
         public static event Action onReset;
@@ -631,19 +577,9 @@ namespace UnityEngine
                 foreach (Component c in behaviours)
                     if (c.started && IsRunning(c))
                         Lifecycle.Send(c, message);
-            foreach (var invoke in invokes.ToArray())
-                if (invoke.at <= Time.time && invokes.Remove(invoke) && IsRunning(invoke.target))
-                    Lifecycle.Send(invoke.target, invoke.method);
             foreach (var pending in pendingDestroys.ToArray())
                 if (pending.at <= Time.time && pendingDestroys.Remove(pending))
                     Object.DestroyImmediate(pending.obj);
-        }
-
-        public static void Run(float seconds)
-        {
-            int steps = Mathf.RoundToInt(seconds / FixedStep);
-            for (int i = 0; i < steps; i++)
-                Step();
         }
 
         public static void Reset()
@@ -653,7 +589,6 @@ namespace UnityEngine
                     go.DestroyNow();
             GameObject.all.Clear();
             pendingDestroys.Clear();
-            invokes.Clear();
             exceptions.Clear();
             Time.time = Time.deltaTime = Time.fixedTime = Time.unscaledTime = Time.timeSinceLevelLoad = Time.realtimeSinceStartup = 0f;
             Time.frameCount = 0;
@@ -909,12 +844,12 @@ namespace UnityEngine
     }
 }
 
+// src only imports this namespace; across assemblies a namespace exists only with a type in it.
 namespace UnityEngine.Serialization
 {
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class FormerlySerializedAs : Attribute
     {
-        public FormerlySerializedAs(string oldName) { }
     }
 }
 

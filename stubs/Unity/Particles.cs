@@ -7,7 +7,7 @@ namespace UnityEngine
     public enum ParticleSystemCullingMode { Automatic, AlwaysSimulate }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemRenderMode { Billboard, Mesh }
-    public enum ParticleSystemRenderSpace { View, World }
+    public enum ParticleSystemRenderSpace { View }
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemShapeType { Sphere, Cone, Circle }
     public enum ParticleSystemSimulationSpace { Local, World }

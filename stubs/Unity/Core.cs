@@ -762,7 +762,7 @@ namespace UnityEngine
             for (Type t = type; t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(Fields))
                 {
-                    if (!standIn && (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField)))))
+                    if (!standIn && (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || !(f.IsPublic || f.IsDefined(typeof(SerializeField)))))
                         continue;
                     if (typeof(Delegate).IsAssignableFrom(f.FieldType))
                     {
@@ -806,7 +806,7 @@ namespace UnityEngine
                         type.GetMethod("Add").Invoke(copy, new[] { Remap(item, map) });
                 return copy;
             }
-            if (type.IsValueType ? !type.IsPrimitive && type.Assembly != typeof(object).Assembly : (type.Assembly == standIns || type.IsSerializable) && !(value is Delegate))
+            if (type.IsValueType ? !type.IsPrimitive && type.Assembly != typeof(object).Assembly : (type.Assembly == standIns || type.IsDefined(typeof(SerializableAttribute), false)) && !(value is Delegate))
             {
                 object copy = RuntimeHelpersClone(value);
                 if (!type.IsValueType)

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -605,7 +606,8 @@ namespace UnityEngine
                     foreach (Component c in go.components)
                         if (!(c is Transform))
                             list.Add(c);
-            return list;
+            // Scripts run in their DefaultExecutionOrder, lowest first; the rest keep their order.
+            return list.OrderBy(c => c.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToList();
         }
     }
 
@@ -825,7 +827,12 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
     {
-        public DefaultExecutionOrder(int order) { }
+        public readonly int order;
+
+        public DefaultExecutionOrder(int order)
+        {
+            this.order = order;
+        }
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -14,15 +14,6 @@ namespace LucanaMod.Tests
     {
         const string Mastery = "PELVIBEX_LUCANA_masteryAchievement";
 
-        // Spawned and out of her spawn state, ready for input.
-        static CharacterBody SpawnReady()
-        {
-            StartTests.StartFresh();
-            CharacterBody lucana = Host.SpawnLucana(Vector3.zero);
-            Host.Run(lucana, 0.1f);
-            return lucana;
-        }
-
         static bool Under(Transform t, Transform root) => root.GetComponentsInChildren<Transform>(true).Contains(t);
 
         static Animator ModelAnimator(CharacterBody body) => body.modelLocator.modelTransform.GetComponent<Animator>();
@@ -30,7 +21,7 @@ namespace LucanaMod.Tests
         [Fact]
         public void DeathPlaysOnBodyLayerEndsEclipseAndKeepsModel()
         {
-            CharacterBody lucana = SpawnReady();
+            CharacterBody lucana = StartTests.StartWithLucana();
             Host.pressed.Add("special");
             Host.Step(lucana);
             LucanaEclipseForm form = lucana.GetComponent<LucanaEclipseForm>();
@@ -65,7 +56,7 @@ namespace LucanaMod.Tests
         [Fact]
         public void DeathHoldsUntilRemoval()
         {
-            CharacterBody lucana = SpawnReady();
+            CharacterBody lucana = StartTests.StartWithLucana();
             Animator animator = ModelAnimator(lucana);
             int gesture = animator.GetLayerIndex("Gesture, Override");
             Host.Hurt(lucana, 500f, null);
@@ -89,7 +80,7 @@ namespace LucanaMod.Tests
         [Fact]
         public void SkinsSwitchModelObjectsAndVisualBones()
         {
-            CharacterBody lucana = SpawnReady();
+            CharacterBody lucana = StartTests.StartWithLucana();
             Transform model = lucana.modelLocator.modelTransform;
             ModelSkinController skins = model.GetComponent<ModelSkinController>();
             Assert.Equal(new[] { "DEFAULT_SKIN", "PELVIBEX_LUCANA_HOOD_SKIN_NAME", "PELVIBEX_LUCANA_NOBLE_SKIN_NAME" }, skins.skins.Select(s => s.nameToken));
@@ -148,7 +139,7 @@ namespace LucanaMod.Tests
         [Fact]
         public void SkinRigFollowsMainPose()
         {
-            CharacterBody lucana = SpawnReady();
+            CharacterBody lucana = StartTests.StartWithLucana();
             Transform model = lucana.modelLocator.modelTransform;
             Animator main = model.GetComponent<Animator>();
             lucana.inputBank.aimDirection = new Vector3(0.6f, 0.5f, 1f).normalized;
@@ -171,7 +162,7 @@ namespace LucanaMod.Tests
         {
             foreach (string ending in new[] { "victory", "obliteration" })
             {
-                CharacterBody lucana = SpawnReady();
+                CharacterBody lucana = StartTests.StartWithLucana();
                 Host.BeginRun(3f);
                 Host.EndRun(ending);
                 Assert.Contains(Mastery, AchievementManager.grantedAchievements);
@@ -187,12 +178,12 @@ namespace LucanaMod.Tests
         [Fact]
         public void MasteryNotGrantedBelowThreeForLossOrAnotherBody()
         {
-            SpawnReady();
+            StartTests.StartWithLucana();
             Host.BeginRun(2.5f);
             Host.EndRun("victory");
             Assert.Empty(AchievementManager.grantedAchievements);
 
-            SpawnReady();
+            StartTests.StartWithLucana();
             Host.BeginRun(3f);
             Host.EndRun("loss");
             Assert.Empty(AchievementManager.grantedAchievements);

@@ -26,12 +26,6 @@ namespace LucanaMod.Tests
             return lucana;
         }
 
-        static void Press(CharacterBody lucana, string button)
-        {
-            Host.pressed.Add(button);
-            Host.Step(lucana);
-        }
-
         static void Brand(CharacterBody lucana, CharacterBody enemy)
         {
             var info = new InflictDotInfo { victimObject = enemy.gameObject, attackerObject = lucana.gameObject, dotIndex = LucanaBuffs.brandDotIndex, duration = 5f, damageMultiplier = 1f, maxStacksFromAttacker = 1 };
@@ -65,16 +59,16 @@ namespace LucanaMod.Tests
             CharacterBody right = Host.SpawnEnemy(new Vector3(5f, 0f, 20f), TeamIndex.Monster, 1000f);
             CharacterBody between = Host.SpawnEnemy(new Vector3(0f, 0f, 22f), TeamIndex.Monster, 1000f);
             lucana.inputBank.aimDirection = left.corePosition - lucana.inputBank.aimOrigin;
-            Press(lucana, "primary");
+            StartTests.Press(lucana, "primary");
             Host.Run(lucana, 0.8f);
             lucana.inputBank.aimDirection = right.corePosition - lucana.inputBank.aimOrigin;
-            Press(lucana, "primary");
+            StartTests.Press(lucana, "primary");
             Host.Run(lucana, 0.8f);
             Assert.True(left.HasBuff(LucanaBuffs.brandBuff) && right.HasBuff(LucanaBuffs.brandBuff));
             Assert.False(between.HasBuff(LucanaBuffs.brandBuff));
 
             float[] before = { left.healthComponent.health, right.healthComponent.health, between.healthComponent.health };
-            Press(lucana, "special");
+            StartTests.Press(lucana, "special");
             float blast = 4f * lucana.damage;
             Assert.Equal(before[0] - blast, left.healthComponent.health, 3);
             Assert.Equal(before[1] - blast, right.healthComponent.health, 3);
@@ -83,7 +77,7 @@ namespace LucanaMod.Tests
             Assert.False(lucana.HasBuff(LucanaScepter.dawnBuff));
 
             Host.Run(lucana, 3.2f);
-            Press(lucana, "special");
+            StartTests.Press(lucana, "special");
             Assert.True(lucana.HasBuff(LucanaScepter.dawnBuff));
             Transform halo = lucana.transform.Find("DawnChorusHalo");
             Assert.True(halo && halo.gameObject.activeSelf);
@@ -114,11 +108,11 @@ namespace LucanaMod.Tests
             Assert.Equal("LucanaEclipseAria", lucana.skillLocator.special.skillDef.skillName);
             Brand(lucana, enemy);
             float health = enemy.healthComponent.health;
-            Press(lucana, "special");
+            StartTests.Press(lucana, "special");
             Assert.IsType<LucanaMod.Survivors.Lucana.SkillStates.EclipseAria>(EntityStateMachine.FindByCustomName(lucana.gameObject, "Despair").state);
             Assert.Equal(health, enemy.healthComponent.health);
             Host.Run(lucana, 3.2f);
-            Press(lucana, "special");
+            StartTests.Press(lucana, "special");
             Assert.False(lucana.HasBuff(LucanaScepter.dawnBuff));
         }
 
@@ -138,7 +132,7 @@ namespace LucanaMod.Tests
             Assert.True(dead && !dead.healthComponent.alive);
 
             var before = new[] { inRange, unbranded, far, besideDead, ally }.ToDictionary(b => b, b => b.healthComponent.health);
-            Press(lucana, "special");
+            StartTests.Press(lucana, "special");
             Assert.Equal(before[inRange] - 4f * lucana.damage, inRange.healthComponent.health, 3);
             foreach (CharacterBody untouched in new[] { unbranded, far, besideDead, ally })
                 Assert.Equal(before[untouched], untouched.healthComponent.health);
@@ -146,7 +140,7 @@ namespace LucanaMod.Tests
             // Veil after the cooldown: only the living branded enemy in range has its brand raised.
             Host.Run(lucana, 3.2f);
             float farLeft = BrandTimeLeft(far);
-            Press(lucana, "special");
+            StartTests.Press(lucana, "special");
             Assert.True(lucana.HasBuff(LucanaScepter.dawnBuff));
             Assert.True(BrandTimeLeft(inRange) >= 5f);
             Assert.Equal(farLeft, BrandTimeLeft(far));

@@ -73,13 +73,8 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
         {
-            if (original is GameObject go)
-                return Cloner.CloneGameObject(go, parent, instantiateInWorldSpace, null, null);
-            if (original is Component c)
-            {
-                GameObject clone = Cloner.CloneGameObject(c.gameObject, parent, instantiateInWorldSpace, null, null);
-                return clone.GetComponents<Component>()[c.gameObject.components.IndexOf(c)];
-            }
+            if (original is GameObject || original is Component)
+                return CloneInScene(original, parent, instantiateInWorldSpace, null, null);
             Object asset = original.CloneAsset();
             asset.name = original.name + "(Clone)";
             return asset;
@@ -88,9 +83,13 @@ namespace UnityEngine
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Instantiate(original, position, rotation, null);
 
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
+            => CloneInScene(original, parent, true, position, rotation);
+
+        // A game object's clone, or for a component the same component on its object's clone.
+        static Object CloneInScene(Object original, Transform parent, bool worldSpace, Vector3? position, Quaternion? rotation)
         {
             GameObject source = original is Component c ? c.gameObject : (GameObject)original;
-            GameObject clone = Cloner.CloneGameObject(source, parent, true, position, rotation);
+            GameObject clone = Cloner.CloneGameObject(source, parent, worldSpace, position, rotation);
             return original is Component comp ? clone.components[source.components.IndexOf(comp)] : clone;
         }
 
@@ -607,7 +606,16 @@ namespace UnityEngine
                         if (!(c is Transform))
                             list.Add(c);
             // Scripts run in their DefaultExecutionOrder, lowest first; the rest keep their order.
-            return list.OrderBy(c => c.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0).ToList();
+            return list.OrderBy(c => ExecutionOrder(c.GetType())).ToList();
+        }
+
+        static readonly Dictionary<Type, int> executionOrders = new Dictionary<Type, int>();
+
+        static int ExecutionOrder(Type type)
+        {
+            if (!executionOrders.TryGetValue(type, out int order))
+                executionOrders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
         }
     }
 

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using LucanaMod;
 using RoR2;
 using RoR2.ContentManagement;
@@ -32,12 +33,9 @@ namespace LucanaExample
 
         public static CharacterBody SpawnLucana(Vector3 position, bool player = true)
         {
-            GameObject master = new GameObject(player ? "PlayerMaster" : "LucanaAIMaster");
-            CharacterMaster characterMaster = master.AddComponent<CharacterMaster>();
-            characterMaster.bodyPrefab = BodyCatalog.FindBodyPrefab("LucanaBody");
-            characterMaster.teamIndex = TeamIndex.Player;
+            CharacterMaster characterMaster = NewMaster(player ? "PlayerMaster" : "LucanaAIMaster", BodyCatalog.FindBodyPrefab("LucanaBody"), TeamIndex.Player);
             if (player)
-                master.AddComponent<PlayerCharacterMasterController>();
+                characterMaster.gameObject.AddComponent<PlayerCharacterMasterController>();
             CharacterBody body = characterMaster.SpawnBody(position, Quaternion.identity);
             // The local player's camera follows her body, as the game's camera rig does.
             if (player)
@@ -60,10 +58,7 @@ namespace LucanaExample
         // A stock Lemurian; maxHealth, when given, replaces its own 80.
         public static CharacterBody SpawnEnemy(Vector3 position, TeamIndex team = TeamIndex.Monster, float maxHealth = 0f)
         {
-            GameObject master = new GameObject("EnemyMaster");
-            CharacterMaster characterMaster = master.AddComponent<CharacterMaster>();
-            characterMaster.bodyPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/LemurianBody");
-            characterMaster.teamIndex = team;
+            CharacterMaster characterMaster = NewMaster("EnemyMaster", LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/LemurianBody"), team);
             CharacterBody body = characterMaster.SpawnBody(position, Quaternion.identity);
             if (maxHealth > 0f)
             {
@@ -72,6 +67,14 @@ namespace LucanaExample
                 body.healthComponent.health = maxHealth;
             }
             return body;
+        }
+
+        static CharacterMaster NewMaster(string name, GameObject bodyPrefab, TeamIndex team)
+        {
+            CharacterMaster characterMaster = new GameObject(name).AddComponent<CharacterMaster>();
+            characterMaster.bodyPrefab = bodyPrefab;
+            characterMaster.teamIndex = team;
+            return characterMaster;
         }
 
         // One 0.02 s step with the player's buttons pushed first; a press lasts one step.
@@ -135,13 +138,20 @@ namespace LucanaExample
             RoR2.Run.instance.BeginGameOver(def);
         }
 
-        // Sets an entry of the plug-in's config as a player would in game: "Section.Key=Value" or
-        // "Key=Value" in the plug-in's own section.
+        // The plug-in's config entries, as LucanaConfig bound them.
+        public static IEnumerable<ConfigEntryBase> ConfigEntries()
+        {
+            foreach (var field in typeof(LucanaMod.Survivors.Lucana.LucanaConfig).GetFields())
+                if (field.GetValue(null) is ConfigEntryBase entry)
+                    yield return entry;
+        }
+
+        // Sets an entry of the plug-in's config as a player would in game: "Key=Value".
         public static void SetConfig(string assignment)
         {
             string[] kv = assignment.Split('=');
-            foreach (var field in typeof(LucanaMod.Survivors.Lucana.LucanaConfig).GetFields())
-                if (field.GetValue(null) is BepInEx.Configuration.ConfigEntryBase entry && entry.Definition.Key == kv[0])
+            foreach (ConfigEntryBase entry in ConfigEntries())
+                if (entry.Definition.Key == kv[0])
                     entry.BoxedValue = Convert.ChangeType(kv[1], entry.DefaultBoxedValue.GetType(), System.Globalization.CultureInfo.InvariantCulture);
         }
     }

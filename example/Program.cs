@@ -52,7 +52,7 @@ namespace LucanaExample
             }
             PrintRegistration(bodyPrefab);
             foreach (var variant in variants)
-                Loadout.SetSkillVariant(Slot(bodyPrefab, variant.Key).skillFamily, variant.Value);
+                Loadout.SetSkillVariant(bodyPrefab.GetComponent<SkillLocator>().GetSkill(Enum.Parse<SkillSlot>(variant.Key, true)).skillFamily, variant.Value);
 
             CharacterBody lucana = ai ? Host.SpawnLucanaAI(start) : Host.SpawnLucana(start);
             if (scepter)
@@ -108,15 +108,8 @@ namespace LucanaExample
             Console.WriteLine("death state " + bodyPrefab.GetComponent<CharacterDeathBehavior>().deathState.stateType.Name);
             GameObject model = bodyPrefab.GetComponent<ModelLocator>().modelTransform.gameObject;
             Console.WriteLine("skins " + string.Join(", ", model.GetComponent<ModelSkinController>().skins.Select(s => RoR2.Language.GetString(s.nameToken))));
-            foreach (var field in typeof(LucanaMod.Survivors.Lucana.LucanaConfig).GetFields())
-                if (field.GetValue(null) is BepInEx.Configuration.ConfigEntryBase entry)
-                    Console.WriteLine("config [" + entry.Definition.Section + "] " + entry.Definition.Key + " = " + entry.BoxedValue + " in " + entry.ConfigFile.ConfigFilePath);
-        }
-
-        static GenericSkill Slot(GameObject bodyPrefab, string name)
-        {
-            SkillLocator skills = bodyPrefab.GetComponent<SkillLocator>();
-            return name == "primary" ? skills.primary : name == "secondary" ? skills.secondary : name == "utility" ? skills.utility : skills.special;
+            foreach (var entry in Host.ConfigEntries())
+                Console.WriteLine("config [" + entry.Definition.Section + "] " + entry.Definition.Key + " = " + entry.BoxedValue + " in " + entry.ConfigFile.ConfigFilePath);
         }
 
         static float[] Floats(string text) => text.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();

@@ -17,17 +17,20 @@ namespace LucanaExample
         public static readonly HashSet<string> held = new HashSet<string>();
         public static readonly HashSet<string> pressed = new HashSet<string>();
 
-        // A fresh world, the plug-in started as BepInEx starts it (the scepter add-on first when
-        // it is loaded), and the game's content load.
-        public static void Start(bool withScepter = false)
+        // A fresh world, the plug-in started as BepInEx starts it (the scepter and options add-ons
+        // first when they are loaded), and the game's content load.
+        public static void Start(bool withScepter = false, bool withOptions = false)
         {
             EngineLoop.Reset();
             held.Clear();
             pressed.Clear();
+            var plugins = new List<Type>();
             if (withScepter)
-                Chainloader.Start(typeof(AncientScepter.AncientScepterMain), typeof(LucanaPlugin));
-            else
-                Chainloader.Start(typeof(LucanaPlugin));
+                plugins.Add(typeof(AncientScepter.AncientScepterMain));
+            if (withOptions)
+                plugins.Add(typeof(RiskOfOptions.RiskOfOptionsPlugin));
+            plugins.Add(typeof(LucanaPlugin));
+            Chainloader.Start(plugins.ToArray());
             ContentManager.Load();
         }
 
@@ -146,10 +149,17 @@ namespace LucanaExample
                     yield return entry;
         }
 
-        // Sets an entry of the plug-in's config as a player would in game: "Key=Value".
+        // Sets an entry of the plug-in's config as a player would in game: "Key=Value", through
+        // its option in the mod options menu when it has one.
         public static void SetConfig(string assignment)
         {
             string[] kv = assignment.Split('=');
+            RiskOfOptions.Options.BaseOption option = RiskOfOptions.ModSettingsManager.options.Find(o => o.Entry.Definition.Key == kv[0]);
+            if (option != null)
+            {
+                option.Set(kv[1]);
+                return;
+            }
             foreach (ConfigEntryBase entry in ConfigEntries())
                 if (entry.Definition.Key == kv[0])
                     entry.BoxedValue = Convert.ChangeType(kv[1], entry.DefaultBoxedValue.GetType(), System.Globalization.CultureInfo.InvariantCulture);

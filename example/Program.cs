@@ -15,7 +15,7 @@ namespace LucanaExample
 {
     public static class Program
     {
-        const string Usage = "usage: [--at x,y,z] [--enemy x,y,z[,health]]... [--variant utility=1] [--scepter] [--ai] steps...\n"
+        const string Usage = "usage: [--at x,y,z] [--enemy x,y,z[,health]]... [--variant utility=1] [--scepter] [--options] [--ai] steps...\n"
             + "steps: press:B  hold:B  release:B (B = primary|secondary|utility|special|jump|sprint), move:x,z, aim:x,y,z, wait:S,\n"
             + "       hurt:N, skin:I, run:C, end:victory|obliteration|loss, config:Key=Value, model, skins, sounds, scepter";
 
@@ -24,7 +24,7 @@ namespace LucanaExample
             Vector3 start = Vector3.zero;
             var enemies = new List<float[]>();
             var variants = new Dictionary<string, int>();
-            bool scepter = false, ai = false;
+            bool scepter = false, options = false, ai = false;
             var steps = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -33,6 +33,7 @@ namespace LucanaExample
                     case "--at": start = Vec(args[++i]); break;
                     case "--enemy": enemies.Add(Floats(args[++i])); break;
                     case "--scepter": scepter = true; break;
+                    case "--options": options = true; break;
                     case "--ai": ai = true; break;
                     case "--variant":
                         string[] kv = args[++i].Split('=');
@@ -43,7 +44,7 @@ namespace LucanaExample
                 }
             }
 
-            Host.Start(scepter);
+            Host.Start(scepter, options);
             GameObject bodyPrefab = BodyCatalog.FindBodyPrefab("LucanaBody");
             if (!bodyPrefab)
             {
@@ -110,6 +111,9 @@ namespace LucanaExample
             Console.WriteLine("skins " + string.Join(", ", model.GetComponent<ModelSkinController>().skins.Select(s => RoR2.Language.GetString(s.nameToken))));
             foreach (var entry in Host.ConfigEntries())
                 Console.WriteLine("config [" + entry.Definition.Section + "] " + entry.Definition.Key + " = " + entry.BoxedValue + " in " + entry.ConfigFile.ConfigFilePath);
+            foreach (var option in RiskOfOptions.ModSettingsManager.options)
+                Console.WriteLine("option " + (option.Config is RiskOfOptions.OptionConfigs.SliderConfig range ? $"slider {option.Entry.Definition.Key} {range.min}-{range.max}"
+                    : "checkbox " + option.Entry.Definition.Key) + ", restart required " + option.Config.restartRequired);
         }
 
         static float[] Floats(string text) => text.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();

@@ -3,8 +3,10 @@ using LucanaMod.Survivors.Lucana;
 
 namespace LucanaMod
 {
-    // Eclipse Requiem registers with the Ancient Scepter add-on when it is loaded.
+    // Eclipse Requiem registers with the Ancient Scepter add-on when it is loaded, and the config
+    // entries with the Risk of Options menu.
     [BepInDependency("com.DestroyedClone.AncientScepter", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInPlugin(MODUID, MODNAME, MODVERSION)]
     public class LucanaPlugin : BaseUnityPlugin
     {

@@ -10,6 +10,8 @@ using LucanaMod.Survivors.Lucana;
 using LucanaMod.Survivors.Lucana.Components;
 using RoR2;
 using RoR2.Projectile;
+using RiskOfOptions;
+using RiskOfOptions.Options;
 using UnityEngine;
 using Xunit;
 
@@ -62,6 +64,25 @@ namespace LucanaMod.Tests
             Assert.Contains("[Debug  :LucanaMod] probe on", output);
             Assert.DoesNotContain("probe off", output);
             Assert.False(Log.Verbose);
+        }
+
+        [Fact]
+        public void OptionsMenuGetsACheckboxOrSliderForEachEntry()
+        {
+            StartTests.StartFresh(withOptions: true);
+            var options = ModSettingsManager.options;
+            Assert.Equal(new[] { "someConfigBool", "SpringBones", "Debug Spring Colliders", "Debug Logging" },
+                options.OfType<CheckBoxOption>().Select(o => o.Entry.Definition.Key));
+            Assert.Equal(new[] { "someConfigfloat 0-20", "someConfigfloat2 0-50", "SFX Volume 0-2" },
+                options.OfType<SliderOption>().Select(o => o.Entry.Definition.Key + $" {o.Config.min}-{o.Config.max}"));
+            Assert.All(options, o => Assert.False(o.Config.restartRequired));
+
+            string output = Capture(() =>
+            {
+                options.Single(o => o.Entry.Definition.Key == "Debug Logging").Set("true");
+                Log.Debug("probe on");
+            });
+            Assert.Contains("[Debug  :LucanaMod] probe on", output);
         }
 
         [Fact]

@@ -16,10 +16,10 @@ namespace LucanaMod.Tests
     public class StartTests
     {
         // Each test starts from a fresh world and a config folder of its own.
-        internal static void StartFresh(bool withScepter = false)
+        internal static void StartFresh(bool withScepter = false, bool withOptions = false)
         {
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "lucana-tests-" + System.Guid.NewGuid().ToString("N"));
-            Host.Start(withScepter);
+            Host.Start(withScepter, withOptions);
         }
 
         internal static CharacterBody StartWithLucana()

@@ -107,6 +107,8 @@ namespace LucanaExample
             foreach (EntityStateMachine machine in bodyPrefab.GetComponents<EntityStateMachine>())
                 Console.WriteLine("state machine " + machine.customName + " (main " + machine.mainStateType.stateType.Name + ")");
             Console.WriteLine("death state " + bodyPrefab.GetComponent<CharacterDeathBehavior>().deathState.stateType.Name);
+            SetStateOnHurt hurt = bodyPrefab.GetComponent<SetStateOnHurt>();
+            Console.WriteLine("hurt stun " + hurt.targetStateMachine.customName + ", idles " + string.Join(", ", hurt.idleStateMachine.Select(m => m.customName)));
             GameObject model = bodyPrefab.GetComponent<ModelLocator>().modelTransform.gameObject;
             Console.WriteLine("skins " + string.Join(", ", model.GetComponent<ModelSkinController>().skins.Select(s => RoR2.Language.GetString(s.nameToken))));
             foreach (var entry in Host.ConfigEntries())

@@ -21,24 +21,23 @@ namespace LucanaMod.Survivors.Lucana
             master.AddComponent<BaseAI>();
 
             // Close in: the ring, then a blink away.
-            AddDriver(master, "RingClose", SkillSlot.Secondary, 0f, 6f, AISkillDriver.MovementType.StrafeMovetarget);
-            AddDriver(master, "PulseAway", SkillSlot.Utility, 0f, 8f, AISkillDriver.MovementType.FleeMoveTarget);
+            AddDriver(master, "RingClose", SkillSlot.Secondary, 6f, AISkillDriver.MovementType.StrafeMovetarget);
+            AddDriver(master, "PulseAway", SkillSlot.Utility, 8f, AISkillDriver.MovementType.FleeMoveTarget);
             // Mid range: switch forms, and throw chakrams (or knives) while strafing.
-            AddDriver(master, "SwitchForm", SkillSlot.Special, 0f, 30f, AISkillDriver.MovementType.StrafeMovetarget);
-            AddDriver(master, "Throw", SkillSlot.Primary, 0f, 60f, AISkillDriver.MovementType.StrafeMovetarget);
+            AddDriver(master, "SwitchForm", SkillSlot.Special, 30f, AISkillDriver.MovementType.StrafeMovetarget);
+            AddDriver(master, "Throw", SkillSlot.Primary, 60f, AISkillDriver.MovementType.StrafeMovetarget);
             // Out of range: walk toward the enemy.
-            AddDriver(master, "Chase", SkillSlot.None, 0f, float.PositiveInfinity, AISkillDriver.MovementType.ChaseMoveTarget);
+            AddDriver(master, "Chase", SkillSlot.None, float.PositiveInfinity, AISkillDriver.MovementType.ChaseMoveTarget);
 
             Content.AddMasterPrefab(master);
         }
 
-        private static void AddDriver(GameObject master, string customName, SkillSlot skillSlot, float minDistance, float maxDistance, AISkillDriver.MovementType movementType)
+        private static void AddDriver(GameObject master, string customName, SkillSlot skillSlot, float maxDistance, AISkillDriver.MovementType movementType)
         {
             AISkillDriver driver = master.AddComponent<AISkillDriver>();
             driver.customName = customName;
             driver.skillSlot = skillSlot;
             driver.requireSkillReady = skillSlot != SkillSlot.None;
-            driver.minDistance = minDistance;
             driver.maxDistance = maxDistance;
             driver.selectionRequiresTargetLoS = skillSlot != SkillSlot.None;
             driver.moveTargetType = AISkillDriver.TargetType.CurrentEnemy;

@@ -14,12 +14,8 @@ namespace LucanaMod
         public const string MODNAME = "LucanaMod";
         public const string MODVERSION = "1.0.0";
 
-        public static LucanaPlugin instance;
-
         private void Awake()
         {
-            instance = this;
-
             Log.Init(Logger);
             Modules.Config.MyConfig = Config;
             Modules.Language.Init();

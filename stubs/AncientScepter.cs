@@ -36,21 +36,21 @@ namespace AncientScepter
             return true;
         }
 
-        // The host's part: the body picks up (held = true) or loses the scepter. While held, its
-        // special slot, if its own skill is a registered original for this body, gets the replacement.
+        // The host's part: the body picks up (held = true) or loses the scepter. While held, each
+        // of its slots whose own skill is a registered original for this body gets the replacement.
         public void SetHeld(CharacterBody body, bool held)
         {
-            GenericSkill special = body && body.skillLocator ? body.skillLocator.special : null;
-            if (!special)
+            if (!body)
                 return;
-            foreach (Registration registration in registrations)
-                if (body.bodyIndex == BodyCatalog.FindBodyIndex(registration.targetBodyName) && special.baseSkill == registration.targetDef)
-                {
-                    if (held)
-                        special.SetSkillOverride(this, registration.replacingDef, GenericSkill.SkillOverridePriority.Upgrade);
-                    else
-                        special.UnsetSkillOverride(this, registration.replacingDef, GenericSkill.SkillOverridePriority.Upgrade);
-                }
+            foreach (GenericSkill slot in body.GetComponents<GenericSkill>())
+                foreach (Registration registration in registrations)
+                    if (body.bodyIndex == BodyCatalog.FindBodyIndex(registration.targetBodyName) && slot.baseSkill == registration.targetDef)
+                    {
+                        if (held)
+                            slot.SetSkillOverride(this, registration.replacingDef, GenericSkill.SkillOverridePriority.Upgrade);
+                        else
+                            slot.UnsetSkillOverride(this, registration.replacingDef, GenericSkill.SkillOverridePriority.Upgrade);
+                    }
         }
     }
 }

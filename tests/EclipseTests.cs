@@ -24,6 +24,7 @@ namespace LucanaMod.Tests
             StartTests.Press(lucana, "special");
             Assert.NotEmpty(Object.FindObjectsOfType<LucanaEclipseTransition>());
             Host.Run(lucana, 0.5f);
+            Assert.Equal(LucanaCollapsePalette.Eclipse.rampName, Object.FindObjectsOfType<LucanaVoidCollapsePlayer>().Single().palette.rampName);
             Assert.Equal("LucanaPlumeKnives,LucanaDespairParadox", Skills(lucana));
             Assert.True(lucana.HasBuff(LucanaBuffs.eclipseBuff));
             Assert.Equal(5f, close.transform.position.z, 1);

@@ -60,6 +60,7 @@ namespace LucanaMod.Tests
             Assert.Equal(new[] { "Body", "Weapon", "Ring", "Despair", "Paradox" },
                 bodyPrefab.GetComponents<EntityStateMachine>().Select(m => m.customName));
             Assert.Equal(typeof(LucanaCharacterDeath), bodyPrefab.GetComponent<CharacterDeathBehavior>().deathState.stateType);
+            Assert.Equal(new[] { "Weapon" }, bodyPrefab.GetComponent<SetStateOnHurt>().idleStateMachine.Select(m => m.customName));
 
             GameObject model = bodyPrefab.GetComponent<ModelLocator>().modelTransform.gameObject;
             Assert.Equal(new[] { "DEFAULT_SKIN", "Hooded", "Noble" },

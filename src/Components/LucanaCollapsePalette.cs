@@ -6,6 +6,7 @@ namespace LucanaMod.Survivors.Lucana.Components
     /// Colour sets for the collapse effect. Ramp() needs at least five ramp entries, one for each
     /// stop.
     /// </summary>
+    [System.Serializable]
     public class LucanaCollapsePalette
     {
         public Color implosion;

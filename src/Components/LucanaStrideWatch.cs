@@ -63,9 +63,8 @@ namespace LucanaMod.Survivors.Lucana.Components
             Vector3 modelPos = transform.localPosition;
             Vector3 modelEuler = transform.localEulerAngles;
             // The thresholds are 0.0004 squared, which is 0.02 units, and 0.5 degrees on any axis.
-            // The reset is skipped during the Death state and while gliding, whose tilt is
-            // LucanaGlidePose's.
-            if (!dying && !animator.GetBool("isGliding") && (modelPos.sqrMagnitude > 0.0004f || EulerOff(modelEuler)))
+            // The reset is skipped during the Death state.
+            if (!dying && (modelPos.sqrMagnitude > 0.0004f || EulerOff(modelEuler)))
             {
                 if (!loggedModelDrift)
                 {

@@ -116,21 +116,30 @@ namespace LucanaMod.Modules
                 deathBehavior.deathStateMachine = null;
                 deathBehavior.idleStateMachine = new EntityStateMachine[0];
             }
+
+            SetStateOnHurt setStateOnHurt = bodyPrefab.GetComponent<SetStateOnHurt>();
+            if (setStateOnHurt)
+            {
+                setStateOnHurt.targetStateMachine = null;
+                setStateOnHurt.idleStateMachine = new EntityStateMachine[0];
+            }
         }
 
         // The Body machine: it starts in initialStateType, returns to mainStateType, and is the one
-        // the death state runs on.
+        // the death state and the hurt stun run on.
         public static void AddMainEntityStateMachine(GameObject bodyPrefab, string machineName, Type mainStateType, Type initalStateType)
         {
-            EntityStateMachine machine = AddEntityStateMachine(bodyPrefab, machineName, mainStateType, initalStateType, true, false);
+            EntityStateMachine machine = AddEntityStateMachine(bodyPrefab, machineName, mainStateType, initalStateType, false, false);
             CharacterDeathBehavior deathBehavior = bodyPrefab.GetComponent<CharacterDeathBehavior>();
             if (deathBehavior)
                 deathBehavior.deathStateMachine = machine;
+            SetStateOnHurt setStateOnHurt = bodyPrefab.GetComponent<SetStateOnHurt>();
+            if (setStateOnHurt)
+                setStateOnHurt.targetStateMachine = machine;
         }
 
         // A machine that idles until a skill sets its state. A machine added to the death list is
-        // set idle when the body dies. Hurt stun is not part of this body, so addToHurt has no
-        // machine list to join.
+        // set idle when the body dies, one added to the hurt list when the body is stunned.
         public static EntityStateMachine AddEntityStateMachine(GameObject prefab, string machineName, Type mainStateType = null, Type initalStateType = null, bool addToHurt = true, bool addToDeath = true)
         {
             EntityStateMachine machine = EntityStateMachine.FindByCustomName(prefab, machineName);
@@ -147,6 +156,10 @@ namespace LucanaMod.Modules
             CharacterDeathBehavior deathBehavior = prefab.GetComponent<CharacterDeathBehavior>();
             if (deathBehavior && addToDeath)
                 deathBehavior.idleStateMachine = Append(deathBehavior.idleStateMachine, machine);
+
+            SetStateOnHurt setStateOnHurt = prefab.GetComponent<SetStateOnHurt>();
+            if (setStateOnHurt && addToHurt)
+                setStateOnHurt.idleStateMachine = Append(setStateOnHurt.idleStateMachine, machine);
 
             return machine;
         }

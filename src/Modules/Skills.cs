@@ -20,29 +20,28 @@ namespace LucanaMod.Modules
         }
 
         // A slot for one of the four skill buttons, put in the skill locator.
-        public static GenericSkill CreateGenericSkillWithSkillFamily(GameObject targetPrefab, SkillSlot skillSlot, bool hidden = false)
+        public static GenericSkill CreateGenericSkillWithSkillFamily(GameObject targetPrefab, SkillSlot skillSlot)
         {
             SkillLocator skillLocator = targetPrefab.GetComponent<SkillLocator>();
             switch (skillSlot)
             {
                 case SkillSlot.Primary:
-                    return skillLocator.primary = CreateGenericSkillWithSkillFamily(targetPrefab, "Primary", hidden);
+                    return skillLocator.primary = CreateGenericSkillWithSkillFamily(targetPrefab, "Primary");
                 case SkillSlot.Secondary:
-                    return skillLocator.secondary = CreateGenericSkillWithSkillFamily(targetPrefab, "Secondary", hidden);
+                    return skillLocator.secondary = CreateGenericSkillWithSkillFamily(targetPrefab, "Secondary");
                 case SkillSlot.Utility:
-                    return skillLocator.utility = CreateGenericSkillWithSkillFamily(targetPrefab, "Utility", hidden);
+                    return skillLocator.utility = CreateGenericSkillWithSkillFamily(targetPrefab, "Utility");
                 case SkillSlot.Special:
-                    return skillLocator.special = CreateGenericSkillWithSkillFamily(targetPrefab, "Special", hidden);
+                    return skillLocator.special = CreateGenericSkillWithSkillFamily(targetPrefab, "Special");
             }
             return null;
         }
 
         // A named slot with its own empty family.
-        public static GenericSkill CreateGenericSkillWithSkillFamily(GameObject targetPrefab, string familyName, bool hidden = false)
+        public static GenericSkill CreateGenericSkillWithSkillFamily(GameObject targetPrefab, string familyName)
         {
             GenericSkill skill = targetPrefab.AddComponent<GenericSkill>();
             skill.skillName = familyName;
-            skill.hideInCharacterSelect = hidden;
 
             SkillFamily newFamily = ScriptableObject.CreateInstance<SkillFamily>();
             newFamily.name = targetPrefab.name + familyName + "Family";

@@ -6,14 +6,13 @@ namespace LucanaMod.Modules
     public static class Skins
     {
         // A skin that shows the model under root with the given renderer infos.
-        public static SkinDef CreateSkinDef(string skinName, Sprite skinIcon, CharacterModel.RendererInfo[] defaultRendererInfos, GameObject root, UnlockableDef unlockableDef = null)
+        public static SkinDef CreateSkinDef(string skinName, Sprite skinIcon, CharacterModel.RendererInfo[] defaultRendererInfos, GameObject root)
         {
             SkinDef skinDef = ScriptableObject.CreateInstance<SkinDef>();
             skinDef.name = skinName;
             skinDef.nameToken = skinName;
             skinDef.icon = skinIcon;
             skinDef.rootObject = root;
-            skinDef.unlockableDef = unlockableDef;
             skinDef.rendererInfos = (CharacterModel.RendererInfo[])defaultRendererInfos.Clone();
             skinDef.gameObjectActivations = new SkinDef.GameObjectActivation[0];
             return skinDef;

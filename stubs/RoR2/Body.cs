@@ -1,4 +1,4 @@
-// Stand-in for the game's character body (RoR2.CharacterBody, CharacterDeathBehavior): stats from
+// Stand-in for the game's character body (RoR2.CharacterBody, CharacterDeathBehavior, SetStateOnHurt): stats from
 // base/level values, buffs and timed buffs, and the Start that runs the On.RoR2.CharacterBody hooks.
 using System;
 using System.Collections.Generic;
@@ -208,5 +208,12 @@ namespace RoR2
                 if (machine)
                     machine.SetNextState(new Idle());
         }
+    }
+
+    // The hurt stun: the machine a stun puts in its stun state, and the machines it sets idle.
+    public class SetStateOnHurt : MonoBehaviour
+    {
+        public EntityStateMachine targetStateMachine;
+        public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
     }
 }

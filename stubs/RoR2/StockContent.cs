@@ -127,12 +127,13 @@ namespace RoR2
         }
 
         // A character body as the game lays one out, from the other stand-ins' components: the model
-        // under "ModelBase" with one capsule hurt box, a Body machine (GenericCharacterMain) and a Weapon machine.
+        // under "ModelBase" with one capsule hurt box, a Body machine (GenericCharacterMain) and a Weapon machine,
+        // which the death and the hurt stun set idle.
         private static GameObject Body(string name, TeamIndex team, float health, float damage, float moveSpeed, float hurtBoxRadius)
         {
             GameObject root = Prefab(name, typeof(NetworkIdentity), typeof(CharacterBody), typeof(HealthComponent),
                 typeof(TeamComponent), typeof(CharacterMotor), typeof(CharacterDirection), typeof(InputBankTest),
-                typeof(SkillLocator), typeof(ModelLocator), typeof(CharacterDeathBehavior));
+                typeof(SkillLocator), typeof(ModelLocator), typeof(CharacterDeathBehavior), typeof(SetStateOnHurt));
             GameObject aimOrigin = Child(root, "AimOrigin");
             aimOrigin.transform.localPosition = new Vector3(0f, 1.4f, 0f);
             GameObject core = Child(root, "Core");
@@ -186,6 +187,9 @@ namespace RoR2
             death.deathStateMachine = bodyMachine;
             death.deathState = new SerializableEntityStateType(typeof(GenericCharacterDeath));
             death.idleStateMachine = new[] { weaponMachine };
+            SetStateOnHurt hurt = root.GetComponent<SetStateOnHurt>();
+            hurt.targetStateMachine = bodyMachine;
+            hurt.idleStateMachine = new[] { weaponMachine };
             return root;
         }
 

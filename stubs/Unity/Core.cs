@@ -765,14 +765,15 @@ namespace UnityEngine
             return go;
         }
 
-        // Stand-ins keep every field; the project's own components keep their serialized fields, as in Unity.
+        // Stand-ins keep every field; the project's own components keep their serialized fields, as in
+        // Unity, and the rest what their field initializers give.
         static void CopyFields(object from, object to, Type type, Dictionary<object, object> map)
         {
             bool standIn = type.Assembly == standIns;
             for (Type t = type; t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(Fields))
                 {
-                    if (!standIn && (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || !(f.IsPublic || f.IsDefined(typeof(SerializeField)))))
+                    if (!standIn && (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || !(f.IsPublic || f.IsDefined(typeof(SerializeField))) || !Serialized(f.FieldType)))
                         continue;
                     if (typeof(Delegate).IsAssignableFrom(f.FieldType))
                     {
@@ -782,6 +783,18 @@ namespace UnityEngine
                     }
                     f.SetValue(to, Remap(f.GetValue(from), map));
                 }
+        }
+
+        // The field types Unity serializes: primitives, enums, strings, engine objects, the engine's
+        // types and [Serializable] types outside the runtime library, and arrays and lists of those.
+        static bool Serialized(Type type)
+        {
+            if (type.IsArray)
+                return Serialized(type.GetElementType());
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+                return Serialized(type.GetGenericArguments()[0]);
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || typeof(Object).IsAssignableFrom(type) || type.Assembly == standIns
+                || type.Assembly != typeof(object).Assembly && type.IsDefined(typeof(SerializableAttribute), false);
         }
 
         static object Remap(object value, Dictionary<object, object> map)

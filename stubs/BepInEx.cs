@@ -44,9 +44,7 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
@@ -59,15 +57,12 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
-                info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
-            info.Instance = this;
-            Info = info;
+            if (Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
+                info.Instance = this;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
         }
 
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
     }
@@ -96,7 +91,7 @@ namespace BepInEx.Bootstrap
                     .Any(d => pending.Any(p => p.GetCustomAttribute<BepInPlugin>().GUID == d.DependencyGUID))) ?? pending[0];
                 pending.Remove(next);
                 BepInPlugin metadata = next.GetCustomAttribute<BepInPlugin>();
-                PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = next.Assembly.Location };
+                PluginInfos[metadata.GUID] = new PluginInfo();
                 if (!ManagerObject)
                     ManagerObject = new GameObject("BepInEx_Manager");
                 ManagerObject.AddComponent(next);

@@ -1,5 +1,5 @@
-// Stand-in for the game's character body (RoR2.CharacterBody, CharacterDeathBehavior, SetStateOnHurt): stats from
-// base/level values, buffs and timed buffs, and the Start that runs the On.RoR2.CharacterBody hooks.
+// Stand-in for the game's character body (RoR2.CharacterBody, CharacterDeathBehavior, SetStateOnHurt): stats
+// from base values, buffs and timed buffs, and the Start that runs the On.RoR2.CharacterBody hooks.
 using System;
 using System.Collections.Generic;
 using EntityStates;
@@ -25,17 +25,13 @@ namespace RoR2
         public BodyFlags bodyFlags;
         public bool isChampion, canAimWhileRunning, isPlayerControlled;
         public Transform aimOriginTransform, coreTransform;
-        public CharacterMaster master;
-        public float level = 1f;
 
         public float baseMaxHealth, baseRegen, baseArmor, baseDamage, baseAttackSpeed = 1f, baseCrit;
         public float baseMoveSpeed, baseAcceleration, baseJumpPower;
         public int baseJumpCount = 1;
-        public float levelMaxHealth, levelRegen, levelArmor, levelDamage, levelAttackSpeed, levelCrit, levelMoveSpeed, levelJumpPower;
         public float sprintingSpeedMultiplier = 1.45f;
 
         public float maxHealth { get; private set; }
-        public float regen { get; private set; }
         public float armor { get; private set; }
         public float damage { get; private set; }
         public float attackSpeed { get; private set; }
@@ -104,16 +100,14 @@ namespace RoR2
 
         public void RecalculateStats()
         {
-            float levels = level - 1f;
-            maxHealth = baseMaxHealth + levelMaxHealth * levels;
-            regen = baseRegen + levelRegen * levels;
-            armor = baseArmor + levelArmor * levels;
-            damage = baseDamage + levelDamage * levels;
-            attackSpeed = baseAttackSpeed + levelAttackSpeed * levels;
-            crit = baseCrit + levelCrit * levels;
-            moveSpeed = (baseMoveSpeed + levelMoveSpeed * levels) * (sprinting ? sprintingSpeedMultiplier : 1f);
+            maxHealth = baseMaxHealth;
+            armor = baseArmor;
+            damage = baseDamage;
+            attackSpeed = baseAttackSpeed;
+            crit = baseCrit;
+            moveSpeed = baseMoveSpeed * (sprinting ? sprintingSpeedMultiplier : 1f);
             acceleration = baseAcceleration;
-            jumpPower = baseJumpPower + levelJumpPower * levels;
+            jumpPower = baseJumpPower;
             maxJumpCount = baseJumpCount;
             // A higher max health adds the difference (all of it when the body first gets its stats).
             HealthComponent hc = healthComponent;

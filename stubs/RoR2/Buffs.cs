@@ -88,7 +88,6 @@ namespace RoR2
         public class DotStack
         {
             public DotIndex dotIndex;
-            public DotDef dotDef;
             public GameObject attackerObject;
             // Time left; each tick of its dot takes one interval off.
             public float timer;
@@ -148,7 +147,7 @@ namespace RoR2
                 tickTimers.Add(0f);
             if (StackCount(info.dotIndex) == 0)
                 tickTimers[(int)info.dotIndex] = def.interval;
-            dotStackList.Add(new DotStack { dotIndex = info.dotIndex, dotDef = def, attackerObject = info.attackerObject, timer = info.duration, damage = damage });
+            dotStackList.Add(new DotStack { dotIndex = info.dotIndex, attackerObject = info.attackerObject, timer = info.duration, damage = damage });
             UpdateBuff(info.dotIndex, def);
         }
 

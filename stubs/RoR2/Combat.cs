@@ -42,13 +42,11 @@ namespace RoR2
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody, attackerBody;
-        public readonly float damageDealt;
 
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
+        public DamageReport(DamageInfo damageInfo, HealthComponent victim)
         {
             this.damageInfo = damageInfo;
             this.victim = victim;
-            this.damageDealt = damageDealt;
             victimBody = victim ? victim.body : null;
             attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
         }
@@ -86,7 +84,7 @@ namespace RoR2
             health = Mathf.Max(0f, health - amount);
             if (damageInfo.force != Vector3.zero && victimBody && victimBody.characterMotor && (victimBody.bodyFlags & CharacterBody.BodyFlags.IgnoreKnockback) == 0)
                 victimBody.characterMotor.ApplyForce(damageInfo.force);
-            var report = new DamageReport(damageInfo, this, amount);
+            var report = new DamageReport(damageInfo, this);
             GlobalEventManager.ServerDamageDealt(report);
             if (health <= 0f && !killed)
             {

@@ -107,8 +107,6 @@ namespace RoR2.ContentManagement
             SurvivorCatalog.survivorDefs = packs.SelectMany(p => p.survivorDefs).ToList();
             UnlockableCatalog.defs = packs.SelectMany(p => p.unlockableDefs).ToList();
             SkillCatalog.skillDefs = packs.SelectMany(p => p.skillDefs).ToList();
-            SkillCatalog.skillFamilies = packs.SelectMany(p => p.skillFamilies).ToList();
-            EntityStateCatalog.stateTypes = packs.SelectMany(p => p.entityStateTypes).ToList();
             BuffCatalog.SetBuffDefs(packs.SelectMany(p => p.buffDefs).ToArray());
             EffectCatalog.effectDefs = packs.SelectMany(p => p.effectDefs).ToList();
             ProjectileCatalog.prefabs = packs.SelectMany(p => p.projectilePrefabs).ToList();
@@ -203,14 +201,8 @@ namespace RoR2
     public static class SkillCatalog
     {
         internal static List<SkillDef> skillDefs = new List<SkillDef>();
-        internal static List<SkillFamily> skillFamilies = new List<SkillFamily>();
 
         public static IEnumerable<SkillDef> allSkillDefs => skillDefs;
-    }
-
-    public static class EntityStateCatalog
-    {
-        internal static List<Type> stateTypes = new List<Type>();
     }
 
     public static class EffectCatalog

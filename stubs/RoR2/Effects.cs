@@ -19,12 +19,10 @@ namespace RoR2
     public class EffectDef
     {
         public GameObject prefab;
-        public string prefabName;
 
         public EffectDef(GameObject prefab)
         {
             this.prefab = prefab;
-            prefabName = prefab.name;
         }
     }
 

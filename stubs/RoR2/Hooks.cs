@@ -74,7 +74,7 @@ namespace RoR2
         Console()
         {
             foreach (string name in new[] { "volume_sfx", "volume_master" })
-                conVars[name] = new ConVar.BaseConVar(name, "100");
+                conVars[name] = new ConVar.BaseConVar("100");
         }
 
         public ConVar.BaseConVar FindConVar(string name) => conVars.TryGetValue(name, out ConVar.BaseConVar conVar) ? conVar : null;
@@ -85,12 +85,10 @@ namespace RoR2.ConVar
 {
     public class BaseConVar
     {
-        public readonly string name;
         string value;
 
-        public BaseConVar(string name, string defaultValue)
+        public BaseConVar(string defaultValue)
         {
-            this.name = name;
             value = defaultValue;
         }
 

@@ -15,7 +15,6 @@ namespace RoR2
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
         {
             body = Instantiate(bodyPrefab, position, rotation).GetComponent<CharacterBody>();
-            body.master = this;
             body.isPlayerControlled = GetComponent<PlayerCharacterMasterController>();
             if (body.teamComponent)
                 body.teamComponent.teamIndex = teamIndex;
@@ -40,7 +39,6 @@ namespace RoR2.CharacterAI
         public string customName;
         public SkillSlot skillSlot = SkillSlot.None;
         public bool requireSkillReady;
-        public float minDistance;
         public float maxDistance = float.PositiveInfinity;
         // The flat stand-in world has no walls: every target is in sight.
         public bool selectionRequiresTargetLoS;
@@ -125,7 +123,7 @@ namespace RoR2.CharacterAI
                     return false;
             }
             float distance = Vector3.Distance(body.corePosition, enemy.corePosition);
-            return distance >= driver.minDistance && distance <= driver.maxDistance;
+            return distance <= driver.maxDistance;
         }
     }
 }

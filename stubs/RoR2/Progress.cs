@@ -33,7 +33,6 @@ namespace RoR2
     {
         public string nameToken;
         public Sprite icon;
-        public UnlockableDef unlockableDef;
         public GameObject rootObject;
         public CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
         public GameObjectActivation[] gameObjectActivations = new GameObjectActivation[0];
@@ -189,7 +188,6 @@ namespace RoR2
         public string identifier;
         public string unlockableRewardIdentifier;
         public string nameToken;
-        public string descriptionToken;
     }
 
     // Finds the [RegisterAchievement] classes of the loaded assemblies, installs one of each, and
@@ -237,8 +235,7 @@ namespace RoR2
                     {
                         identifier = attribute.identifier,
                         unlockableRewardIdentifier = attribute.unlockableRewardIdentifier,
-                        nameToken = token + "_NAME",
-                        descriptionToken = token + "_DESCRIPTION"
+                        nameToken = token + "_NAME"
                     };
                     installed.Add(achievement);
                     achievement.OnInstall();

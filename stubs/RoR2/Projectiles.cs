@@ -1,5 +1,6 @@
 // Stand-in for the game's projectiles (RoR2.Projectile): fired from a prefab, flown straight by
-// ProjectileSimple, hitting the first living enemy hurt box or the ground on their path each step.
+// ProjectileSimple, hitting the first living enemy hurt box or the ground on their path each step;
+// also TeamFilter and orbs (RoR2.Orbs).
 using System.Collections.Generic;
 using UnityEngine;
 

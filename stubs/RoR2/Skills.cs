@@ -1,4 +1,4 @@
-// Stand-in for the game's skills (RoR2.Skills, GenericSkill, SkillLocator): plain stock, recharge, overrides and execution.
+// Stand-in for the game's skills (RoR2.Skills, GenericSkill, SkillLocator, Loadout): plain stock, recharge, overrides and execution.
 using System;
 using System.Collections.Generic;
 using EntityStates;

@@ -149,11 +149,8 @@ namespace RoR2
             CharacterBody body = root.GetComponent<CharacterBody>();
             body.baseNameToken = name.Replace("Body", "").ToUpperInvariant() + "_BODY_NAME";
             body.baseMaxHealth = health;
-            body.levelMaxHealth = health * 0.3f;
             body.baseRegen = 1f;
-            body.levelRegen = 0.2f;
             body.baseDamage = damage;
-            body.levelDamage = damage * 0.2f;
             body.baseMoveSpeed = moveSpeed;
             body.baseAcceleration = 80f;
             body.baseJumpPower = 15f;

@@ -1,5 +1,6 @@
 // Stand-in for the game's model-side components and stages (RoR2): ModelLocator, CharacterModel (renderer
-// infos, visibility, overlays), ChildLocator, AimAnimator, and Stage with its start event.
+// infos, visibility, overlays), ChildLocator, AimAnimator, and Stage with its start event; also the
+// camera rig, the local user and item display rules.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -25,7 +25,6 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         internal string layerName, stateName;
-        public float normalizedTime;
 
         public bool IsName(string name) => stateName != null && (name == stateName || name == layerName + "." + stateName);
     }
@@ -36,7 +35,7 @@ namespace UnityEngine
         {
             public float weight = 1f;
             public string state, previous;
-            public float start, fadeEnd;
+            public float fadeEnd;
         }
 
         // Set by the AssetBundle stand-in from the placeholder bundle.
@@ -47,7 +46,6 @@ namespace UnityEngine
         private Avatar boneAvatar;
         private Transform[] bones;
         public Avatar avatar;
-        public float speed = 1f;
         public bool applyRootMotion;
         public AnimatorCullingMode cullingMode;
         public AnimatorUpdateMode updateMode;
@@ -155,12 +153,11 @@ namespace UnityEngine
             return false;
         }
 
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1)
         {
             Layer l = L(layer);
             l.previous = l.state;
             l.state = stateName;
-            l.start = Now - fixedTimeOffset;
             l.fadeEnd = Now + fixedTransitionDuration;
         }
 
@@ -180,8 +177,7 @@ namespace UnityEngine
         private AnimatorStateInfo Info(int layerIndex, string state) => new AnimatorStateInfo
         {
             layerName = layerNames[Math.Max(layerIndex, 0)],
-            stateName = state,
-            normalizedTime = (Now - L(layerIndex).start) * speed
+            stateName = state
         };
 
         // The placeholder models have no clips.

@@ -1,5 +1,6 @@
 // Stand-in for Unity's object model (UnityEngine): objects, game objects, components, transforms,
-// the lifecycle messages and time. EngineLoop is the stand-in's own engine step; no rendering.
+// the lifecycle messages and time, also Debug, Application, scenes and the attributes. EngineLoop is
+// the stand-in's own engine step; no rendering.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -526,7 +527,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, deltaTime, fixedTime, unscaledTime, unscaledDeltaTime, timeSinceLevelLoad, realtimeSinceStartup;
+        public static float time, deltaTime;
         public static float fixedDeltaTime = EngineLoop.FixedStep;
         public static int frameCount;
     }
@@ -562,9 +563,8 @@ namespace UnityEngine
 
         public static void Step()
         {
-            Time.deltaTime = Time.unscaledDeltaTime = FixedStep;
+            Time.deltaTime = FixedStep;
             Time.time += FixedStep;
-            Time.fixedTime = Time.unscaledTime = Time.timeSinceLevelLoad = Time.realtimeSinceStartup = Time.time;
             Time.frameCount++;
             List<Component> behaviours = LiveComponents();
             foreach (Component c in behaviours)
@@ -590,7 +590,7 @@ namespace UnityEngine
             GameObject.all.Clear();
             pendingDestroys.Clear();
             exceptions.Clear();
-            Time.time = Time.deltaTime = Time.fixedTime = Time.unscaledTime = Time.timeSinceLevelLoad = Time.realtimeSinceStartup = 0f;
+            Time.time = Time.deltaTime = 0f;
             Time.frameCount = 0;
             onReset?.Invoke();
         }

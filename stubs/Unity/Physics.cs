@@ -42,8 +42,6 @@ namespace UnityEngine
         // The point of the shape nearest to position (position itself when inside).
         public virtual Vector3 ClosestPoint(Vector3 position) => transform.position;
 
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-
         internal float Scale
         {
             get
@@ -65,8 +63,6 @@ namespace UnityEngine
             float r = radius * Scale;
             return offset.magnitude <= r ? position : c + offset.normalized * r;
         }
-
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * (2f * radius * Scale));
     }
 
     // A segment along its direction (0 x, 1 y, 2 z) with a radius.
@@ -96,16 +92,6 @@ namespace UnityEngine
             Vector3 onAxis = a + ab * t, offset = position - onAxis;
             return offset.magnitude <= r ? position : onAxis + offset.normalized * r;
         }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Segment(out Vector3 a, out Vector3 b, out float r);
-                Vector3 size = new Vector3(Math.Abs(a.x - b.x), Math.Abs(a.y - b.y), Math.Abs(a.z - b.z)) + Vector3.one * (2f * r);
-                return new Bounds((a + b) * 0.5f, size);
-            }
-        }
     }
 
     // Axis-aligned in world space from its center and size.
@@ -114,7 +100,7 @@ namespace UnityEngine
         public Vector3 center;
         public Vector3 size = Vector3.one;
 
-        public override Bounds bounds
+        private Bounds bounds
         {
             get
             {

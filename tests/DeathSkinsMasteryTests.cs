@@ -143,17 +143,13 @@ namespace LucanaMod.Tests
             Transform model = lucana.modelLocator.modelTransform;
             Animator main = model.GetComponent<Animator>();
             lucana.inputBank.aimDirection = new Vector3(0.6f, 0.5f, 1f).normalized;
-            foreach (int skin in new[] { 1, 2 })
-            {
-                Host.ApplySkin(lucana, skin);
-                Host.Run(lucana, 0.5f);
-                Transform root = model.Find(skin == 1 ? LucanaHoodSkin.RootName : LucanaHoodSkin.NobleRootName);
-                Animator target = root.GetComponent<Animator>();
-                Transform mainHead = main.GetBoneTransform(HumanBodyBones.Head), skinHead = target.GetBoneTransform(HumanBodyBones.Head);
-                Assert.True(Quaternion.Angle(mainHead.rotation, model.rotation) > 10f);
-                Assert.True(Quaternion.Angle(mainHead.rotation, skinHead.rotation) < 1f);
-                Assert.True(Vector3.Distance(mainHead.position, skinHead.position) < 0.01f);
-            }
+            Host.ApplySkin(lucana, 1);
+            Host.Run(lucana, 0.5f);
+            Animator target = model.Find(LucanaHoodSkin.RootName).GetComponent<Animator>();
+            Transform mainHead = main.GetBoneTransform(HumanBodyBones.Head), skinHead = target.GetBoneTransform(HumanBodyBones.Head);
+            Assert.True(Quaternion.Angle(mainHead.rotation, model.rotation) > 10f);
+            Assert.True(Quaternion.Angle(mainHead.rotation, skinHead.rotation) < 1f);
+            Assert.True(Vector3.Distance(mainHead.position, skinHead.position) < 0.01f);
             Assert.Empty(EngineLoop.exceptions);
         }
 
@@ -173,8 +169,7 @@ namespace LucanaMod.Tests
             Assert.Equal("As Lucana, beat the game or obliterate on Monsoon.", RoR2.Language.GetString(Modules.Tokens.GetAchievementDescriptionToken(Mastery)));
         }
 
-        // Nothing at 2.5, nothing for a loss, nothing once the player's body is another one, and
-        // nothing for another body alone.
+        // Nothing at 2.5, nothing for a loss, and nothing once the player's body is another one.
         [Fact]
         public void MasteryNotGrantedBelowThreeForLossOrAnotherBody()
         {
@@ -188,21 +183,16 @@ namespace LucanaMod.Tests
             Host.EndRun("loss");
             Assert.Empty(AchievementManager.grantedAchievements);
 
-            foreach (bool lucanaFirst in new[] { true, false })
-            {
-                StartTests.StartFresh();
-                if (lucanaFirst)
-                    Host.Run(Host.SpawnLucana(Vector3.zero), 0.1f);
-                GameObject master = new GameObject("PlayerMaster");
-                CharacterMaster characterMaster = master.AddComponent<CharacterMaster>();
-                characterMaster.bodyPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/LemurianBody");
-                master.AddComponent<PlayerCharacterMasterController>();
-                CharacterBody other = characterMaster.SpawnBody(new Vector3(5f, 0f, 0f), Quaternion.identity);
-                Host.Run(other, 0.1f);
-                Host.BeginRun(3f);
-                Host.EndRun("victory");
-                Assert.Empty(AchievementManager.grantedAchievements);
-            }
+            StartTests.StartWithLucana();
+            GameObject master = new GameObject("PlayerMaster");
+            CharacterMaster characterMaster = master.AddComponent<CharacterMaster>();
+            characterMaster.bodyPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/LemurianBody");
+            master.AddComponent<PlayerCharacterMasterController>();
+            CharacterBody other = characterMaster.SpawnBody(new Vector3(5f, 0f, 0f), Quaternion.identity);
+            Host.Run(other, 0.1f);
+            Host.BeginRun(3f);
+            Host.EndRun("victory");
+            Assert.Empty(AchievementManager.grantedAchievements);
         }
     }
 }

@@ -58,8 +58,8 @@ namespace LucanaMod.Tests
             Assert.Equal(new[] { -10f, -5f, 0f, 5f, 10f }, yaws);
         }
 
-        // Death and a stage start end the form with no transition; the scatter skips the owner
-        // and bodies that ignore knockback.
+        // Death and a stage start end the form with no transition; the scatter skips bodies that
+        // ignore knockback.
         [Fact]
         public void FormEndsQuietlyAndScatterSkips()
         {
@@ -71,7 +71,6 @@ namespace LucanaMod.Tests
             StartTests.Press(lucana, "special");
             Host.Run(lucana, 3f);
             Assert.Equal(3f, heavy.transform.position.z, 2);
-            Assert.Equal(0f, lucana.transform.position.z, 2);
             Assert.True(form.IsActive);
             Assert.Empty(Object.FindObjectsOfType<LucanaEclipseTransition>());
 

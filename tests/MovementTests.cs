@@ -87,7 +87,7 @@ namespace LucanaMod.Tests
         }
 
         // The counters come back to where they were; no move input blinks along her facing; no
-        // glide on the ground, while rising, or with air control disabled.
+        // glide while rising or with air control disabled.
         [Fact]
         public void StarPulseAndGlideRules()
         {

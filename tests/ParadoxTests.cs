@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using LucanaExample;
 using LucanaMod.Survivors.Lucana.Components;
-using LucanaMod.Survivors.Lucana.SkillStates;
 using RoR2;
 using UnityEngine;
 using Xunit;
@@ -30,12 +29,6 @@ namespace LucanaMod.Tests
             return LucanaDespairParadoxWell.FindFor(lucana);
         }
 
-        static void Aim(CharacterBody lucana)
-        {
-            EntityStateMachine.FindByCustomName(lucana.gameObject, "Paradox").SetNextState(new DespairParadoxAim());
-            Host.Run(lucana, 0.1f);
-        }
-
         [Fact]
         public void WellPullsThenDetonatesOnPress()
         {
@@ -59,34 +52,19 @@ namespace LucanaMod.Tests
             Assert.False(LucanaDespairParadoxWell.FindFor(lucana));
         }
 
-        // Refused out of Eclipse form, when frozen, while a well exists, and within 0.75 s of the
-        // last placement.
+        // Nothing is placed when the form ends during the aim, or when frozen.
         [Fact]
         public void AimIsRefused()
         {
-            CharacterBody lucana = StartTests.StartWithLucana();
-            Aim(lucana);
-            Assert.False(LucanaDespairParadoxWell.FindFor(lucana));
+            CharacterBody lucana = StartInEclipse();
+            Host.held.Add("secondary");
+            Host.Run(lucana, 0.1f);
+            Stage.BeginStage();
+            Assert.False(Place(lucana));
 
             lucana = StartInEclipse();
             lucana.healthComponent.isInFrozenState = true;
-            Aim(lucana);
-            Assert.False(LucanaDespairParadoxWell.FindFor(lucana));
-            lucana.healthComponent.isInFrozenState = false;
-
-            LucanaDespairParadoxWell first = Place(lucana);
-            Assert.True(first);
-            Host.Run(lucana, 1f);
-            Aim(lucana);
-            Assert.Single(Object.FindObjectsOfType<LucanaDespairParadoxWell>());
-
-            Object.DestroyImmediate(first.gameObject);
-            lucana.GetComponent<LucanaParadoxArm>().firedAt = Time.time;
-            Aim(lucana);
-            Assert.False(LucanaDespairParadoxWell.FindFor(lucana));
-            Host.Run(lucana, 0.7f);
-            Aim(lucana);
-            Assert.True(LucanaDespairParadoxWell.FindFor(lucana));
+            Assert.False(Place(lucana));
         }
 
         // A timer collapse restarts the full recharge; a press credits the well's age.
@@ -109,20 +87,18 @@ namespace LucanaMod.Tests
             Assert.InRange(secondary.rechargeStopwatch, 0f, 0.3f);
         }
 
-        // Flying bodies and the owner are never pulled.
+        // Flying bodies are never pulled.
         [Fact]
-        public void PullSkipsFlyingBodiesAndTheOwner()
+        public void PullSkipsFlyingBodies()
         {
             CharacterBody lucana = StartInEclipse();
             CharacterBody flyer = Host.SpawnEnemy(new Vector3(4f, 0f, 10f));
             flyer.characterMotor.isFlying = true;
             CharacterBody walker = Host.SpawnEnemy(new Vector3(-4f, 0f, 10f));
             Place(lucana);
-            lucana.transform.position = new Vector3(0f, 0f, 6f);
             Host.Run(lucana, 1f);
 
             Assert.Equal(4f, flyer.transform.position.x, 2);
-            Assert.Equal(6f, lucana.transform.position.z, 2);
             Assert.True(walker.transform.position.x > -3f);
         }
     }

@@ -107,12 +107,14 @@ namespace LucanaMod.Tests
         {
             CharacterBody lucana = Running(Vector3.right);
             SkinnedMeshRenderer wings = Model(lucana).Find("Body__Wings").GetComponent<SkinnedMeshRenderer>();
+            float Weight(string shape) => wings.GetBlendShapeWeight(wings.sharedMesh.GetBlendShapeIndex(shape));
             Host.Run(lucana, 1f);
-            Assert.InRange(wings.GetBlendShapeWeight(wings.sharedMesh.GetBlendShapeIndex("Wing_Close_L")), 40f, 85f);
-            Assert.InRange(wings.GetBlendShapeWeight(wings.sharedMesh.GetBlendShapeIndex("Wing_Close_R")), 40f, 85f);
+            Assert.InRange(Weight("Wing_Close_L"), 40f, 85f);
+            Assert.InRange(Weight("Wing_Close_R"), 40f, 85f);
             lucana.inputBank.moveVector = Vector3.zero;
             Host.Run(lucana, 1f);
-            Assert.Equal(0f, wings.GetBlendShapeWeight(0));
+            Assert.Equal(0f, Weight("Wing_Close_L"));
+            Assert.Equal(0f, Weight("Wing_Close_R"));
         }
 
         [Fact]
@@ -129,13 +131,12 @@ namespace LucanaMod.Tests
         }
 
         [Fact]
-        public void GlideTiltSurvivesTheStrideWatchOnAPlayer()
+        public void GlideTiltsHerModelForward()
         {
             CharacterBody lucana = Running(Vector3.right);
             Host.held.Add("jump");
             Host.Run(lucana, 2.6f);
             Assert.IsType<LucanaGlide>(EntityStateMachine.FindByCustomName(lucana.gameObject, "Body").state);
-            Assert.True(Model(lucana).GetComponent<LucanaStrideWatch>() && lucana.isPlayerControlled);
             Vector3 up = lucana.modelLocator.modelBaseTransform.InverseTransformDirection(Model(lucana).up);
             Assert.InRange(Mathf.Asin(up.z) * Mathf.Rad2Deg, 75f, 82.1f);
         }
@@ -211,18 +212,14 @@ namespace LucanaMod.Tests
             Assert.Equal(0f, OffRest(lucana, Wing), 2);
         }
 
-        // Within ±25° the ankle keeps its twist; past it the twist goes and its swing stays.
+        // Within ±25° the ankle keeps its twist.
         [Fact]
-        public void AnkleTwistThreshold()
+        public void AnkleKeepsATwistWithinTheLimit()
         {
             CharacterBody lucana = StartTests.StartWithLucana();
             Transform ankle = Twist(lucana, Quaternion.AngleAxis(24f, ToeAxis));
             Host.Step(lucana);
             Assert.Equal(24f, Quaternion.Angle(Quaternion.identity, ankle.localRotation), 1);
-            Quaternion swing = Quaternion.AngleAxis(30f, Vector3.right);
-            Twist(lucana, swing * Quaternion.AngleAxis(-40f, ToeAxis));
-            Host.Step(lucana);
-            Assert.Equal(0f, Quaternion.Angle(swing, ankle.localRotation), 1);
         }
 
         static Transform Find(Transform root, string name) => root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);

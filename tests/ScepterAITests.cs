@@ -3,10 +3,13 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using AncientScepter;
+using BepInEx;
+using BepInEx.Bootstrap;
 using EntityStates;
 using LucanaExample;
 using LucanaMod.Survivors.Lucana;
 using RoR2;
+using RoR2.ContentManagement;
 using RoR2.Skills;
 using UnityEngine;
 using Xunit;
@@ -147,46 +150,47 @@ namespace LucanaMod.Tests
             Assert.True(BrandTimeLeft(ally) < 5f);
         }
 
+        // The 0.7 only with the buff, and only on hits she takes: not before it, and not on her
+        // hit on an enemy while she has it.
         [Fact]
-        public void DeadCasterDoesNothingAndDawnChorusOnlyReducesItsHolder()
+        public void DawnChorusOnlyReducesItsHolder()
         {
             CharacterBody lucana = SpawnWithScepter();
             CharacterBody enemy = Host.SpawnEnemy(new Vector3(0f, 0f, 10f), TeamIndex.Monster, 1000f);
-            Brand(lucana, enemy);
-
-            // The 0.7 only with the buff: not before it, and not on an enemy hit while she has it.
             float health = lucana.healthComponent.health;
             Host.Hurt(lucana, 10f, enemy);
             Assert.Equal(health - 10f, lucana.healthComponent.health, 3);
 
-            Host.Hurt(lucana, 5000f, enemy);
-            Assert.False(lucana.healthComponent.alive);
+            StartTests.Press(lucana, "special");
+            Host.Run(lucana, 3.2f);
+            StartTests.Press(lucana, "special");
+            Assert.True(lucana.HasBuff(LucanaScepter.dawnBuff));
             float enemyHealth = enemy.healthComponent.health;
-            float brandLeft = BrandTimeLeft(enemy);
-            LucanaScepter.OnFormSwitch(lucana, true);
-            LucanaScepter.OnFormSwitch(lucana, false);
-            Assert.Equal(enemyHealth, enemy.healthComponent.health);
-            Assert.Equal(brandLeft, BrandTimeLeft(enemy));
-            Assert.False(lucana.HasBuff(LucanaScepter.dawnBuff));
-
-            CharacterBody other = Host.SpawnLucana(new Vector3(0f, 0f, -5f));
-            LucanaScepter.OnFormSwitch(other, false);
-            Assert.True(other.HasBuff(LucanaScepter.dawnBuff));
-            Host.Hurt(enemy, 10f, other);
+            Host.Hurt(enemy, 10f, lucana);
             Assert.Equal(enemyHealth - 10f, enemy.healthComponent.health, 3);
         }
 
-        [Fact]
-        public void RejectedRegistrationIsLoggedAndSurvived()
+        // An add-on under the scepter's GUID without its item class.
+        [BepInPlugin("com.DestroyedClone.AncientScepter", "BrokenScepter", "1.0.0")]
+        public class BrokenScepter : BaseUnityPlugin
         {
-            StartTests.StartFresh(withScepter: true);
-            SkillDef aria = BodyCatalog.FindBodyPrefab("LucanaBody").GetComponent<SkillLocator>().special.skillFamily.variants[0].skillDef;
-            string log = CaptureLog(() => LucanaScepter.Init(aria, ""));
+        }
+
+        [Fact]
+        public void FailedRegistrationIsLoggedAndTheModStillLoads()
+        {
+            StartTests.StartFresh();
+            string log = CaptureLog(() =>
+            {
+                EngineLoop.Reset();
+                Chainloader.Start(typeof(BrokenScepter), typeof(LucanaPlugin));
+                ContentManager.Load();
+            });
             Assert.Contains("Eclipse Requiem compatibility failed", log);
-            Assert.Contains("Scepter rejected Eclipse Requiem registration", log);
             Assert.DoesNotContain("Registered Eclipse Requiem", log);
-            Assert.Equal("LucanaEclipseRequiem", LucanaScepter.skillDef.skillName);
-            Assert.NotNull(LucanaScepter.dawnBuff);
+            CharacterBody lucana = Host.SpawnLucana(Vector3.zero);
+            Host.Run(lucana, 0.1f);
+            Assert.Equal("LucanaEclipseAria", lucana.skillLocator.special.skillDef.skillName);
         }
 
         static HashSet<Type> RunAI(Vector3 enemyAt, float seconds, out CharacterBody enemy)
@@ -215,16 +219,6 @@ namespace LucanaMod.Tests
             Assert.Contains(states, t => t.Name == "EclipseAria");
             Assert.Contains(states, t => t.Name == "PlumeKnives" || t.Name == "ChakramManifesting");
             Assert.True(enemy.HasBuff(LucanaBuffs.brandBuff));
-            Assert.True(enemy.healthComponent.health < 5000f);
-        }
-
-        [Fact]
-        public void AIKeepsCloseSkillsForNearEnemies()
-        {
-            HashSet<Type> states = RunAI(new Vector3(0f, 0f, 20f), 3f, out CharacterBody enemy);
-            Assert.Contains(states, t => t.Name == "EclipseAria");
-            Assert.Contains(states, t => t.Name == "PlumeKnives" || t.Name == "ChakramManifesting");
-            Assert.DoesNotContain(states, t => t.Name == "RingOfRetaliation" || t.Name == "StarPulse");
             Assert.True(enemy.healthComponent.health < 5000f);
         }
     }

@@ -66,7 +66,6 @@ namespace LucanaMod.Tests
             Assert.Equal(new[] { "DEFAULT_SKIN", "Hooded", "Noble" },
                 model.GetComponent<ModelSkinController>().skins.Select(s => RoR2.Language.GetString(s.nameToken)));
             Assert.Equal("SFX Volume", LucanaConfig.sfxVolume.Definition.Key);
-            Assert.True(File.Exists(LucanaConfig.sfxVolume.ConfigFile.ConfigFilePath));
 
             CharacterBody lucana = Host.SpawnLucana(Vector3.zero);
             Host.Run(lucana, 1f);

@@ -399,7 +399,7 @@ namespace LucanaMod.Survivors.Lucana
         }
 
         // Gives the prefab a network identity, VFX attributes, an effect component
-        // and a kill timer, then adds it as an effect def.
+        // and a kill timer, activates it, then adds it as an effect def.
         private static void RegisterEffect(GameObject prefab, float lifetime)
         {
             // A null prefab is ignored, so a group that failed to build registers nothing.
@@ -429,6 +429,9 @@ namespace LucanaMod.Survivors.Lucana
             if (!killTimer) killTimer = prefab.AddComponent<DestroyOnTimer>();
             // A timer already present is reused and its duration overwritten with this lifetime.
             killTimer.duration = lifetime;
+            // Active under its inactive prefab holder, so the copies that unpooled spawns make
+            // start live and their kill timer runs.
+            prefab.SetActive(true);
 
             Modules.Content.CreateAndAddEffectDef(prefab);
         }

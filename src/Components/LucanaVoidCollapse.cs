@@ -10,7 +10,8 @@ namespace LucanaMod.Survivors.Lucana.Components
         public static GameObject Create(string prefabName, LucanaCollapsePalette palette, float radius, bool shake, bool orbs = true)
         {
             EnsureMaterials();
-            // The prefab root stays inactive so it can be instantiated later without playing.
+            // The prefab root is inactive while it is built; registering it as an effect activates
+            // it under the inactive prefab holder.
             var root = R2API.PrefabAPI.CreateEmptyPrefab(prefabName); root.SetActive(false);
             // Sizes are tuned for radius 8, so scale is radius / 8. A radius of 12 gives 1.5.
             float scale = radius / 8f;

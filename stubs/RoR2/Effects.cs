@@ -28,8 +28,9 @@ namespace RoR2
 
     public static class EffectManager
     {
-        // A live copy of the prefab at origin/rotation holding a copy of the data; transmit has no
-        // other peer to reach here.
+        // A copy of the prefab at origin/rotation holding a copy of the data; transmit has no other
+        // peer to reach here. The pool hands its copies out active; an unpooled spawn (forced, or
+        // DoNotPool) is a plain copy, as active as its prefab.
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
             if (!effectPrefab || effectData == null)
@@ -38,7 +39,9 @@ namespace RoR2
             EffectComponent component = effect.GetComponent<EffectComponent>();
             if (component)
                 component.Place(effectData.Clone());
-            effect.SetActive(true);
+            VFXAttributes vfx = effect.GetComponent<VFXAttributes>();
+            if (!effectData.forceUnpooled && !(vfx && vfx.DoNotPool))
+                effect.SetActive(true);
         }
     }
 

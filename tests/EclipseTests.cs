@@ -24,7 +24,13 @@ namespace LucanaMod.Tests
             StartTests.Press(lucana, "special");
             Assert.NotEmpty(Object.FindObjectsOfType<LucanaEclipseTransition>());
             Host.Run(lucana, 0.5f);
-            Assert.Equal(LucanaCollapsePalette.Eclipse.rampName, Object.FindObjectsOfType<LucanaVoidCollapsePlayer>().Single().palette.rampName);
+            LucanaVoidCollapsePlayer scatter = Object.FindObjectsOfType<LucanaVoidCollapsePlayer>().Single();
+            Assert.Equal(LucanaCollapsePalette.Eclipse.rampName, scatter.palette.rampName);
+            // The stock blast is fitted to the scatter's 6 m radius: emitter, 0.4 s of travel and
+            // half a particle, times its scale.
+            ParticleSystem blast = scatter.transform.Find("Burst/VoidBlast").GetComponent<ParticleSystem>();
+            float edge = blast.shape.radius + blast.main.startSpeed.constant * 0.4f + blast.main.startSize.constant / 2f;
+            Assert.Equal(6f, edge * blast.transform.localScale.x, 1);
             Assert.Equal("LucanaPlumeKnives,LucanaDespairParadox", Skills(lucana));
             Assert.True(lucana.HasBuff(LucanaBuffs.eclipseBuff));
             Assert.Equal(5f, close.transform.position.z, 1);

@@ -138,12 +138,12 @@ namespace LucanaMod.Survivors.Lucana.Components
             foreach (var system in clone.GetComponentsInChildren<ParticleSystem>(true))
             {
                 var main = system.main; var shape = system.shape;
-                float particle = CurveMax(main.startSize) * Mathf.Max(0.01f, main.startSizeMultiplier);
+                float particle = CurveMax(main.startSize);
                 float life = CurveMax(main.startLifetime);
                 // Travel is counted only over the first 0.4 s of life, so a long-lived fast
                 // particle does not inflate the size. Example: speed 10 and lifetime 2 give 10 ×
                 // 0.4 = 4 units.
-                float speed = Mathf.Max(0f, CurveMax(main.startSpeed)) * Mathf.Max(0.01f, main.startSpeedMultiplier) * Mathf.Clamp(life, 0f, 0.4f);
+                float speed = Mathf.Max(0f, CurveMax(main.startSpeed)) * Mathf.Clamp(life, 0f, 0.4f);
                 float emitter = shape.enabled ? shape.radius : 0f;
                 float pathScale = system.transform.lossyScale.x;
                 if (pathScale < 0.01f) pathScale = 1f;

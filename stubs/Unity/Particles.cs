@@ -127,8 +127,10 @@ namespace UnityEngine
             public MinMaxCurve startSize = 1f;
             public MinMaxCurve startRotation;
             public MinMaxCurve gravityModifier;
-            public float startSizeMultiplier = 1f;
-            public float startSpeedMultiplier = 1f;
+            // As in Unity, a start multiplier is its curve's scalar: the constant (the larger one
+            // of two), or the curve multiplier.
+            public float startSizeMultiplier => startSize.scalar;
+            public float startSpeedMultiplier => startSpeed.scalar;
             public MinMaxGradient startColor = Color.white;
         }
 
@@ -207,6 +209,8 @@ namespace UnityEngine
             }
 
             public float constant { get => constantMax; set => constantMax = value; }
+
+            internal float scalar => mode == ParticleSystemCurveMode.Curve || mode == ParticleSystemCurveMode.TwoCurves ? curveMultiplier : constantMax;
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }

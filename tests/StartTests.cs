@@ -19,6 +19,8 @@ namespace LucanaMod.Tests
         internal static void StartFresh(bool withScepter = false, bool withOptions = false)
         {
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "lucana-tests-" + System.Guid.NewGuid().ToString("N"));
+            // The collapse's load hook is subscribed once per process; each world here is a new start.
+            typeof(LucanaMod.Survivors.Lucana.Components.LucanaVoidCollapse).GetField("loadHooked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             Host.Start(withScepter, withOptions);
         }
 

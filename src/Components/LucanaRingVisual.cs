@@ -581,23 +581,27 @@ namespace LucanaMod.Survivors.Lucana.Components
 
         private static Mesh MakeWall(float wallRadius, float height, int segments)
         {
-            Vector3[] v = new Vector3[segments * 2];
-            Vector2[] uv = new Vector2[segments * 2];
+            // One more column than segments: the last repeats the first at u = 1, so the seam
+            // segment maps its texture like the others.
+            int top = segments + 1;
+            Vector3[] v = new Vector3[top * 2];
+            Vector2[] uv = new Vector2[top * 2];
             int[] tri = new int[segments * 6];
-            for (int i = 0; i < segments; i++)
+            for (int i = 0; i <= segments; i++)
             {
                 float a = (float)i / segments * Mathf.PI * 2f;
                 float cos = Mathf.Cos(a) * wallRadius;
                 float sin = Mathf.Sin(a) * wallRadius;
                 float around = (float)i / segments;
                 v[i] = new Vector3(cos, 0f, sin);
-                v[segments + i] = new Vector3(cos, height, sin);
+                v[top + i] = new Vector3(cos, height, sin);
                 uv[i] = new Vector2(around, 0f);
-                uv[segments + i] = new Vector2(around, 1f);
-                int j = (i + 1) % segments;
+                uv[top + i] = new Vector2(around, 1f);
+                if (i == segments) break;
+                int j = i + 1;
                 int t = i * 6;
-                tri[t] = i; tri[t + 1] = segments + i; tri[t + 2] = j;
-                tri[t + 3] = j; tri[t + 4] = segments + i; tri[t + 5] = segments + j;
+                tri[t] = i; tri[t + 1] = top + i; tri[t + 2] = j;
+                tri[t + 3] = j; tri[t + 4] = top + i; tri[t + 5] = top + j;
             }
             return FinishMesh("meshLucanaRingWall", v, uv, tri);
         }

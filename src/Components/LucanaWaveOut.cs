@@ -267,6 +267,8 @@ namespace LucanaMod.Survivors.Lucana.Components {
                 }
             } catch (Exception e) {
                 Log.Warning("Lucana waveOut stopped. " + e.GetType().Name + ": " + e.Message);
+                // Cleared first, so the next open also starts a new thread.
+                thread = null;
                 running = false;
             }
         }

@@ -102,12 +102,11 @@ namespace LucanaMod.Survivors.Lucana.Components
             system.Pause();
             material = new Material(LucanaVoidCollapse.GlowMaterial) { name = "matLucanaEclipseFeatherAura" };
             material.mainTexture = texture;
-            // In UnityEngine.Rendering.BlendMode, 5 is SrcAlpha and 10 is OneMinusSrcAlpha, which
-            // gives ordinary alpha blending of the feather texture.
+            // SrcAlpha and OneMinusSrcAlpha give ordinary alpha blending of the feather texture.
             if (material.HasProperty("_SrcBlend"))
-                material.SetFloat("_SrcBlend", 5f);
+                material.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
             if (material.HasProperty("_DstBlend"))
-                material.SetFloat("_DstBlend", 10f);
+                material.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             if (material.HasProperty("_Boost"))
                 material.SetFloat("_Boost", 1f);
             // 3000 is the Transparent render queue.
@@ -128,15 +127,15 @@ namespace LucanaMod.Survivors.Lucana.Components
             {
                 ResetFeather(i);
                 // Feathers are spaced evenly around the ring: 2π/9 rad, or 40° apart.
-                phases[i] = i * NumberConstants.F_2PI / Count;
+                phases[i] = i * Mathf.PI * 2f / Count;
                 // Must follow ResetFeather, which sets lives[i] and zeroes ages[i]. Feather i
                 // starts i/9 of the way through its life, so resets are staggered rather than all
                 // at once.
                 ages[i] = lives[i] * i / Count;
-                flickerPhase[i] = Random.Range(0f, NumberConstants.F_2PI);
+                flickerPhase[i] = Random.Range(0f, Mathf.PI * 2f);
                 // A random flicker period of 0.6–2 s converted to angular speed, e.g. 1 s gives 2π
                 // rad/s.
-                flickerOmega[i] = NumberConstants.F_2PI / Random.Range(0.6f, 2f);
+                flickerOmega[i] = Mathf.PI * 2f / Random.Range(0.6f, 2f);
                 flickerFloor[i] = Random.Range(0.3f, 0.4f);
             }
             // Places the particles right away so the first rendered frame doesn't show them at the
@@ -316,11 +315,6 @@ namespace LucanaMod.Survivors.Lucana.Components
                 Destroy(material);
             if (orbMaterial)
                 Destroy(orbMaterial);
-        }
-
-        private static class NumberConstants
-        {
-            internal const float F_2PI = 6.28318548f;
         }
     }
 }

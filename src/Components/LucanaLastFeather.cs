@@ -71,10 +71,9 @@ public sealed class LucanaLastFeather : MonoBehaviour
         var renderer = go.AddComponent<MeshRenderer>();
         feather.material = new Material(voidMaterial) { name = "matLucanaLastFeather" };
         feather.material.mainTexture = featherTexture;
-        // 5 and 10 are the BlendMode values SrcAlpha and OneMinusSrcAlpha: standard alpha
-        // blending.
-        if (feather.material.HasProperty("_SrcBlend")) feather.material.SetFloat("_SrcBlend", 5f);
-        if (feather.material.HasProperty("_DstBlend")) feather.material.SetFloat("_DstBlend", 10f);
+        // SrcAlpha and OneMinusSrcAlpha: standard alpha blending.
+        if (feather.material.HasProperty("_SrcBlend")) feather.material.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
+        if (feather.material.HasProperty("_DstBlend")) feather.material.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
         if (feather.material.HasProperty("_Boost")) feather.material.SetFloat("_Boost", 1f);
         // 3000 is the Transparent queue.
         feather.material.renderQueue = 3000;

@@ -323,10 +323,9 @@ namespace LucanaMod.Survivors.Lucana.Components
             if (material.HasProperty("_AlphaBias")) material.SetFloat("_AlphaBias", 0f);
             if (material.HasProperty("_ExternalAlpha")) material.SetFloat("_ExternalAlpha", 1f);
             if (material.HasProperty("_ZWrite")) material.SetFloat("_ZWrite", 0f);
-            // Blend factors follow Unity's BlendMode numbering. 5 is SrcAlpha, 1 is One for
-            // additive glow, and 10 is OneMinusSrcAlpha for ordinary alpha blending.
-            if (material.HasProperty("_SrcBlend")) material.SetFloat("_SrcBlend", 5f);
-            if (material.HasProperty("_DstBlend")) material.SetFloat("_DstBlend", additive ? 1f : 10f);
+            // One is for additive glow, and OneMinusSrcAlpha for ordinary alpha blending.
+            if (material.HasProperty("_SrcBlend")) material.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
+            if (material.HasProperty("_DstBlend")) material.SetFloat("_DstBlend", additive ? (float)UnityEngine.Rendering.BlendMode.One : (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             // Glow sits in a later queue than dark, so additive parts draw over the dark ones.
             material.renderQueue = additive ? 3100 : 3000;
             return material;

@@ -138,7 +138,7 @@ public sealed class LucanaLastFeather : MonoBehaviour
         var drift = Mathf.SmoothStep(0f, 1f, normalized);
         // Two side-to-side swings over the fall. The sin(π·t) envelope makes the sway zero at
         // start and landing, with a peak of 0.18 units.
-        var sway = Mathf.Sin(normalized * Mathf.PI * 4f) * QuickFadeSeconds * Mathf.Sin(normalized * Mathf.PI);
+        var sway = Mathf.Sin(normalized * Mathf.PI * 4f) * .18f * Mathf.Sin(normalized * Mathf.PI);
         transform.position = Vector3.Lerp(origin, landing, normalized) + swayDirection * sway;
         transform.rotation = Quaternion.Slerp(initialRotation, landingRotation, drift) *
             Quaternion.Euler(0f, 0f, Mathf.Sin(normalized * Mathf.PI * 4f) * 18f * (1f - normalized));

@@ -205,9 +205,9 @@ namespace LucanaMod.Survivors.Lucana.Components
                 BeginCollapse();
             float d = Mathf.Clamp01(duration <= 0f ? 1f : age / duration);
             float crush = collapsing ? Mathf.Clamp01((age - collapseStart) / 0.3f) : 0f;
-            // This stays 0 until d reaches 0.6, the EdgeCollapseAlpha value, then eases to 1 at d
-            // = 1. That runs from about 4.6 s to 7.7 s.
-            float edge = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(EdgeCollapseAlpha, 1f, d));
+            // This stays 0 until d reaches 0.6, then eases to 1 at d = 1. That runs from about 4.6
+            // s to 7.7 s.
+            float edge = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.6f, 1f, d));
             // Radius grows from 0.82 to 1.35 × 1.28 ≈ 1.73. During the collapse it is ×3.5, about
             // 6.05, so the particles still alive are pulled inward much faster while emission is
             // zero.
@@ -232,10 +232,10 @@ namespace LucanaMod.Survivors.Lucana.Components
                 spin = Mathf.Repeat(spin + Mathf.Lerp(64f, 260f, d * d) * dt, 360f);
                 Quaternion tilt = Quaternion.AngleAxis(22f, Vector3.right);
                 Quaternion face = Quaternion.AngleAxis(spin, Vector3.up);
-                // DebrisRate supplies 12 here as degrees per second of slow yaw for the tilt. The
-                // order matters: spin about the ring's own axis, then the 22 degree tip, then
-                // turning the tip around world up.
-                Quaternion orbit = Quaternion.AngleAxis(age * DebrisRate, Vector3.up);
+                // 12 degrees per second of slow yaw for the tilt. The order matters: spin about
+                // the ring's own axis, then the 22 degree tip, then turning the tip around world
+                // up.
+                Quaternion orbit = Quaternion.AngleAxis(age * 12f, Vector3.up);
                 ring.localRotation = orbit * tilt * face;
             }
 
@@ -263,9 +263,9 @@ namespace LucanaMod.Survivors.Lucana.Components
                 if (block == null)
                     block = new MaterialPropertyBlock();
                 distortionRenderer.GetPropertyBlock(block);
-                // Mathf.Lerp clamps its t, so radius ≥ 1.7 gives 0.07, the TendrilSnap value. For
-                // radius 0.82, t ≈ 0.48 gives about 0.052.
-                block.SetFloat("_Magnitude", Mathf.Min(TendrilSnap * 2f, Mathf.Lerp(0.035f, TendrilSnap, radius / 1.7f)));
+                // Mathf.Lerp clamps its t, so radius ≥ 1.7 gives 0.07. For radius 0.82, t ≈ 0.48
+                // gives about 0.052.
+                block.SetFloat("_Magnitude", Mathf.Min(0.14f, Mathf.Lerp(0.035f, 0.07f, radius / 1.7f)));
                 distortionRenderer.SetPropertyBlock(block);
             }
 
@@ -274,9 +274,9 @@ namespace LucanaMod.Survivors.Lucana.Components
             Drive(specks, SpeckRadial * radius, flow * SpeckRate * Mathf.Lerp(1f, 1.4f, edge));
             Drive(wisps, WispRadial * radius, flow * WispRate * Mathf.Lerp(1f, 1.35f, edge));
             Drive(feathers, FeatherRadial * radius, flow * FeatherRate * Mathf.Lerp(1f, 1.3f, edge));
-            // EdgeCollapseAlpha supplies 0.6 here. Debris emission goes from 0.6 × 12 = 7.2 to 1.5
-            // × 12 = 18 per second as d goes 0 → 1.
-            Drive(debris, DebrisRadial * radius, flow * DebrisRate * Mathf.Lerp(EdgeCollapseAlpha, 1.5f, d));
+            // Debris emission goes from 0.6 × 12 = 7.2 to 1.5 × 12 = 18 per second as d goes
+            // 0 → 1.
+            Drive(debris, DebrisRadial * radius, flow * DebrisRate * Mathf.Lerp(0.6f, 1.5f, d));
 
             // Tendrils flicker around the well until the collapse hides them.
             if (collapsing)
@@ -507,8 +507,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             tendril.sideA = side.normalized;
             // This is already unit length because direction and sideA are orthonormal.
             tendril.sideB = Vector3.Cross(tendril.direction, tendril.sideA);
-            // EdgeCollapseAlpha supplies 0.6 as the shortest length.
-            tendril.length = Random.Range(EdgeCollapseAlpha, 1.15f);
+            tendril.length = Random.Range(0.6f, 1.15f);
             // The rest shortens to 40% near the end, from 0.25–0.75 s down to 0.1–0.3 s, so arcs
             // come faster.
             tendril.rest = Random.Range(0.25f, 0.75f) * Mathf.Lerp(1f, 0.4f, closeness);
@@ -575,8 +574,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                 body.gameObject.layer = ignore;
             body.SetParent(transform, false);
 
-            // EdgeMergeAlpha supplies 0.34 as the heart's scale.
-            Sphere(body, "BlackHoleHeart", EdgeMergeAlpha, LucanaParadoxMaterials.Core(), ignore);
+            Sphere(body, "BlackHoleHeart", 0.34f, LucanaParadoxMaterials.Core(), ignore);
             Sphere(body, "BlackHoleShell", 0.56f, LucanaParadoxMaterials.Shell(), ignore);
             photon = Quad(body, "PhotonRim", 0.95f, LucanaParadoxMaterials.Photon(), ignore);
             photonRenderer = photon.GetComponent<Renderer>();
@@ -615,8 +613,8 @@ namespace LucanaMod.Survivors.Lucana.Components
                 distortionRenderer = distortion.GetComponent<Renderer>();
             }
 
-            specks = Stream("Infall", LucanaParadoxMaterials.Speck(), SpeckCap, SpeckRate, 0.38f, 0.68f, 0.035f, TendrilSnap, 1.15f, SpeckColorA, SpeckColorB, SpeckRadial, 0f);
-            wisps = Stream("Wisps", LucanaParadoxMaterials.Wisp(), WispCap, 7f, 0.9f, 1.35f, 0.12f, 0.24f, 1.7f, WispColorA, WispColorB, WispRadial, 0.42f);
+            specks = Stream("Infall", LucanaParadoxMaterials.Speck(), SpeckCap, SpeckRate, 0.38f, 0.68f, 0.035f, 0.07f, 1.15f, SpeckColorA, SpeckColorB, SpeckRadial, 0f);
+            wisps = Stream("Wisps", LucanaParadoxMaterials.Wisp(), WispCap, WispRate, 0.9f, 1.35f, 0.12f, 0.24f, 1.7f, WispColorA, WispColorB, WispRadial, 0.42f);
             if ((bool)specks)
                 speckRenderer = specks.GetComponent<Renderer>();
             if ((bool)wisps)
@@ -625,12 +623,11 @@ namespace LucanaMod.Survivors.Lucana.Components
             if ((bool)feathers)
             {
                 var main = feathers.main;
-                // Feathers start at a random angle and spin at −2.2 to 2.2 rad/s. FeatherRate
-                // supplies the upper bound.
+                // Feathers start at a random angle and spin at −2.2 to 2.2 rad/s.
                 main.startRotation = new ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2f);
                 var spinning = feathers.rotationOverLifetime;
                 spinning.enabled = true;
-                spinning.z = new ParticleSystem.MinMaxCurve(-2.2f, FeatherRate);
+                spinning.z = new ParticleSystem.MinMaxCurve(-2.2f, 2.2f);
                 featherRenderer = feathers.GetComponent<Renderer>();
             }
 
@@ -757,7 +754,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                     along = tangent,
                     half = Random.Range(0.35f, 0.8f),
                     // Spread the reveals across the opening charge, snap them shut as it closes.
-                    openAt = cycle * (TearCloseSeconds + 0.75f * t / (TearCount - 1)) + Random.Range(-0.05f, TendrilHold),
+                    openAt = cycle * (0.12f + 0.75f * t / (TearCount - 1)) + Random.Range(-0.05f, 0.05f),
                     phase = Random.Range(0f, Mathf.PI * 2f),
                 };
                 // The ends are skipped so the tips stay exact.
@@ -854,8 +851,7 @@ namespace LucanaMod.Survivors.Lucana.Components
 
             var size = system.sizeOverLifetime;
             size.enabled = true;
-            // TearCloseSeconds supplies 0.12 as the end size factor.
-            size.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, TearCloseSeconds));
+            size.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 1f, 1f, 0.12f));
 
             var fade = system.colorOverLifetime;
             fade.enabled = true;
@@ -867,8 +863,8 @@ namespace LucanaMod.Survivors.Lucana.Components
             var renderer = go.GetComponent<ParticleSystemRenderer>();
             renderer.renderMode = ParticleSystemRenderMode.Billboard;
             renderer.minParticleSize = 0f;
-            // TearOpenSeconds supplies 0.2 here, a fraction of the screen size.
-            renderer.maxParticleSize = TearOpenSeconds;
+            // A fraction of the screen size.
+            renderer.maxParticleSize = 0.2f;
             renderer.shadowCastingMode = ShadowCastingMode.Off;
             renderer.receiveShadows = false;
             renderer.lightProbeUsage = LightProbeUsage.Off;

@@ -23,9 +23,6 @@ namespace LucanaMod.Survivors.Lucana.Components {
         const int GlowCap = 24;
         const int FeatherCap = 10;
         const int SparkCap = 8;
-        /// <summary>
-        /// Also used as the small orb's core size.
-        /// </summary>
         const float SwirlRadius = 0.26f;
         const float SwirlDegreesPerSecond = 760f;
         const float MiniFormSeconds = 0.25f;
@@ -277,8 +274,8 @@ namespace LucanaMod.Survivors.Lucana.Components {
             mini.position = waiting;
             // Kept at zero scale and inactive until UpdateMini brings it in.
             mini.localScale = Vector3.zero;
-            LucanaParadoxBlackHole.Sphere(mini, "MiniCore", SwirlRadius, LucanaParadoxMaterials.Core(), ignoreLayer);
-            LucanaChaosOrb.Attach(mini, SwirlRadius, ignoreLayer);
+            LucanaParadoxBlackHole.Sphere(mini, "MiniCore", 0.26f, LucanaParadoxMaterials.Core(), ignoreLayer);
+            LucanaChaosOrb.Attach(mini, 0.26f, ignoreLayer);
             miniRim = LucanaParadoxBlackHole.Quad(mini, "MiniRim", 0.55f, LucanaParadoxMaterials.ChaosPhoton(), ignoreLayer);
             Tint(miniRim.GetComponent<Renderer>(), PositiveRimColor);
             miniGlow = AddLight(mini, "MiniGlow", new Color(1f, 0.4f, 0.85f), 2.2f);
@@ -348,7 +345,7 @@ namespace LucanaMod.Survivors.Lucana.Components {
             var size = system.sizeOverLifetime;
             size.enabled = true;
             size.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(
-                new Keyframe(0f, 0.6f), new Keyframe(MiniLeadSeconds, 1f), new Keyframe(1f, MiniLeadSeconds)));
+                new Keyframe(0f, 0.6f), new Keyframe(0.3f, 1f), new Keyframe(1f, 0.3f)));
             var color = system.colorOverLifetime;
             color.enabled = true;
             Gradient fade = new Gradient();
@@ -375,7 +372,7 @@ namespace LucanaMod.Survivors.Lucana.Components {
             var main = system.main;
             main.playOnAwake = false;
             main.loop = true;
-            main.duration = GateSize;
+            main.duration = 0.5f;
             // Local space with hierarchy scaling means the specks move, scale and collapse with
             // the gate.
             main.simulationSpace = ParticleSystemSimulationSpace.Local;
@@ -420,7 +417,6 @@ namespace LucanaMod.Survivors.Lucana.Components {
 
             const float GateOpenSeconds = 0.12f;
             const float FlightSeconds = 0.5f;
-            const float GateHold = 0.5f;
             float scale;
             if (!landed) {
                 // Pops open with a slight overshoot, wobbles at full scale until the void
@@ -431,10 +427,10 @@ namespace LucanaMod.Survivors.Lucana.Components {
             } else {
                 scale = 1f - Mathf.SmoothStep(0f, 1f, (age - landedAt) / CloseSeconds);
             }
-            // With GateHold at 0.5 the gate peaks near 0.535 and wobbles between 0.48 and 0.52. It
+            // With GateSize at 0.5 the gate peaks near 0.535 and wobbles between 0.48 and 0.52. It
             // reaches zero CloseSeconds after landing and stays there, because SmoothStep clamps
             // its input.
-            gate.localScale = Vector3.one * GateHold * Mathf.Max(0f, scale);
+            gate.localScale = Vector3.one * GateSize * Mathf.Max(0f, scale);
 
             spin += 420f * delta;
             if (gateRing) {

@@ -161,7 +161,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             flash = NewChild(lift, "Flash");
             flashRenderer = AddMesh(flash, "Column", flashMesh, glowMaterial);
             if (flashRenderer) flashRenderer.enabled = false;
-            spawnSparks = MakeSparks(lift, "SpawnSparks", false, 18, 0.40f, 0.70f, GroundLift, 0.13f, 2.6f, 4.8f, 16);
+            spawnSparks = MakeSparks(lift, "SpawnSparks", false, 18, 0.40f, 0.70f, 0.05f, 0.13f, 2.6f, 4.8f, 16);
             ConfigureCone(spawnSparks, 0.22f, 16f);
             TryGravity(spawnSparks, 0.55f);
             Play(spawnSparks);
@@ -288,7 +288,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             core.a = visibility;
             // While vanishing, the core width narrows from full to 55% over VanishSeconds. Before
             // that it widens with the eased spawn scale.
-            float width = EdgeWidth * (vanishing ? Mathf.Lerp(1f, 0.55f, Mathf.Clamp01(vanishAge / VanishSeconds)) : Mathf.Lerp(SpawnSeconds, 1f, Mathf.Clamp01(lifeScale)));
+            float width = EdgeWidth * (vanishing ? Mathf.Lerp(1f, 0.55f, Mathf.Clamp01(vanishAge / VanishSeconds)) : Mathf.Lerp(0.3f, 1f, Mathf.Clamp01(lifeScale)));
             ApplyLines(coreLines, core, width);
             Color dash = Color.Lerp(Bright, White, 0.35f + 0.4f * gleam);
             dash.a = 0.92f * visibility;
@@ -331,7 +331,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             if (fade <= 0.02f) { flashRenderer.enabled = false; return; }
             flashRenderer.enabled = flashRenderer.sharedMaterial;
             float eased = EaseOutCubic(spawn);
-            flash.localScale = new Vector3(Mathf.Lerp(SpawnSeconds, 1.8f, eased), Mathf.Lerp(0.45f, 2.8f, eased), 1f);
+            flash.localScale = new Vector3(Mathf.Lerp(0.3f, 1.8f, eased), Mathf.Lerp(0.45f, 2.8f, eased), 1f);
             Tint(flashRenderer, new Color(1f, 0.95f, 0.78f, 0.38f * fade));
         }
 
@@ -487,7 +487,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                     float a = 0f;
                     if (d < 1f)
                     {
-                        float edge = (1f - d) * EdgeWidth;
+                        float edge = (1f - d) * 0.08f;
                         float body = Mathf.SmoothStep(0.35f, 0.86f, d) * (1f - Mathf.SmoothStep(0.86f, 1f, d));
                         a = edge + body * 0.55f;
                     }
@@ -678,7 +678,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             Gradient gradient = new Gradient();
             gradient.SetKeys(
                 new GradientColorKey[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
-                new GradientAlphaKey[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, EdgeWidth), new GradientAlphaKey(0f, 1f) });
+                new GradientAlphaKey[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.08f), new GradientAlphaKey(0f, 1f) });
             color.color = gradient;
             ParticleSystem.SizeOverLifetimeModule size = ps.sizeOverLifetime;
             size.enabled = true;
@@ -801,7 +801,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                 // leads and the tail trails.
                 float deg = startDeg - dir * sweepDeg * p;
                 float rad = deg * Mathf.Deg2Rad;
-                float r = arcRadius * (1f - GroundLift * (1f - p));
+                float r = arcRadius * (1f - 0.05f * (1f - p));
                 // The height starts at -rise/2, arches through the middle and ends at 0. For rise
                 // 0.16 this is -0.08, then 0.12 at the midpoint, then 0.
                 float rise2 = rise * Mathf.Sin(p * Mathf.PI) - rise * 0.5f * (1f - p);

@@ -274,7 +274,7 @@ public class LucanaSpringBone : MonoBehaviour
         }
         else if (hoodSkin)
         {
-            AddGroup(built, seen, report, "cloak", 1.25f, PendantStiffness, ChestRadius, WingHitRadius, true, TailRestBias * 4f, true, false,
+            AddGroup(built, seen, report, "cloak", 1.25f, 0.80f, 0.150f, WingHitRadius, true, TailRestBias * 4f, true, false,
                 "LC_Cloak00_00", "LC_Cloak01_00", "LC_Cloak02_00", "LC_Cloak03_00", "LC_Cloak04_00",
                 "LC_Cloak05_00", "LC_Cloak06_00", "LC_Cloak07_00", "LC_Cloak08_00", "LC_Cloak09_00");
             AddGroup(built, seen, report, "mantle/hood", 1.30f, 0.85f, 0.05f, WingHitRadius, true, 13.5f, true, false,
@@ -288,7 +288,7 @@ public class LucanaSpringBone : MonoBehaviour
         List<Sphere> colliders = new List<Sphere>();
         AddCollider(colliders, animator, HumanBodyBones.Hips, 0.110f);
         AddCollider(colliders, animator, HumanBodyBones.Chest, 0.130f);
-        AddCollider(colliders, animator, HumanBodyBones.Head, LowerLegRadius);
+        AddCollider(colliders, animator, HumanBodyBones.Head, 0.100f);
         AddCollider(colliders, animator, HumanBodyBones.LeftUpperLeg, 0.070f);
         AddCollider(colliders, animator, HumanBodyBones.RightUpperLeg, 0.070f);
         spheres = colliders.ToArray();
@@ -315,10 +315,10 @@ public class LucanaSpringBone : MonoBehaviour
         if (hoodSkin)
         {
             AddBodyCapsule(body, animator, HumanBodyBones.Hips, HumanBodyBones.Spine, "LowerTorso", HipRadius);
-            AddBodyCapsule(body, animator, HumanBodyBones.Neck, HumanBodyBones.Head, "Neck", NobleThighRadius);
+            AddBodyCapsule(body, animator, HumanBodyBones.Neck, HumanBodyBones.Head, "Neck", 0.075f);
             AddBodySphere(body, animator, HumanBodyBones.Head, "Head", 0.11f);
-            AddBodyCapsule(body, animator, HumanBodyBones.LeftUpperArm, HumanBodyBones.LeftLowerArm, "LeftUpperArm", NobleThighRadius);
-            AddBodyCapsule(body, animator, HumanBodyBones.RightUpperArm, HumanBodyBones.RightLowerArm, "RightUpperArm", NobleThighRadius);
+            AddBodyCapsule(body, animator, HumanBodyBones.LeftUpperArm, HumanBodyBones.LeftLowerArm, "LeftUpperArm", 0.075f);
+            AddBodyCapsule(body, animator, HumanBodyBones.RightUpperArm, HumanBodyBones.RightLowerArm, "RightUpperArm", 0.075f);
         }
         bodyColliders = body.ToArray();
         ClearDebugDraw();

@@ -87,7 +87,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                 // never drops below 0.02.
                 shrink *= shrink;
                 implosion.localScale = Vector3.one * Mathf.Max(0.02f, radius * 0.72f * shrink);
-                float inAlpha = Mathf.Lerp(ShellTime, 0.88f, e);
+                float inAlpha = Mathf.Lerp(0.28f, 0.88f, e);
                 Tint(implosionRenderer, WithAlpha(palette.implosion, inAlpha));
             }
             if (!burstOn && age >= burstDelay) BeginBurst();
@@ -99,7 +99,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                 // Ease-out: fast growth that slows near full radius.
                 float eased = 1f - (1f - se) * (1f - se);
                 shell.localScale = Vector3.one * Mathf.Lerp(0.4f, radius, eased);
-                float burstAlpha = (1f - Mathf.Clamp01(b / SoftRingAlpha)) * 0.5f;
+                float burstAlpha = (1f - Mathf.Clamp01(b / 0.55f)) * 0.5f;
                 Tint(shellRenderer, WithAlpha(palette.shell, burstAlpha));
             }
             if (core)
@@ -107,7 +107,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                 float u = Mathf.Clamp01(b / FlashTime);
                 // Alpha rises to 1 at the middle of FlashTime and falls back to 0 at the end.
                 float alpha = Mathf.Sin(u * Mathf.PI);
-                core.localScale = Vector3.one * Mathf.Lerp(0.6f, radius * SoftRingAlpha, u);
+                core.localScale = Vector3.one * Mathf.Lerp(0.6f, radius * 0.55f, u);
                 Tint(coreRenderer, WithAlpha(palette.core, alpha));
             }
             if (ring && !orbs)

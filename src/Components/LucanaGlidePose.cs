@@ -26,7 +26,7 @@ namespace LucanaMod.Survivors.Lucana.Components
         /// <summary>
         /// Roll stays within ±40, so this ranges from -1 to 1.
         /// </summary>
-        public float Bank => roll / 40f;
+        public float Bank => roll / LucanaStaticValues.glideMaxBank;
 
         public static LucanaGlidePose Get(ModelLocator modelLocator)
         {
@@ -132,9 +132,9 @@ namespace LucanaMod.Survivors.Lucana.Components
                     lastYaw = yaw;
                     hasYaw = true;
                 }
-                targetPitch = 82f;
+                targetPitch = LucanaStaticValues.glidePitch;
                 // For example, turning at 80°/s banks -20°. The clamp reaches ±40 at 160°/s.
-                targetRoll = Mathf.Clamp(-turnRate * 0.25f, -40f, 40f);
+                targetRoll = Mathf.Clamp(-turnRate * LucanaStaticValues.glideBankPerTurn, -LucanaStaticValues.glideMaxBank, LucanaStaticValues.glideMaxBank);
             }
             // Exponential easing that does not depend on frame rate. At 60 fps it moves about 9.5%
             // of the remaining gap per frame.

@@ -10,10 +10,10 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
     //basic projectile skill. clicking the skill button will throw a chakram in the direction of your aim
     public class ChakramManifesting : GenericProjectileBaseState
     {
-        public static float BaseDuration = 0.6f;
+        public static float BaseDuration = LucanaStaticValues.chakramBaseDuration;
 
         public static float BaseDelayDuration = 0f;
-        public static float DamageCoefficient = 2f;
+        public static float DamageCoefficient = LucanaStaticValues.chakramDamageCoefficient;
 
         /// <summary>
         /// Fields are set before base.OnEnter, because the base state reads them when it starts.
@@ -57,7 +57,7 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
                 + " voices=" + Components.LucanaWaveOut.ActiveVoices);
             // Her own throw sound, played from the aim origin.
             Ray throwRay = GetAimRay();
-            Components.LucanaAudio.Launch(throwRay.origin, throwRay.direction, 120f,
+            Components.LucanaAudio.Launch(throwRay.origin, throwRay.direction, LucanaStaticValues.chakramSpeed,
                 LucanaAssets.chakramThrowClip, "lucana_attack_chakram");
             // The throw sound is started before base.FireProjectile spawns the disc.
             base.FireProjectile();

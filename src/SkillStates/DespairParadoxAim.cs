@@ -141,7 +141,7 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
 
             Vector3 point = PlacementPoint();
             // A damageStat of 12 gives 60 damage.
-            float damage = damageStat * 5f;
+            float damage = damageStat * LucanaStaticValues.despairParadoxDamageCoefficient;
             Log.Info("Despair Paradox place damage=" + damage.ToString("0.##") + " point=" + point);
             LucanaAudio.PlayAt(LucanaParadoxCast.HandPosition(characterBody, point), LucanaAssets.paradoxFireClip, "lucana_paradox_fire");
 

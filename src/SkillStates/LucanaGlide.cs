@@ -95,7 +95,7 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
             {
                 // The turn rate is at most 150°/s, scaled by stick deflection. At half deflection
                 // that is 75°/s, or 1.5° per 0.02 s tick.
-                float maxTurn = 150f * Mathf.Deg2Rad * dt
+                float maxTurn = LucanaStaticValues.glideTurnRate * Mathf.Deg2Rad * dt
                     * Mathf.Clamp01(wish.magnitude);
                 heading = Vector3.RotateTowards(heading, wish.normalized, maxTurn, 0f);
                 heading.y = 0f;
@@ -104,19 +104,19 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
 
             // The target speed is at least 11 m/s. A moveSpeed of 8 gives 12.8.
             float target = Mathf.Max(
-                11f,
-                characterBody.moveSpeed * 1.6f);
+                LucanaStaticValues.glideMinSpeed,
+                characterBody.moveSpeed * LucanaStaticValues.glideSpeedScale);
 
             // Speed changes by at most 12 m/s each second, so going from 0 to 11 takes about 0.9
             // s.
             speed = Mathf.MoveTowards(speed, target,
-                12f * dt);
+                LucanaStaticValues.glideSpeedEase * dt);
 
             // Vertical speed eases toward -4 m/s at 40 m/s². A -20 m/s fall settles in 0.4 s, and
             // any upward speed is pulled down the same way.
             float descent = Mathf.MoveTowards(characterMotor.velocity.y,
-                -4f,
-                40f * dt);
+                -LucanaStaticValues.glideSinkSpeed,
+                LucanaStaticValues.glideCatchRate * dt);
 
             characterMotor.velocity = heading * speed + Vector3.up * descent;
 

@@ -17,9 +17,9 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
             // The sound string is left null because the volley sound is played through LucanaAudio
             // in FireProjectile.
             attackSoundString = null;
-            baseDuration = 0.8f;
+            baseDuration = LucanaStaticValues.plumeKnivesBaseDuration;
             baseDelayBeforeFiringProjectile = 0f;
-            damageCoefficient = 1f;
+            damageCoefficient = LucanaStaticValues.plumeKnivesDamageCoefficient;
             force = 40f;
             projectilePitchBonus = 0f;
             minSpread = 0f;
@@ -47,7 +47,7 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
             Ray aimRay = ModifyProjectileAimRay(GetAimRay());
             // A single crit roll is shared by all five knives.
             bool crit = RollCrit();
-            int count = 5;
+            int count = LucanaStaticValues.plumeKnivesCount;
             float spread = 10f;
             Quaternion baseRotation = Util.QuaternionSafeLookRotation(aimRay.direction);
             float fireDamage = damageCoefficient * damageStat;
@@ -97,7 +97,7 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
             Vector3 direction = aimRay.direction.sqrMagnitude > 0.0001f ? aimRay.direction.normalized : transform.forward;
             // The value stays at 100 when the prefab has no ProjectileSimple or its speed is 1 or
             // less.
-            float muzzleSpeed = 100f;
+            float muzzleSpeed = LucanaStaticValues.plumeKnivesSpeed;
             if (projectilePrefab)
             {
                 var projectile = projectilePrefab.GetComponent<ProjectileSimple>();

@@ -13,13 +13,13 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
     /// </summary>
     public class RingOfRetaliation : BaseSkillState
     {
-        public static float duration = 5f;
+        public static float duration = LucanaStaticValues.ringDuration;
 
-        public static float radius = 6f;
-        public static float tickInterval = 0.25f;
-        public static float perTargetHitInterval = 1f;
-        public static float damageCoefficient = 3f;
-        public static float procCoefficient = 1f;
+        public static float radius = LucanaStaticValues.ringRadius;
+        public static float tickInterval = LucanaStaticValues.ringTickInterval;
+        public static float perTargetHitInterval = LucanaStaticValues.ringPerTargetHitInterval;
+        public static float damageCoefficient = LucanaStaticValues.ringDamageCoefficient;
+        public static float procCoefficient = LucanaStaticValues.ringProcCoefficient;
 
         private LucanaRingVisual ringVisual;
 
@@ -183,7 +183,7 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
             if (!health || !health.alive || !health.body)
                 return;
             // The heal is 10% of maximum health, so 110 max health heals 11.
-            float amount = health.body.maxHealth * 0.1f;
+            float amount = health.body.maxHealth * LucanaStaticValues.ringHealFraction;
             if (amount <= 0f)
                 return;
             health.Heal(amount, default, true);

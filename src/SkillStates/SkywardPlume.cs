@@ -11,7 +11,7 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
     /// </summary>
     public class SkywardPlume : BaseSkillState
     {
-        public static float duration = 0.2f;
+        public static float duration = LucanaStaticValues.skywardPlumeDuration;
 
         public override void OnEnter()
         {
@@ -33,12 +33,12 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
                     inflictor = gameObject,
                     teamIndex = GetTeam(),
                     position = center,
-                    radius = 8f,
+                    radius = LucanaStaticValues.skywardPlumeRadius,
                     falloffModel = BlastAttack.FalloffModel.None,
                     losType = BlastAttack.LoSType.None,
-                    baseDamage = 3f * damageStat,
-                    baseForce = 1500f,
-                    bonusForce = Vector3.up * 600f,
+                    baseDamage = LucanaStaticValues.skywardPlumeDamageCoefficient * damageStat,
+                    baseForce = LucanaStaticValues.skywardPlumeForce,
+                    bonusForce = Vector3.up * LucanaStaticValues.skywardPlumeUpForce,
                     crit = RollCrit(),
                     procCoefficient = 1f,
                     damageType = DamageTypeCombo.GenericUtility,
@@ -52,7 +52,7 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
                 // speed is replaced with 34, and horizontal speed is kept.
                 characterMotor.Motor.ForceUnground(0.1f);
                 Vector3 velocity = characterMotor.velocity;
-                velocity.y = 34f;
+                velocity.y = LucanaStaticValues.skywardPlumeLaunchSpeed;
                 characterMotor.velocity = velocity;
             }
         }

@@ -12,9 +12,9 @@ namespace LucanaMod.Survivors.Lucana.SkillStates
     /// </summary>
     public class StarPulse : BaseSkillState
     {
-        public static float duration = 0.15f;
-        public static float distance = 15f;
-        public static float invulnerabilityDuration = 0.3f;
+        public static float duration = LucanaStaticValues.starPulseDuration;
+        public static float distance = LucanaStaticValues.starPulseDistance;
+        public static float invulnerabilityDuration = LucanaStaticValues.starPulseInvulnerabilityDuration;
 
         public static string beginSoundString = "Play_huntress_shift_mini_blink";
         public static string endSoundString = "Play_huntress_shift_end";

@@ -369,7 +369,7 @@ namespace LucanaMod.Survivors.Lucana
             {
                 eclipseScatterPrefab = LucanaVoidCollapse.Create(
                     "LucanaEclipseScatter", LucanaCollapsePalette.Eclipse,
-                    6f, false, false);
+                    LucanaStaticValues.eclipseScatterRadius, false, false);
                 RegisterEffect(eclipseScatterPrefab, 2.6f);
                 Log.Info("Eclipse Aria scatter registered.");
             }
@@ -679,8 +679,8 @@ namespace LucanaMod.Survivors.Lucana
             ProjectileSimple simple = chakramProjectilePrefab.GetComponent<ProjectileSimple>();
             if (!simple) simple = chakramProjectilePrefab.AddComponent<ProjectileSimple>();
             // 120 units/s for 2 s gives at most 240 units of flight.
-            simple.desiredForwardSpeed = 120f;
-            simple.lifetime = 2f;
+            simple.desiredForwardSpeed = LucanaStaticValues.chakramSpeed;
+            simple.lifetime = LucanaStaticValues.chakramLifetime;
 
             Rigidbody body = chakramProjectilePrefab.GetComponent<Rigidbody>();
             // Gravity off, so the disc flies straight.
@@ -775,7 +775,7 @@ namespace LucanaMod.Survivors.Lucana
 
             // 100 units/s for 0.25 s is 25 units of reach. The ghost is a plume-tinted copy at
             // 0.55 scale, not looped.
-            ConfigureBolt(plumeKnivesProjectilePrefab, 100f, 0.25f, plumeTint, 0.55f,
+            ConfigureBolt(plumeKnivesProjectilePrefab, LucanaStaticValues.plumeKnivesSpeed, LucanaStaticValues.plumeKnivesLifetime, plumeTint, 0.55f,
                 "LucanaPlumeKnivesGhost", false);
             plumeKnivesProjectilePrefab.AddComponent<LucanaBrandOnHit>();
         }
@@ -804,7 +804,7 @@ namespace LucanaMod.Survivors.Lucana
 
             const float endLifetime = 18f;
             // 70 units/s for up to 18 s is at most 1260 units of flight.
-            ConfigureBolt(despairParadoxProjectilePrefab, 70f, endLifetime, paradoxTint, 0.35f, "LucanaDespairParadoxGhost", true);
+            ConfigureBolt(despairParadoxProjectilePrefab, LucanaStaticValues.despairParadoxSpeed, endLifetime, paradoxTint, 0.35f, "LucanaDespairParadoxGhost", true);
 
             if (!despairParadoxProjectilePrefab.GetComponent<LucanaDespairParadoxWell>())
             {

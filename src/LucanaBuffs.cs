@@ -37,7 +37,7 @@ namespace LucanaMod.Survivors.Lucana
 
             // DotAPI ticks every 0.5s for 0.25× damage, so a brand deals 0.5× damage per second,
             // the 50% the skill text shows.
-            brandDotIndex = DotAPI.RegisterDotDef(0.5f, 0.25f, DamageColorIndex.Fragile, brandBuff);
+            brandDotIndex = DotAPI.RegisterDotDef(LucanaStaticValues.brandTickInterval, 0.25f, DamageColorIndex.Fragile, brandBuff);
         }
 
         private static Sprite LoadVanillaBuffIcon(string path)

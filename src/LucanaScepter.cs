@@ -126,7 +126,7 @@ namespace LucanaMod.Survivors.Lucana
                     if (!dots) continue;
                     foreach (DotController.DotStack dot in dots.dotStackList)
                         if (dot.dotIndex == LucanaBuffs.brandDotIndex)
-                            dot.timer = Mathf.Max(dot.timer, 5f);
+                            dot.timer = Mathf.Max(dot.timer, LucanaStaticValues.brandDuration);
                 }
                 return;
             }

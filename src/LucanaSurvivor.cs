@@ -369,7 +369,7 @@ namespace LucanaMod.Survivors.Lucana
                 activationStateMachineName = "Ring",
                 interruptPriority = EntityStates.InterruptPriority.Skill,
 
-                baseRechargeInterval = 8f,
+                baseRechargeInterval = LucanaStaticValues.ringCooldown,
                 baseMaxStock = 1,
 
                 rechargeStock = 1,
@@ -409,7 +409,7 @@ namespace LucanaMod.Survivors.Lucana
                 activationStateMachineName = "Body",
                 interruptPriority = EntityStates.InterruptPriority.PrioritySkill,
 
-                baseRechargeInterval = 3f,
+                baseRechargeInterval = LucanaStaticValues.starPulseCooldown,
                 baseMaxStock = 1,
 
                 rechargeStock = 1,
@@ -439,7 +439,7 @@ namespace LucanaMod.Survivors.Lucana
                 activationStateMachineName = "Body",
                 interruptPriority = EntityStates.InterruptPriority.PrioritySkill,
 
-                baseRechargeInterval = 6f,
+                baseRechargeInterval = LucanaStaticValues.skywardPlumeCooldown,
                 baseMaxStock = 1,
 
                 rechargeStock = 1,
@@ -480,7 +480,7 @@ namespace LucanaMod.Survivors.Lucana
                 interruptPriority = EntityStates.InterruptPriority.Skill,
 
                 baseMaxStock = 1,
-                baseRechargeInterval = 3f,
+                baseRechargeInterval = LucanaStaticValues.eclipseCooldown,
 
                 rechargeStock = 1,
                 requiredStock = 1,
@@ -528,7 +528,7 @@ namespace LucanaMod.Survivors.Lucana
                 activationStateMachineName = "Paradox",
                 interruptPriority = EntityStates.InterruptPriority.Any,
 
-                baseRechargeInterval = 10f,
+                baseRechargeInterval = LucanaStaticValues.despairParadoxCooldown,
                 baseMaxStock = 1,
 
                 rechargeStock = 1,
@@ -721,7 +721,7 @@ namespace LucanaMod.Survivors.Lucana
                     victimObject = report.victim.gameObject,
                     attackerObject = attacker.gameObject,
                     dotIndex = LucanaBuffs.brandDotIndex,
-                    duration = 5f,
+                    duration = LucanaStaticValues.brandDuration,
                     damageMultiplier = 1f,
                     maxStacksFromAttacker = 1
                 };

@@ -159,16 +159,16 @@ namespace LucanaMod.Survivors.Lucana.Components
             {
                 // Timeline from spawn: armed at 0.62 s, timer collapse at 0.62 + 7.7 = 8.32 s,
                 // explosion 0.3 s later at 8.62 s. Nothing pulls or collapses before arming.
-                if (age < 0.62f) return;
+                if (age < LucanaStaticValues.despairParadoxArriveDelay) return;
                 Arm();
             }
             if (detonated) return;
 
             if (NetworkServer.active) Pull();
-            float collapseAge = age - 0.62f;
-            if (!collapsing && collapseAge >= 7.7f)
+            float collapseAge = age - LucanaStaticValues.despairParadoxArriveDelay;
+            if (!collapsing && collapseAge >= LucanaStaticValues.despairParadoxMergeTime)
                 BeginCollapse("timer");
-            if (collapsing && age - collapseAt >= 0.3f)
+            if (collapsing && age - collapseAt >= LucanaStaticValues.despairParadoxCollapseTime)
                 Explode(collapseReason);
         }
 
@@ -246,7 +246,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             }
             lastPosition = position;
 
-            if (Vector3.Distance(origin, position) >= 30f)
+            if (Vector3.Distance(origin, position) >= LucanaStaticValues.despairParadoxTravelDistance)
             {
                 StopMoving();
                 return;
@@ -408,7 +408,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                 // for the log.
                 int found = team == TeamIndex.None
                     ? 0
-                    : CollectEnemies(8f);
+                    : CollectEnemies(LucanaStaticValues.despairParadoxBlastRadius);
                 List<HealthComponent> victims = CopyVictims();
                 Vector3 core = ownerBody ? ownerBody.corePosition : Vector3.zero;
                 float ownerDistance = ownerBody
@@ -419,7 +419,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                     " orb=" + transform.position +
                     " owner=" + (ownerBody ? core.ToString() : "null") +
                     " ownerDist=" + ownerDistance.ToString("0.0") +
-                    " radius=" + 8f.ToString("0") +
+                    " radius=" + LucanaStaticValues.despairParadoxBlastRadius.ToString("0") +
                     " falloff=None search=" + found +
                     " " + DescribeHurtBoxes();
                 // No falloff and no line-of-sight check, so every enemy within 8 m takes full
@@ -430,7 +430,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                     inflictor = gameObject,
                     teamIndex = team,
                     position = transform.position,
-                    radius = 8f,
+                    radius = LucanaStaticValues.despairParadoxBlastRadius,
                     falloffModel = BlastAttack.FalloffModel.None,
                     losType = BlastAttack.LoSType.None,
                     baseDamage = damage,

@@ -47,7 +47,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             new SphereSearch
             {
                 origin = origin,
-                radius = 6f,
+                radius = LucanaStaticValues.eclipseScatterRadius,
                 mask = LayerIndex.entityPrecise.mask,
                 queryTriggerInteraction = QueryTriggerInteraction.UseGlobal
             }
@@ -76,7 +76,7 @@ namespace LucanaMod.Survivors.Lucana.Components
 
         private void FixedUpdate()
         {
-            const float duration = 0.2f;
+            const float duration = LucanaStaticValues.eclipseScatterPushTime;
             float dt = Time.fixedDeltaTime;
             // Each step applies the change in eased progress, so the steps add up to exactly 2 m.
             // Ease(0.5) = 0.75, so 1.5 m is covered in the first 0.1 s.
@@ -84,7 +84,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             age += dt;
             float current = Ease(Mathf.Clamp01(age / duration));
             // Ease-out (fast away, settling) over the duration, ~2m total along the push.
-            float step = (current - Ease(previous)) * 2f;
+            float step = (current - Ease(previous)) * LucanaStaticValues.eclipseScatterPushDistance;
             for (int i = 0; i < shoves.Count; i++)
             {
                 CharacterBody body = shoves[i].body;

@@ -198,9 +198,8 @@ namespace LucanaMod.Survivors.Lucana.Components
 
             float dt = Time.deltaTime;
             age += dt;
-            // BuildTears spreads tear openings over the same 7.7 seconds. If this duration changes
-            // alone, the tears still open at the old times.
-            float duration = 7.7f;
+            // BuildTears spreads tear openings over the same merge time.
+            float duration = LucanaStaticValues.despairParadoxMergeTime;
             if (!collapsing && age >= duration)
                 BeginCollapse();
             float d = Mathf.Clamp01(duration <= 0f ? 1f : age / duration);
@@ -317,7 +316,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             }
             if (!show)
                 return;
-            const float radius = 0.55f;
+            const float radius = LucanaStaticValues.despairParadoxPairRadius;
             // Angular speed rises from 0.7 to 7 turns per second, following the square of
             // closeness.
             pairAngle += Mathf.Lerp(0.7f, 7f, closeness * closeness) * 360f * dt;
@@ -697,8 +696,8 @@ namespace LucanaMod.Survivors.Lucana.Components
 
             // This matches UpdatePair at closeness 0 and angle 0, so the first frame does not
             // jump.
-            pairPositive.localPosition = pairSide * 0.55f;
-            pairOrb.localPosition = -pairSide * 0.55f;
+            pairPositive.localPosition = pairSide * LucanaStaticValues.despairParadoxPairRadius;
+            pairOrb.localPosition = -pairSide * LucanaStaticValues.despairParadoxPairRadius;
         }
 
         private static void PairTrail(Transform host, float width, Color color)
@@ -716,7 +715,7 @@ namespace LucanaMod.Survivors.Lucana.Components
 
         private void BuildTears(int ignore, Material material)
         {
-            float cycle = 7.7f;
+            float cycle = LucanaStaticValues.despairParadoxMergeTime;
             var taper = new AnimationCurve(
                 new Keyframe(0f, 0f),
                 new Keyframe(0.5f, 1f),

@@ -158,7 +158,7 @@ namespace LucanaMod.Survivors.Lucana.Components {
             // The positive orb waits to the right of the target; the void ball lands to its
             // left. Opposite sides so they do not overlap.
             Vector3 swap = PairSide(direction);
-            float offset = 0.55f;
+            float offset = LucanaStaticValues.despairParadoxPairRadius;
             landing = to - swap * offset;
             waiting = to + swap * offset;
             // This is 12% of the gate-to-landing distance, held between 0.4 and 1.6. A 5 m throw
@@ -415,8 +415,8 @@ namespace LucanaMod.Survivors.Lucana.Components {
             float delta = Time.deltaTime;
             age += delta;
 
-            const float GateOpenSeconds = 0.12f;
-            const float FlightSeconds = 0.5f;
+            const float GateOpenSeconds = LucanaStaticValues.despairParadoxGateOpen;
+            const float FlightSeconds = LucanaStaticValues.despairParadoxFlightTime;
             float scale;
             if (!landed) {
                 // Pops open with a slight overshoot, wobbles at full scale until the void
@@ -526,8 +526,7 @@ namespace LucanaMod.Survivors.Lucana.Components {
                 return;
             }
             // Appears a short lead before the void ball lands.
-            float MiniEmergentSeconds = 0.62f;
-            float holdAge = age - (MiniEmergentSeconds - MiniLeadSeconds);
+            float holdAge = age - (LucanaStaticValues.despairParadoxArriveDelay - MiniLeadSeconds);
             if (holdAge < 0f) {
                 return;
             }

@@ -95,9 +95,9 @@ namespace LucanaMod.Survivors.Lucana.Components
             CharacterModel characterModel = GetComponent<CharacterModel>();
             if (!characterModel) return;
 
-            // Equals FadeSeconds divided by the 86400 second duration (0.2 / 86400), so the
-            // overlay fades in over 0.2 s even though its curve spans a day.
-            float fade = 2.3148148148148147e-06f;
+            // FadeSeconds as a share of the 86400 second duration, so the overlay fades in over
+            // 0.2 s even though its curve spans a day.
+            float fade = FadeSeconds / (24f * 60f * 60f);
             TemporaryOverlayInstance overlay = TemporaryOverlayManager.AddOverlay(gameObject);
             // A day-long duration keeps the overlay up until FadeOverlays shortens it.
             overlay.duration = 24f * 60f * 60f;

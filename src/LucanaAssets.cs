@@ -811,15 +811,15 @@ namespace LucanaMod.Survivors.Lucana
                 despairParadoxProjectilePrefab.AddComponent<LucanaDespairParadoxWell>();
             }
 
-            ProjectileController chakramController =
+            ProjectileController controller =
                 despairParadoxProjectilePrefab.GetComponent<ProjectileController>();
-            if (chakramController)
+            if (controller)
             {
                 // With the ghost reference and every ghost address field cleared, the controller
                 // has no ghost to spawn.
-                chakramController.ghostPrefab = null;
-                ClearGhostAddresses(chakramController);
-                chakramController.allowPrediction = false;
+                controller.ghostPrefab = null;
+                ClearGhostAddresses(controller);
+                controller.allowPrediction = false;
             }
 
             // Renderers and lights are disabled, not destroyed, so the components stay on the

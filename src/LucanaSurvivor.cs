@@ -547,12 +547,12 @@ namespace LucanaMod.Survivors.Lucana
 
             //Surface the exact def in the log
             //(it's stockToConsume = 0 and mustKeyPress = true).
-            SkillDef ddDef = Components.LucanaEclipseForm.despairParadoxSkillDef;
-            Log.Info("Despair Paradox def stockToConsume=" + ddDef.stockToConsume
-                + " requiredStock=" + ddDef.requiredStock + " mustKeyPress=" + ddDef.mustKeyPress
-                + " recharge=" + ddDef.baseRechargeInterval + " resetOnUse=" + ddDef.resetCooldownTimerOnUse
-                + " cooldownOnEnd=" + ddDef.beginSkillCooldownOnSkillEnd
-                + " machine=" + ddDef.activationStateMachineName + " interrupt=" + ddDef.interruptPriority);
+            SkillDef paradoxDef = Components.LucanaEclipseForm.despairParadoxSkillDef;
+            Log.Info("Despair Paradox def stockToConsume=" + paradoxDef.stockToConsume
+                + " requiredStock=" + paradoxDef.requiredStock + " mustKeyPress=" + paradoxDef.mustKeyPress
+                + " recharge=" + paradoxDef.baseRechargeInterval + " resetOnUse=" + paradoxDef.resetCooldownTimerOnUse
+                + " cooldownOnEnd=" + paradoxDef.beginSkillCooldownOnSkillEnd
+                + " machine=" + paradoxDef.activationStateMachineName + " interrupt=" + paradoxDef.interruptPriority);
         }
 
         private void AddEclipseFormSkillDisplays()

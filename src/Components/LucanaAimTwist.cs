@@ -107,7 +107,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                     targetYaw = Mathf.Clamp(aimYaw, -YawRange, YawRange);
                     // Looking up gives a negative angle here. Pitch is clamped to ±60°.
                     targetPitch = Mathf.Clamp(-Mathf.Asin(Mathf.Clamp(local.y, -1f, 1f)) * Mathf.Rad2Deg,
-                        -60f, PitchRange);
+                        -PitchRange, PitchRange);
                 }
             }
 

@@ -89,14 +89,14 @@ public sealed class LucanaHoodSkin : MonoBehaviour
         var leftUpper = animator.GetBoneTransform(HumanBodyBones.LeftUpperLeg);
         var rightUpper = animator.GetBoneTransform(HumanBodyBones.RightUpperLeg);
         var hips = animator.GetBoneTransform(HumanBodyBones.Hips);
-        var chest = animator.GetBoneTransform(HumanBodyBones.Spine);
-        if (!leftUpper || !rightUpper || !hips || !chest)
+        var spine = animator.GetBoneTransform(HumanBodyBones.Spine);
+        if (!leftUpper || !rightUpper || !hips || !spine)
             return false;
-        var up = chest.position - hips.position;
-        var right = Vector3.Cross(rightUpper.position - leftUpper.position, up);
-        if (up.sqrMagnitude < 0.000001f || right.sqrMagnitude < 0.000001f)
+        var up = spine.position - hips.position;
+        var forward = Vector3.Cross(rightUpper.position - leftUpper.position, up);
+        if (up.sqrMagnitude < 0.000001f || forward.sqrMagnitude < 0.000001f)
             return false;
-        frame = Quaternion.LookRotation(right, up);
+        frame = Quaternion.LookRotation(forward, up);
         return true;
     }
 
@@ -260,10 +260,10 @@ public sealed class LucanaHoodSkin : MonoBehaviour
         .Select(renderer =>
         {
             var info = new CharacterModel.RendererInfo { renderer = renderer, defaultMaterial = renderer.sharedMaterial, defaultShadowCastingMode = renderer.shadowCastingMode, ignoreOverlays = false };
-            var array = typeof(CharacterModel.RendererInfo).GetField("defaultMaterials");
+            var defaultMaterialsField = typeof(CharacterModel.RendererInfo).GetField("defaultMaterials");
             // RendererInfo is a struct. SetValue writes into the box, which is then unboxed. If
             // the field is absent, only defaultMaterial is set.
-            if (array != null) { object boxed = info; array.SetValue(boxed, renderer.sharedMaterials); info = (CharacterModel.RendererInfo)boxed; }
+            if (defaultMaterialsField != null) { object boxed = info; defaultMaterialsField.SetValue(boxed, renderer.sharedMaterials); info = (CharacterModel.RendererInfo)boxed; }
             return info;
         }).ToArray();
 }

@@ -253,7 +253,7 @@ public class LucanaSpringBone : MonoBehaviour
         HashSet<Transform> seen = new HashSet<Transform>();
         StringBuilder report = new StringBuilder();
         LucanaHoodSkin hoodSkin = GetComponent<LucanaHoodSkin>();
-        bool cloakOnly = hoodSkin && hoodSkin.Noble;
+        bool noble = hoodSkin && hoodSkin.Noble;
 
         // Earlier groups claim bones first. A bone reached again from a later root is skipped
         // through seen.
@@ -264,7 +264,7 @@ public class LucanaSpringBone : MonoBehaviour
             "Wing.R.003", "Wing.R.013", "Wing.R.024", "Wing.L.003", "Wing.L.013", "Wing.L.024");
         AddGroup(built, seen, report, "tail", 1.0f, PendantDrag, 0f, TailHitRadius, true, TailRestBias, true, false, "Tail_Rt");
 
-        if (cloakOnly)
+        if (noble)
         {
             AddGroup(built, seen, report, "dress", 1.52184224f, 0.568f, PendantGravity, WingHitRadius, true, TailRestBias * 4f, true, false,
                 "LV_BackL_A_00", "LV_BackL_B_00", "LV_FrontL_A_01", "LV_FrontL_B_00",
@@ -297,7 +297,7 @@ public class LucanaSpringBone : MonoBehaviour
         AddBodySphere(body, animator, HumanBodyBones.Hips, "Hips", HipRadius);
         AddBodyCapsule(body, animator, HumanBodyBones.Spine, HumanBodyBones.Chest, "Spine", SpineRadius);
         AddBodyCapsule(body, animator, HumanBodyBones.Chest, HumanBodyBones.Neck, "Chest", ChestRadius);
-        if (cloakOnly)
+        if (noble)
         {
             AddNamedSphere(body, "LV_LegColliderL", NobleThighRadius);
             AddNamedSphere(body, "LV_LegColliderR", NobleThighRadius);
@@ -423,8 +423,8 @@ public class LucanaSpringBone : MonoBehaviour
 
             bool wing = groupName == "wings";
             // Wing and tail chains get ground clearance.
-            bool followFacing = wing || groupName == "tail";
-            int added = AddChain(built, seen, root, stiffness, drag, gravity, radius, collide, restBias, deflect, trackPose, wing, followFacing);
+            bool clearGround = wing || groupName == "tail";
+            int added = AddChain(built, seen, root, stiffness, drag, gravity, radius, collide, restBias, deflect, trackPose, wing, clearGround);
             report.Append(roots[i]).Append("=").Append(added);
         }
 
@@ -827,8 +827,8 @@ public class LucanaSpringBone : MonoBehaviour
                 next += (restTarget - next) * pull;
             }
 
-            float worldRadius = UniformScale(bone);
-            float pointRadius = joint.HitRadius * worldRadius;
+            float boneScale = UniformScale(bone);
+            float pointRadius = joint.HitRadius * boneScale;
             if (joint.Collide)
             {
                 // Push-out and the length clamp each undo the other, so they alternate a fixed six
@@ -905,7 +905,7 @@ public class LucanaSpringBone : MonoBehaviour
                 Vector3 actual = vector.sqrMagnitude > 0.0000001f ? vector.normalized : desiredDirection;
                 Vector3 capped = Vector3.RotateTowards(desiredDirection, actual, WingMaxDegrees * Mathf.Deg2Rad, 0f);
                 next = bone.position + capped * joint.Length;
-                float maxMove = WingMaxStep * worldRadius;
+                float maxMove = WingMaxStep * boneScale;
                 Vector3 move = next - tail;
                 if (maxMove > 0f && move.sqrMagnitude > maxMove * maxMove)
                 {
@@ -932,15 +932,15 @@ public class LucanaSpringBone : MonoBehaviour
             // next and not the other way round.
             joint.PrevTail = tail;
             joint.CurrentTail = next;
-            Quaternion parentWorld = parentWorldRotation * joint.LocalRotation;
-            Vector3 currentAxis = parentWorld * joint.BoneAxis;
+            Quaternion restWorldRotation = parentWorldRotation * joint.LocalRotation;
+            Vector3 currentAxis = restWorldRotation * joint.BoneAxis;
             Vector3 desired = next - bone.position;
             if (desired.sqrMagnitude > 0.0000001f)
             {
                 // Start from the rest orientation under the current parent and turn it so the bone
                 // axis points at the tail. The result does not depend on the rotation left from
                 // last frame.
-                bone.rotation = Quaternion.FromToRotation(currentAxis, desired) * parentWorld;
+                bone.rotation = Quaternion.FromToRotation(currentAxis, desired) * restWorldRotation;
                 float degrees = Vector3.Angle(currentAxis, desired);
                 if (degrees > maxDegrees)
                 {
@@ -1101,11 +1101,11 @@ public class LucanaSpringBone : MonoBehaviour
 
         Vector3 raised = RaiseTailToFloor(bone.position, nextTail, length, scale, floor);
         Vector3 raisedTip = TipPast(bone.position, raised, scale);
-        float floor2;
+        float raisedFloor;
         // The raised tip sits over different ground, so check and raise once more.
-        if (TryFloorY(raisedTip, hitRadius * scale, out floor2) && raisedTip.y < floor2)
+        if (TryFloorY(raisedTip, hitRadius * scale, out raisedFloor) && raisedTip.y < raisedFloor)
         {
-            raised = RaiseTailToFloor(bone.position, raised, length, scale, floor2);
+            raised = RaiseTailToFloor(bone.position, raised, length, scale, raisedFloor);
         }
         currentTail = currentTail + (raised - nextTail);
         nextTail = raised;
@@ -1207,16 +1207,16 @@ public class LucanaSpringBone : MonoBehaviour
             float radius = col.Radius * UniformScale(col.Bone) + pointRadius;
             Vector3 nearest = ClosestOnCollider(col, point);
             Vector3 offset = point - nearest;
-            float distance2 = offset.sqrMagnitude;
-            if (distance2 >= radius * radius)
+            float distanceSquared = offset.sqrMagnitude;
+            if (distanceSquared >= radius * radius)
             {
                 continue;
             }
 
             Vector3 normal;
-            if (distance2 > 0.0000001f)
+            if (distanceSquared > 0.0000001f)
             {
-                normal = offset * (1f / Mathf.Sqrt(distance2));
+                normal = offset * (1f / Mathf.Sqrt(distanceSquared));
             }
             else if (prefer.sqrMagnitude > 0.0000001f)
             {

@@ -193,10 +193,10 @@ namespace LucanaMod.Survivors.Lucana.Components
 
         private float LeanDegrees(Vector3 axis)
         {
-            Vector3 g = Vector3.ProjectOnPlane(axis, Vector3.up);
-            if (g.sqrMagnitude < 0.0001f) return 0f;
-            g.Normalize();
-            return Mathf.Asin(Mathf.Clamp(Vector3.Dot(hips.up, g), -1f, 1f)) * Mathf.Rad2Deg;
+            Vector3 flatAxis = Vector3.ProjectOnPlane(axis, Vector3.up);
+            if (flatAxis.sqrMagnitude < 0.0001f) return 0f;
+            flatAxis.Normalize();
+            return Mathf.Asin(Mathf.Clamp(Vector3.Dot(hips.up, flatAxis), -1f, 1f)) * Mathf.Rad2Deg;
         }
 
         private static bool EulerOff(Vector3 euler)

@@ -95,8 +95,8 @@ namespace LucanaMod.Survivors.Lucana.Components
         {
             var effect = GetComponent<EffectComponent>();
             // Falls back to forward when there is no effect component or no effect data.
-            Vector3 hand = (bool)effect && effect.effectData != null ? effect.effectData.rotation * Vector3.forward : Vector3.forward;
-            pairSide = LucanaParadoxCast.PairSide(hand);
+            Vector3 flight = (bool)effect && effect.effectData != null ? effect.effectData.rotation * Vector3.forward : Vector3.forward;
+            pairSide = LucanaParadoxCast.PairSide(flight);
             transform.rotation = Quaternion.identity;
             Build();
         }

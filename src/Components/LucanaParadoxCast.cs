@@ -157,10 +157,10 @@ namespace LucanaMod.Survivors.Lucana.Components {
             direction.Normalize();
             // The positive orb waits to the right of the target; the void ball lands to its
             // left. Opposite sides so they do not overlap.
-            Vector3 swap = PairSide(direction);
+            Vector3 side = PairSide(direction);
             float offset = LucanaStaticValues.despairParadoxPairRadius;
-            landing = to - swap * offset;
-            waiting = to + swap * offset;
+            landing = to - side * offset;
+            waiting = to + side * offset;
             // This is 12% of the gate-to-landing distance, held between 0.4 and 1.6. A 5 m throw
             // gives 0.6, anything under about 3.3 m gives 0.4, and anything over about 13.3 m
             // gives 1.6.

@@ -580,8 +580,7 @@ internal static class LucanaParadoxMaterials
             float alpha = Mathf.Clamp01(ring * (0.55f + 0.45f * bias) + inner * 0.25f);
             // Bias goes into the colour as well as the alpha, so the weak sides are dimmer as well
             // as fainter.
-            var c = new Color(bias, bias, bias, alpha);
-            return c;
+            return new Color(bias, bias, bias, alpha);
         });
         return discTex;
     }

@@ -223,17 +223,17 @@ namespace LucanaMod.Survivors.Lucana.Components
             shown = EaseOutCubic(Mathf.Clamp01(age / SpawnSeconds));
             // Meshes and lines fade in over the first 0.1 s, while the scale eases in over the
             // full 0.3 s.
-            float spin = Mathf.Clamp01(age / 0.10f);
+            float fadeIn = Mathf.Clamp01(age / 0.10f);
             // Pulse decays linearly to zero in 0.12 s, and gleam squares it for a sharper falloff.
             // After 0.06 s pulse is 0.5 and gleam is 0.25.
             pulse = Mathf.Max(0f, pulse - dt / 0.12f);
             float gleam = pulse * pulse;
             float breathe = 0.8f + 0.2f * Mathf.Sin(Time.time * 5.4f);
-            Paint(shown, spin, spin, gleam);
+            Paint(shown, fadeIn, fadeIn, gleam);
             // This runs after Paint, so its breathing alpha replaces the wall alpha Paint just
             // set. breathe swings between 0.6 and 1.0 at 5.4 rad/s, roughly one cycle every 1.16
             // s.
-            TintWall(spin * breathe * (1f + 0.55f * gleam));
+            TintWall(fadeIn * breathe * (1f + 0.55f * gleam));
             Spin(dt);
             PaintFlash();
             // Motes start once, after the spawn growth ends. Pulse cannot emit motes before this.
@@ -804,8 +804,8 @@ namespace LucanaMod.Survivors.Lucana.Components
                 float r = arcRadius * (1f - 0.05f * (1f - p));
                 // The height starts at -rise/2, arches through the middle and ends at 0. For rise
                 // 0.16 this is -0.08, then 0.12 at the midpoint, then 0.
-                float rise2 = rise * Mathf.Sin(p * Mathf.PI) - rise * 0.5f * (1f - p);
-                line.SetPosition(i, new Vector3(Mathf.Cos(rad) * r, rise2, Mathf.Sin(rad) * r));
+                float height = rise * Mathf.Sin(p * Mathf.PI) - rise * 0.5f * (1f - p);
+                line.SetPosition(i, new Vector3(Mathf.Cos(rad) * r, height, Mathf.Sin(rad) * r));
             }
             stormLines.Add(line);
         }

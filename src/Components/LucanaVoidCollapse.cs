@@ -134,7 +134,7 @@ namespace LucanaMod.Survivors.Lucana.Components
 
         static float MeasuredExtent(GameObject clone)
         {
-            float scale = 0f;
+            float extent = 0f;
             foreach (var system in clone.GetComponentsInChildren<ParticleSystem>(true))
             {
                 var main = system.main; var shape = system.shape;
@@ -143,23 +143,23 @@ namespace LucanaMod.Survivors.Lucana.Components
                 // Travel is counted only over the first 0.4 s of life, so a long-lived fast
                 // particle does not inflate the size. Example: speed 10 and lifetime 2 give 10 ×
                 // 0.4 = 4 units.
-                float speed = Mathf.Max(0f, CurveMax(main.startSpeed)) * Mathf.Clamp(life, 0f, 0.4f);
+                float travel = Mathf.Max(0f, CurveMax(main.startSpeed)) * Mathf.Clamp(life, 0f, 0.4f);
                 float emitter = shape.enabled ? shape.radius : 0f;
                 float pathScale = system.transform.lossyScale.x;
                 if (pathScale < 0.01f) pathScale = 1f;
                 // Edge estimate is emitter radius plus early travel plus half a particle, times
                 // the system's world x-scale. Example: radius 1, travel 4, size 2 at scale 1 give
                 // (1 + 4 + 1) × 1 = 6.
-                float candidate = (emitter + speed + particle * 0.5f) * pathScale;
-                if (candidate > scale) scale = candidate;
+                float candidate = (emitter + travel + particle * 0.5f) * pathScale;
+                if (candidate > extent) extent = candidate;
             }
             foreach (var renderer in clone.GetComponentsInChildren<Renderer>(true))
             {
                 if (!renderer || renderer is ParticleSystemRenderer) continue;
                 float candidate = renderer.bounds.extents.magnitude;
-                if (candidate > scale) scale = candidate;
+                if (candidate > extent) extent = candidate;
             }
-            return scale;
+            return extent;
         }
 
         static float CurveMax(ParticleSystem.MinMaxCurve curve)
@@ -184,14 +184,14 @@ namespace LucanaMod.Survivors.Lucana.Components
             {
                 // Bright parts are picked by name, so a renderer or system whose name contains one
                 // of the keywords takes the bright pair and all others take the dark pair.
-                bool second = IsBright(system.name);
+                bool isBright = IsBright(system.name);
                 var main = system.main;
-                main.startColor = new ParticleSystem.MinMaxGradient(second ? bright : dark, second ? brightSecond : darkSecond);
+                main.startColor = new ParticleSystem.MinMaxGradient(isBright ? bright : dark, isBright ? brightSecond : darkSecond);
             }
             foreach (var renderer in clone.GetComponentsInChildren<Renderer>(true))
             {
-                bool second = IsBright(renderer.name);
-                Color tint = second ? brightSecond : darkSecond;
+                bool isBright = IsBright(renderer.name);
+                Color tint = isBright ? brightSecond : darkSecond;
                 // Reading materials gives per-renderer instances, so the game's shared materials
                 // stay untouched. The array is a copy, which is why it is written back afterwards.
                 var materials = renderer.materials;
@@ -343,8 +343,8 @@ namespace LucanaMod.Survivors.Lucana.Components
             {
                 for (int x = 0; x < 64; x++)
                 {
-                    float radius = Vector2.Distance(new Vector2(x, y), new Vector2(center, center)) / center;
-                    float alpha = Mathf.Clamp01(1f - radius);
+                    float distance = Vector2.Distance(new Vector2(x, y), new Vector2(center, center)) / center;
+                    float alpha = Mathf.Clamp01(1f - distance);
                     alpha *= alpha;
                     texture.SetPixel(x, y, new Color(1f, 1f, 1f, alpha));
                 }
@@ -588,8 +588,8 @@ namespace LucanaMod.Survivors.Lucana.Components
 
         static void Glitter(Transform parent, LucanaCollapsePalette palette, float radius)
         {
-            var clone = Particles(parent, "Glitter", glowMaterial, palette, false, 1.1f, 0.07f, 42, radius * 0.75f, 0.5f);
-            var system = clone.GetComponent<ParticleSystem>();
+            var glitter = Particles(parent, "Glitter", glowMaterial, palette, false, 1.1f, 0.07f, 42, radius * 0.75f, 0.5f);
+            var system = glitter.GetComponent<ParticleSystem>();
             var main = system.main;
             main.startLifetime = new ParticleSystem.MinMaxCurve(0.6f, 1.2f);
             // Speeds scale with radius. Radius 8 gives 2.8 to 6.8 units/s.

@@ -218,12 +218,12 @@ namespace LucanaMod.Survivors.Lucana.Components
                 // up to the current point and then drops to zero. An elapsed time of 10 s gives a
                 // duration of 10.2 and a hold key at about 0.98.
                 overlay.duration = elapsed + FadeSeconds;
-                float critical = overlay.duration <= 0f
+                float holdUntil = overlay.duration <= 0f
                     ? 0f
                     : Mathf.Clamp01(elapsed / overlay.duration);
                 overlay.alphaCurve = new AnimationCurve(
                     new Keyframe(0f, 1f),
-                    new Keyframe(critical, 1f),
+                    new Keyframe(holdUntil, 1f),
                     new Keyframe(1f, 0f));
                 overlay.destroyComponentOnEnd = true;
                 overlay.destroyObjectOnEnd = false;

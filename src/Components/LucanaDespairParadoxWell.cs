@@ -204,11 +204,11 @@ namespace LucanaMod.Survivors.Lucana.Components
                 team = ownerBody.teamComponent.teamIndex;
             else
             {
-                TeamFilter filterFromController = controller && controller.teamFilter
+                TeamFilter teamFilter = controller && controller.teamFilter
                     ? controller.teamFilter
                     : GetComponent<TeamFilter>();
-                if (filterFromController && filterFromController.teamIndex != TeamIndex.None)
-                    team = filterFromController.teamIndex;
+                if (teamFilter && teamFilter.teamIndex != TeamIndex.None)
+                    team = teamFilter.teamIndex;
             }
 
             RoR2.Projectile.ProjectileDamage projectileDamage =
@@ -343,17 +343,17 @@ namespace LucanaMod.Survivors.Lucana.Components
                 if (health.body.isChampion || (motor && motor.mass >=
                         LucanaEclipseForm.ParadoxHeavyPullMass))
                     acceleration *= LucanaEclipseForm.ParadoxHeavyPullMultiplier;
-                Vector3 acceleration3 = toWell / distance * acceleration;
+                Vector3 pull = toWell / distance * acceleration;
                 if (motor)
                 {
                     PhysForceInfo gravity = PhysForceInfo.Create();
                     // The force is scaled by motor mass, at least 1, so heavier targets get a
                     // matching push.
-                    gravity.force = acceleration3 * Mathf.Max(1f, motor.mass);
+                    gravity.force = pull * Mathf.Max(1f, motor.mass);
                     gravity.ignoreGroundStick = true;
                     gravity.doNotExceed = true;
                     motor.ApplyForceImpulse(ref gravity);
-                    motor.rootMotion += acceleration3 * deltaTime;
+                    motor.rootMotion += pull * deltaTime;
                 }
                 else if (health.body.rigidbody)
                 {
@@ -362,9 +362,9 @@ namespace LucanaMod.Survivors.Lucana.Components
                     // reduced. A pull of 10 with a speed of 4 toward the well adds 6; a speed of
                     // 12 adds nothing.
                     Vector3 alongGravity = Vector3.Project(body.velocity,
-                        acceleration3.normalized);
-                    Vector3 missing = acceleration3 - alongGravity;
-                    if (Vector3.Dot(missing, acceleration3) > 0f)
+                        pull.normalized);
+                    Vector3 missing = pull - alongGravity;
+                    if (Vector3.Dot(missing, pull) > 0f)
                         body.velocity += missing;
                 }
             }

@@ -92,19 +92,19 @@ namespace LucanaMod.Survivors.Lucana.Components
             }
             if (!burstOn && age >= burstDelay) BeginBurst();
             if (!burstOn) return;
-            float b = age - burstDelay;
+            float sinceBurst = age - burstDelay;
             if (shell)
             {
-                float se = Mathf.Clamp01(b / ShellTime);
+                float se = Mathf.Clamp01(sinceBurst / ShellTime);
                 // Ease-out: fast growth that slows near full radius.
                 float eased = 1f - (1f - se) * (1f - se);
                 shell.localScale = Vector3.one * Mathf.Lerp(0.4f, radius, eased);
-                float burstAlpha = (1f - Mathf.Clamp01(b / 0.55f)) * 0.5f;
+                float burstAlpha = (1f - Mathf.Clamp01(sinceBurst / 0.55f)) * 0.5f;
                 Tint(shellRenderer, WithAlpha(palette.shell, burstAlpha));
             }
             if (core)
             {
-                float u = Mathf.Clamp01(b / FlashTime);
+                float u = Mathf.Clamp01(sinceBurst / FlashTime);
                 // Alpha rises to 1 at the middle of FlashTime and falls back to 0 at the end.
                 float alpha = Mathf.Sin(u * Mathf.PI);
                 core.localScale = Vector3.one * Mathf.Lerp(0.6f, radius * 0.55f, u);
@@ -112,12 +112,12 @@ namespace LucanaMod.Survivors.Lucana.Components
             }
             if (ring && !orbs)
             {
-                float q = Mathf.Clamp01(b / SoftRingTime);
+                float q = Mathf.Clamp01(sinceBurst / SoftRingTime);
                 float inv = 1f - q;
                 // Cubic ease-out to twice the radius. The ring fades in over 0.04 s, its edge
                 // fades over the second half, and it is hidden once done.
                 float scale = radius * 2f * (1f - inv * inv * inv);
-                float fade = Mathf.Clamp01(b / 0.04f);
+                float fade = Mathf.Clamp01(sinceBurst / 0.04f);
                 float edge = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.5f, 1f, q));
                 ring.position = ground;
                 ring.rotation = Quaternion.identity;
@@ -127,7 +127,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             }
             else if (ring)
             {
-                float p = Mathf.Clamp01(b / RingTime);
+                float p = Mathf.Clamp01(sinceBurst / RingTime);
                 float eased = 1f - (1f - p) * (1f - p);
                 float scale = Mathf.Lerp(0.6f, radius * 2f, eased);
                 ring.position = ground;
@@ -137,9 +137,9 @@ namespace LucanaMod.Survivors.Lucana.Components
             }
             if (flash)
             {
-                flash.enabled = b < 0.34f;
+                flash.enabled = sinceBurst < 0.34f;
                 // Intensity falls from 7 to 0 over 0.34 s, then the light is turned off.
-                if (flash.enabled) flash.intensity = Mathf.Lerp(7f, 0f, b / 0.34f);
+                if (flash.enabled) flash.intensity = Mathf.Lerp(7f, 0f, sinceBurst / 0.34f);
             }
         }
 

@@ -60,8 +60,8 @@ namespace LucanaMod.Survivors.Lucana.Components {
             // hand. The ghost follows this transform.
             if (pc.owner && UnityEngine.Networking.NetworkServer.active && !pc.isPrediction && !pc.ghost && pc.ghostPrefab)
             {
-                GameObject g = Instantiate(pc.ghostPrefab, transform.position, transform.rotation);
-                var ghost = g.GetComponent<RoR2.Projectile.ProjectileGhostController>();
+                GameObject ghostObject = Instantiate(pc.ghostPrefab, transform.position, transform.rotation);
+                var ghost = ghostObject.GetComponent<RoR2.Projectile.ProjectileGhostController>();
                 if (ghost)
                 {
                     ghost.authorityTransform = transform;
@@ -389,18 +389,17 @@ namespace LucanaMod.Survivors.Lucana.Components {
         {
             if (sharedMesh) return sharedMesh;
             int n = Samples;
-            var v = new Vector3[n * 4];
+            var vertices = new Vector3[n * 4];
             for (int i = 0; i < n; i++)
             {
-                float a = i / (float)n * Mathf.PI * 2f;
-                float cosA = Mathf.Cos(a), sinA = Mathf.Sin(a);
-                float outer = OuterRadius;
-                v[i] = new Vector3(cosA * outer, sinA * outer, HalfThickness);
-                v[n + i] = new Vector3(cosA * InnerRadius, sinA * InnerRadius, HalfThickness);
-                v[n * 2 + i] = new Vector3(cosA * outer, sinA * outer, -HalfThickness);
-                v[n * 3 + i] = new Vector3(cosA * InnerRadius, sinA * InnerRadius, -HalfThickness);
+                float angle = i / (float)n * Mathf.PI * 2f;
+                float cosA = Mathf.Cos(angle), sinA = Mathf.Sin(angle);
+                vertices[i] = new Vector3(cosA * OuterRadius, sinA * OuterRadius, HalfThickness);
+                vertices[n + i] = new Vector3(cosA * InnerRadius, sinA * InnerRadius, HalfThickness);
+                vertices[n * 2 + i] = new Vector3(cosA * OuterRadius, sinA * OuterRadius, -HalfThickness);
+                vertices[n * 3 + i] = new Vector3(cosA * InnerRadius, sinA * InnerRadius, -HalfThickness);
             }
-            var t = new System.Collections.Generic.List<int>(n * 24);
+            var triangles = new System.Collections.Generic.List<int>(n * 24);
             for (int i = 0; i < n; i++)
             {
                 // Wraps the last segment back to vertex 0 to close the ring.
@@ -408,20 +407,20 @@ namespace LucanaMod.Survivors.Lucana.Components {
                 int outerFront = i, innerFront = n + i, outerBack = n * 2 + i, innerBack = n * 3 + i;
                 int outerFrontNext = next, innerFrontNext = n + next, outerBackNext = n * 2 + next, innerBackNext = n * 3 + next;
 
-                AddTri(t, outerFront, innerFront, innerFrontNext);
-                AddTri(t, outerFront, innerFrontNext, outerFrontNext);
+                AddTri(triangles, outerFront, innerFront, innerFrontNext);
+                AddTri(triangles, outerFront, innerFrontNext, outerFrontNext);
 
-                AddTri(t, innerBack, outerBack, outerBackNext);
-                AddTri(t, innerBack, outerBackNext, innerBackNext);
+                AddTri(triangles, innerBack, outerBack, outerBackNext);
+                AddTri(triangles, innerBack, outerBackNext, innerBackNext);
 
-                AddTri(t, outerFront, outerFrontNext, outerBackNext);
-                AddTri(t, outerFront, outerBackNext, outerBack);
-                AddTri(t, innerFront, innerBack, innerBackNext);
-                AddTri(t, innerFront, innerBackNext, innerFrontNext);
+                AddTri(triangles, outerFront, outerFrontNext, outerBackNext);
+                AddTri(triangles, outerFront, outerBackNext, outerBack);
+                AddTri(triangles, innerFront, innerBack, innerBackNext);
+                AddTri(triangles, innerFront, innerBackNext, innerFrontNext);
             }
             sharedMesh = new Mesh { name = "meshLucanaChakram" };
-            sharedMesh.vertices = v;
-            sharedMesh.triangles = t.ToArray();
+            sharedMesh.vertices = vertices;
+            sharedMesh.triangles = triangles.ToArray();
             // Faces and rims share vertices, so the recalculated normals are averaged across the
             // edges.
             sharedMesh.RecalculateNormals();

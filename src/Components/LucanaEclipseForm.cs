@@ -101,8 +101,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                 return null;
             ChildLocator locator = model.GetComponent<ChildLocator>();
             // Prefers the visual bone and only then the ChildLocator's "Chest" entry.
-            Transform chest = LucanaHoodSkin.FindVisualBone(model, "Chest") ?? (locator ? locator.FindChild("Chest") : null);
-            return chest;
+            return LucanaHoodSkin.FindVisualBone(model, "Chest") ?? (locator ? locator.FindChild("Chest") : null);
         }
 
         private void QueueLastFeather()

@@ -44,7 +44,7 @@ public sealed class LucanaLastFeather : MonoBehaviour
         if (forward.sqrMagnitude < .01f)
             forward = Vector3.forward;
         // Base alpha 0.6; the per-frame opacity multiplies it.
-        var channelOpacity = new Color(1f, 1f, 1f, .6f);
+        var baseTint = new Color(1f, 1f, 1f, .6f);
         var go = new GameObject("LucanaLastFeather");
         var feather = go.AddComponent<LucanaLastFeather>();
         feather.origin = chestPosition + forward * .12f;
@@ -64,7 +64,7 @@ public sealed class LucanaLastFeather : MonoBehaviour
         feather.mesh.uv = new[] { Vector2.zero, Vector2.right, Vector2.one, Vector2.up };
         feather.mesh.triangles = new[] { 0, 1, 2, 0, 2, 3 };
         for (int i = 0; i < feather.vertexColors.Length; i++)
-            feather.vertexColors[i] = channelOpacity;
+            feather.vertexColors[i] = baseTint;
         feather.mesh.colors = feather.vertexColors;
         feather.mesh.RecalculateBounds();
         go.AddComponent<MeshFilter>().sharedMesh = feather.mesh;
@@ -82,7 +82,7 @@ public sealed class LucanaLastFeather : MonoBehaviour
         renderer.receiveShadows = false;
         renderer.lightProbeUsage = UnityEngine.Rendering.LightProbeUsage.Off;
         renderer.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
-        feather.tint = channelOpacity;
+        feather.tint = baseTint;
         go.transform.SetPositionAndRotation(feather.origin, feather.initialRotation);
         if (latest && latest != feather)
             latest.FadeQuickly();

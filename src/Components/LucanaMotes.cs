@@ -154,7 +154,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                 float offset = i / (float)MoteCount * Mathf.PI * 2f;
                 float angle = time * speed + offset;
                 // Radius wavers between 0.70 and 0.94.
-                float tilt = OrbitRadius + Mathf.Sin(time * 0.35f + offset) * 0.12f;
+                float radius = OrbitRadius + Mathf.Sin(time * 0.35f + offset) * 0.12f;
                 float lift = Mathf.Sin(time * 1.1f + offset * 1.3f) * 0.055f;
                 float flicker = 1f;
                 if (omega != null && i < omega.Length)
@@ -166,7 +166,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                 // Alpha is 0.5 × fade × flicker; at full fade and flicker 0.3 it is 0.15.
                 color.a *= fade * flicker;
                 particles[i].position = new UnityEngine.Vector3(
-                    Mathf.Cos(angle) * tilt, lift, Mathf.Sin(angle) * tilt);
+                    Mathf.Cos(angle) * radius, lift, Mathf.Sin(angle) * radius);
                 particles[i].startColor = color;
                 // Sizes cycle 0.1, 0.128, 0.156 by index.
                 particles[i].startSize = 0.1f + i % 3 * 0.028f;

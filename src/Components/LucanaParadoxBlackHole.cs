@@ -95,7 +95,7 @@ namespace LucanaMod.Survivors.Lucana.Components
         {
             var effect = GetComponent<EffectComponent>();
             // Falls back to forward when there is no effect component or no effect data.
-            Vector3 flight = (bool)effect && effect.effectData != null ? effect.effectData.rotation * Vector3.forward : Vector3.forward;
+            Vector3 flight = effect && effect.effectData != null ? effect.effectData.rotation * Vector3.forward : Vector3.forward;
             pairSide = LucanaParadoxCast.PairSide(flight);
             transform.rotation = Quaternion.identity;
             Build();
@@ -126,16 +126,16 @@ namespace LucanaMod.Survivors.Lucana.Components
             Renderer[] renderers = GetComponentsInChildren<Renderer>(true);
             for (int i = 0; i < renderers.Length; i++)
             {
-                if ((bool)renderers[i])
+                if (renderers[i])
                     renderers[i].enabled = false;
             }
-            if ((bool)glow)
+            if (glow)
                 glow.enabled = false;
         }
 
         private static void Clear(ParticleSystem system)
         {
-            if (!(bool)system)
+            if (!system)
                 return;
             // Live particles are removed at once rather than left to finish their lifetimes.
             system.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -161,7 +161,7 @@ namespace LucanaMod.Survivors.Lucana.Components
         /// </summary>
         private void DestroyOverlay()
         {
-            if ((bool)overlay)
+            if (overlay)
                 Object.Destroy(overlay.gameObject);
             overlay = null;
         }
@@ -170,15 +170,15 @@ namespace LucanaMod.Survivors.Lucana.Components
         private void LateUpdate()
         {
             // Nothing runs before Build has created the body, or after Dismiss.
-            if (dismissed || !(bool)body)
+            if (dismissed || !body)
                 return;
             var effect = GetComponent<EffectComponent>();
-            if ((bool)effect)
+            if (effect)
             {
                 GameObject parent = effect.GetReferencedObject();
                 // A null parent counts as gone only once the reference has resolved. Before that,
                 // the effect keeps running unparented.
-                if (effect.didResolveReferencedObject && !(bool)parent)
+                if (effect.didResolveReferencedObject && !parent)
                 {
                     Dismiss();
                     Destroy(gameObject);
@@ -186,7 +186,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                 }
                 // Parenting is deferred until the referenced object resolves. The position is
                 // zeroed so the well sits on the parent's origin.
-                if ((bool)parent && transform.parent != parent.transform)
+                if (parent && transform.parent != parent.transform)
                 {
                     transform.SetParent(parent.transform, false);
                     transform.localPosition = Vector3.zero;
@@ -226,7 +226,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             float pulse = Mathf.Sin(pulsePhase);
             body.localScale = Vector3.one * scale * (1f + Mathf.Lerp(0.035f, 0.065f, d) * pulse);
             glowScale *= 1f + 0.16f * pulse;
-            if ((bool)ring)
+            if (ring)
             {
                 spin = Mathf.Repeat(spin + Mathf.Lerp(64f, 260f, d * d) * dt, 360f);
                 Quaternion tilt = Quaternion.AngleAxis(22f, Vector3.right);
@@ -257,7 +257,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             Tint(speckRenderer, glowColor);
             Tint(wispRenderer, new Color(1f, 1f, 1f, Mathf.Clamp01(0.9f * glowScale)));
             Tint(featherRenderer, new Color(1f, 1f, 1f, Mathf.Clamp01(0.85f * glowScale)));
-            if ((bool)distortionRenderer && (bool)distortionRenderer.sharedMaterial && distortionRenderer.sharedMaterial.HasProperty("_Magnitude"))
+            if (distortionRenderer && distortionRenderer.sharedMaterial && distortionRenderer.sharedMaterial.HasProperty("_Magnitude"))
             {
                 if (block == null)
                     block = new MaterialPropertyBlock();
@@ -286,7 +286,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             UpdateTears(d);
             UpdateOverlay(d, crush);
 
-            if ((bool)glow)
+            if (glow)
                 glow.intensity = 0.4f * glowScale;
         }
 
@@ -296,7 +296,7 @@ namespace LucanaMod.Survivors.Lucana.Components
                 return;
             for (int i = 0; i < tendrils.Length; i++)
             {
-                if (tendrils[i] != null && (bool)tendrils[i].line)
+                if (tendrils[i] != null && tendrils[i].line)
                     tendrils[i].line.enabled = false;
             }
         }
@@ -304,7 +304,7 @@ namespace LucanaMod.Survivors.Lucana.Components
         // The two charges orbit opposite each other around the well, spinning up and drawing in as it closes.
         private void UpdatePair(float dt, float closeness)
         {
-            if (!(bool)pairPositive || !(bool)pairOrb)
+            if (!pairPositive || !pairOrb)
                 return;
             // The pair hides once the collapse starts or closeness reaches 1. SetActive runs only
             // on a change.
@@ -344,7 +344,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             for (int t = 0; t < tears.Length; t++)
             {
                 Tear tear = tears[t];
-                if (tear == null || !(bool)tear.line)
+                if (tear == null || !tear.line)
                     continue;
                 // Before openAt the clamp gives 0, so a tear stays hidden until its time, then
                 // eases open over 0.2 s.
@@ -380,7 +380,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             LocalUser user = LocalUserManager.GetFirstLocalUser();
             CharacterBody body = user != null ? user.cachedBody : null;
             float proximity = 0f;
-            if ((bool)body)
+            if (body)
             {
                 float distance = Vector3.Distance(body.corePosition, transform.position);
                 // Proximity is 1 within 6 m and 0 beyond 24 m. At 15 m, InverseLerp gives 0.5 and
@@ -389,18 +389,18 @@ namespace LucanaMod.Survivors.Lucana.Components
             }
             float strength = target * proximity;
             Camera camera = Camera.main;
-            if (strength <= 0.005f || !(bool)camera)
+            if (strength <= 0.005f || !camera)
             {
-                if ((bool)overlay)
+                if (overlay)
                     overlay.gameObject.SetActive(false);
                 return;
             }
             // The overlay is created lazily. If EdgeDarken returns no material nothing is drawn,
             // and the attempt repeats on later frames.
-            if (!(bool)overlay)
+            if (!overlay)
             {
                 Material fog = LucanaParadoxMaterials.EdgeDarken();
-                if (!(bool)fog)
+                if (!fog)
                     return;
                 overlay = Quad(camera.transform, "LucanaParadoxEdge", 1f, fog, -1);
                 overlayRenderer = overlay.GetComponent<Renderer>();
@@ -424,10 +424,10 @@ namespace LucanaMod.Survivors.Lucana.Components
         // Point a world-space quad at the camera, standing off the given center by a small amount.
         private static void FaceAt(Transform quad, Vector3 center, float push)
         {
-            if (!(bool)quad)
+            if (!quad)
                 return;
             Camera camera = Camera.main;
-            if (!(bool)camera)
+            if (!camera)
                 return;
             quad.rotation = camera.transform.rotation;
             quad.position = center - camera.transform.forward * push;
@@ -446,7 +446,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             for (int i = 0; i < tendrils.Length; i++)
             {
                 Tendril tendril = tendrils[i];
-                if (tendril == null || !(bool)tendril.line)
+                if (tendril == null || !tendril.line)
                     continue;
                 tendril.timer += dt;
                 if (tendril.timer >= cycle + tendril.rest)
@@ -523,10 +523,10 @@ namespace LucanaMod.Survivors.Lucana.Components
         // Point a world-space quad at the camera, offset from the center along the view direction.
         private void Face(Transform quad, float push)
         {
-            if (!(bool)quad)
+            if (!quad)
                 return;
             Camera camera = Camera.main;
-            if (!(bool)camera)
+            if (!camera)
                 return;
             quad.rotation = camera.transform.rotation;
             quad.position = transform.position + camera.transform.forward * push;
@@ -539,7 +539,7 @@ namespace LucanaMod.Survivors.Lucana.Components
         /// </summary>
         private void Tint(Renderer renderer, Color color)
         {
-            if (!(bool)renderer)
+            if (!renderer)
                 return;
             if (block == null)
                 block = new MaterialPropertyBlock();
@@ -552,7 +552,7 @@ namespace LucanaMod.Survivors.Lucana.Components
         // Modules are handles onto the system, so setting their properties applies directly.
         private static void Drive(ParticleSystem system, float radial, float rate)
         {
-            if (!(bool)system)
+            if (!system)
                 return;
             var velocity = system.velocityOverLifetime;
             velocity.radial = radial;
@@ -606,7 +606,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             vignette = Quad(body, "VignetteHalo", 4.4f, LucanaParadoxMaterials.Vignette(), ignore);
             vignetteRenderer = vignette.GetComponent<Renderer>();
             var lens = LucanaParadoxMaterials.Distortion();
-            if ((bool)lens)
+            if (lens)
             {
                 distortion = Quad(body, "DistortionHalo", 4.2f, lens, ignore);
                 distortionRenderer = distortion.GetComponent<Renderer>();
@@ -614,12 +614,12 @@ namespace LucanaMod.Survivors.Lucana.Components
 
             specks = Stream("Infall", LucanaParadoxMaterials.Speck(), SpeckCap, SpeckRate, 0.38f, 0.68f, 0.035f, 0.07f, 1.15f, SpeckColorA, SpeckColorB, SpeckRadial, 0f);
             wisps = Stream("Wisps", LucanaParadoxMaterials.Wisp(), WispCap, WispRate, 0.9f, 1.35f, 0.12f, 0.24f, 1.7f, WispColorA, WispColorB, WispRadial, 0.42f);
-            if ((bool)specks)
+            if (specks)
                 speckRenderer = specks.GetComponent<Renderer>();
-            if ((bool)wisps)
+            if (wisps)
                 wispRenderer = wisps.GetComponent<Renderer>();
             feathers = Stream("Feathers", LucanaParadoxMaterials.Feather(), FeatherCap, FeatherRate, 1.1f, 1.5f, 0.1f, 0.16f, 1.9f, FeatherColorA, FeatherColorB, FeatherRadial, 0.55f);
-            if ((bool)feathers)
+            if (feathers)
             {
                 var main = feathers.main;
                 // Feathers start at a random angle and spin at −2.2 to 2.2 rad/s.
@@ -772,7 +772,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             Collider collider = go.GetComponent<Collider>();
             // CreatePrimitive adds a collider, which is removed so the effect does not block
             // anything. Destroy takes effect at the end of the frame.
-            if ((bool)collider)
+            if (collider)
                 Object.Destroy(collider);
             go.transform.SetParent(parent, false);
             go.transform.localScale = Vector3.one * scale;
@@ -793,14 +793,14 @@ namespace LucanaMod.Survivors.Lucana.Components
 
         internal static void Finish(Renderer renderer, Material material)
         {
-            if (!(bool)renderer)
+            if (!renderer)
                 return;
             renderer.shadowCastingMode = ShadowCastingMode.Off;
             renderer.receiveShadows = false;
             renderer.lightProbeUsage = LightProbeUsage.Off;
             renderer.reflectionProbeUsage = ReflectionProbeUsage.Off;
             // A missing material leaves the renderer's default in place.
-            if (!(bool)material)
+            if (!material)
                 return;
             renderer.sharedMaterial = material;
         }
@@ -808,7 +808,7 @@ namespace LucanaMod.Survivors.Lucana.Components
         private ParticleSystem Stream(string name, Material material, int cap, float rate, float lifeMin, float lifeMax, float sizeMin, float sizeMax, float radius, Color colorA, Color colorB, float radial, float orbital, Transform parent = null)
         {
             var go = new GameObject(name);
-            go.transform.SetParent((bool)parent ? parent : body, false);
+            go.transform.SetParent(parent ? parent : body, false);
             var system = go.AddComponent<ParticleSystem>();
             // Configuration happens while the system is stopped, since Unity rejects changing
             // main.duration on a playing system.
@@ -868,7 +868,7 @@ namespace LucanaMod.Survivors.Lucana.Components
             renderer.receiveShadows = false;
             renderer.lightProbeUsage = LightProbeUsage.Off;
             renderer.reflectionProbeUsage = ReflectionProbeUsage.Off;
-            if ((bool)material)
+            if (material)
                 renderer.sharedMaterial = material;
             system.Play(true);
             return system;

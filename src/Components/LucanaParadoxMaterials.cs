@@ -3,7 +3,7 @@ using System.IO;
 using UnityEngine;
 using RoR2;
 
-namespace LucanaMod.Survivors.Lucana.Components; // Lucana's own components folder.
+namespace LucanaMod.Survivors.Lucana.Components;
 
 /// <summary>
 /// Despair Paradox effect assets: materials, textures and meshes built in code and cached

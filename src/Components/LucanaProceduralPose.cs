@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace LucanaMod.Survivors.Lucana.Components; // Lucana's own components folder.
+namespace LucanaMod.Survivors.Lucana.Components;
 
 /// <summary>
 /// The shared attach point for the procedural pose passes on this model, so they run from
